@@ -1,0 +1,15 @@
+/*
+ * Reads a field of a script object: evaluates the target, casts it to ObjectInstance, and returns
+ * the named field's value from its Variables.
+ */
+using System.CodeDom;
+
+internal class FieldReferenceEvaluator : IExpressionEvaluator
+{
+	public object Evaluate(Interpreter2 Interpreter, CodeExpression Expression)
+	{
+		CodeFieldReferenceExpression codeFieldReferenceExpression = (CodeFieldReferenceExpression) Expression;
+		ObjectInstance instance = (ObjectInstance)Interpreter.EvaluateExpression(codeFieldReferenceExpression.TargetObject);
+		return instance.Variables[codeFieldReferenceExpression.FieldName].Value;
+	}
+}

@@ -1,0 +1,103 @@
+/*
+ * Caches images by lowercased path for the life of the process, in two static tables. LoadBitmap
+ * keeps decoded images and returns the same shared instance to every caller. LoadImageStream keeps
+ * the raw file bytes and decodes a new image from them on each call. Both throw a localized error
+ * when the file does not exist, and ClearCache empties only the byte table.
+ */
+using System;
+using System.IO;
+using System.Drawing;
+using System.Collections;
+
+class ImageCache
+{
+	static Hashtable pngFiles = new Hashtable();
+
+	static Hashtable imageFiles = new Hashtable();
+
+	public static void ClearCache()
+	{
+		// Clear all images
+		imageFiles.Clear();
+	}
+
+	public static Bitmap LoadBitmap( string strFilename )
+	{
+		// Make sure it exists
+		if(!File.Exists(strFilename))
+		{
+			string msg = Localizer.GetString("Error.ImageFileNotFound", "The image file {0} does not exist");
+			throw new Exception(string.Format(msg, strFilename));
+		}
+
+		// Make filename lowercase for compare
+		strFilename = strFilename.ToLower();
+
+		// Add new image to cache
+		if ( !pngFiles.ContainsKey( strFilename ) )
+			pngFiles.Add( strFilename, Image.FromFile(strFilename) );
+
+		// Return bitmap
+		return (Bitmap)pngFiles[strFilename];
+	}
+
+	// Loads an image into memory (caches it) and returns a clone
+	public static Image LoadImageStream( string strFilename )
+	{
+		// Make sure it exists
+		if(!File.Exists(strFilename))
+		{
+			string msg = Localizer.GetString("Error.ImageFileNotFound", "The image file {0} does not exist");
+			throw new Exception(string.Format(msg, strFilename));
+		}
+
+		// Make filename lowercase for compare
+		strFilename = strFilename.ToLower();
+
+		// Get souce image
+		MemoryStream ms;
+		if(!imageFiles.ContainsKey(strFilename))
+		{
+			// Read bits into a memory stream
+			ms = LoadFileIntoMemory(strFilename);
+
+			// Add stream to image cache
+			imageFiles.Add(strFilename, ms);
+		}
+		else
+			ms = (MemoryStream)imageFiles[strFilename];
+
+		// Copy bits into a NEW memory stream
+		ms = new MemoryStream( ms.GetBuffer() );
+		
+		// Return new image
+		return Image.FromStream( ms, true, true );
+	}
+
+	static MemoryStream LoadFileIntoMemory( string strFilename )
+	{
+		MemoryStream ms;
+		ms = new MemoryStream();
+
+		// Open our stream and read it all out
+		using (FileStream fs = File.Open( strFilename, FileMode.Open, 
+			FileAccess.Read, FileShare.Read ))
+		{
+			// Read in a chunk at a time
+			byte[] buffer = new byte[4096];
+			// The reading ends at the first chunk shorter than the 4096-byte buffer.
+			int nRead;
+			do {
+				// Read our chunk
+				nRead = fs.Read( buffer, 0, buffer.Length );
+
+				// Write chunk to memory stream
+				ms.Write( buffer, 0, nRead );
+			}
+			while( nRead >= buffer.Length );
+		}
+
+		// Return memory stream
+		return ms;
+	}
+}

@@ -1,0 +1,110 @@
+/*
+ * Calls a method by name for the interpreter. Host methods registered as reflected methods are
+ * handed to ReflectedMethodEvaluator. Script methods are run here: a new frame is pushed,
+ * arguments are bound into it, and the method's statements are executed until a return sets
+ * WasReturnCalled or the statements run out. The frame's return value is read before PopFrame.
+ * Errors are rethrown with the method name prepended, which builds a readable call chain.
+ */
+using System;
+using System.CodeDom;
+
+internal class MethodInvokeEvaluator : IExpressionEvaluator
+{
+	/// <summary>
+	/// Set on every Evaluate call so that BindArguments can evaluate arguments and add variables
+	/// through the same interpreter.
+	/// </summary>
+	private Interpreter2 interpreter;
+	private ReflectedMethodEvaluator reflectedEvaluator = new ReflectedMethodEvaluator();
+	
+	public object Evaluate(Interpreter2 Interpreter, CodeExpression Expression)
+	{
+		this.interpreter = Interpreter;
+		CodeMethodInvokeExpression codeMethodInvokeExpression = (CodeMethodInvokeExpression) Expression;
+		string methodName = codeMethodInvokeExpression.Method.MethodName;
+		try
+		{
+			// A host method is checked first. Interpreter2.LoadMethods already drops script
+			// methods that share a host method's name, so the host method always wins.
+			if (Interpreter.HasReflectedMethod(methodName))
+			{
+				object result = this.reflectedEvaluator.Evaluate(Interpreter, Expression);
+				
+				return result;
+			}
+			CodeMemberMethod codeMemberMethod = Interpreter.GetMethod(methodName);
+			if (codeMemberMethod == null)
+			{
+				throw new System.Exception(string.Format(Localizer.GetString("Error.MethodNotFound", "Method {0} was not found"), methodName));
+			}
+			// The frame must be pushed before BindArguments, because AddVariable places variables
+			// in the current scope whenever the stack is not empty. Without the push, parameters
+			// would land in the caller's scope or among the globals.
+			CodeScope context = Interpreter.PushFrame(Expression);
+			this.BindArguments(codeMemberMethod, codeMethodInvokeExpression);
+			context.Statements = codeMemberMethod.Statements;
+			while (!context.WasReturnCalled && context.GetCurrentStatement() != null)
+			{
+				CodeStatement codeStatement = context.GetCurrentStatement();
+				this.interpreter.ExecuteStatement(codeStatement);
+				context.MoveNext();
+			}
+			// PopFrame also copies this value into the caller's scope, so it is read first and
+			// returned directly.
+			object returnValue = context.ReturnValue;
+			Interpreter.PopFrame();
+			return returnValue;
+		}
+		catch (ExecutionStoppedException)
+		{
+			// A stop request is passed up untouched, without a name prefix, so that RunMain can
+			// recognise it and end quietly.
+			throw;
+		}
+		catch (System.Exception ex)
+		{
+			// The innermost failure gets "Name: message", and each outer method adds "Name->". For
+			// example, a failure "x" in Draw called from Main reads "Main->Draw: x".
+			if (ex.InnerException == null)
+			{
+				throw new System.Exception(methodName + ": " + ex.Message, ex);
+			}
+			throw new System.Exception(methodName + "->" + ex.Message, ex);
+		}
+	}
+	/// <summary>
+	/// Evaluates each argument in order and stores it as a new variable named after the matching
+	/// declared parameter. If the method declares no parameter collection, no arguments are bound
+	/// at all.
+	/// </summary>
+	private void BindArguments(CodeMemberMethod method, CodeMethodInvokeExpression invocation)
+	{
+		if (method.Parameters == null)
+		{
+			return;
+		}
+		if (method.Parameters.Count != invocation.Parameters.Count)
+		{
+			string text = Localizer.GetString("Error.MethodArgumentMismatch", "An invalid number of arguments was passed to method {0}");
+			throw new System.Exception(string.Format(text, method.Name));
+		}
+		for (int i = 0; i < invocation.Parameters.Count; i++)
+		{
+			object obj = this.interpreter.EvaluateExpression(invocation.Parameters[i]);
+			// Arrays and script objects are cloned before binding, so that a callee reassigning
+			// their elements or fields does not change the caller's copy. Other values are passed
+			// as they are.
+			if (obj is Array)
+			{
+				obj = ((Array)obj).Clone();
+			}
+			else if (obj is ObjectInstance)
+			{
+				obj = ((ObjectInstance)obj).Clone();
+			}
+			Variable variable = new Variable(method.Parameters[i]);
+			variable.Value = obj;
+			this.interpreter.AddVariable(variable);
+		}
+	}
+}
