@@ -8,6 +8,7 @@
  */
 using System;
 using System.CodeDom;
+using KidsProgramming;
 
 class CodeScope : IDisposable
 {

@@ -3,6 +3,7 @@
  * the named field's value from its Variables.
  */
 using System.CodeDom;
+using KidsProgramming;
 
 internal class FieldReferenceEvaluator : IExpressionEvaluator
 {
@@ -10,6 +11,6 @@ internal class FieldReferenceEvaluator : IExpressionEvaluator
 	{
 		CodeFieldReferenceExpression codeFieldReferenceExpression = (CodeFieldReferenceExpression) Expression;
 		ObjectInstance instance = (ObjectInstance)Interpreter.EvaluateExpression(codeFieldReferenceExpression.TargetObject);
-		return instance.Variables[codeFieldReferenceExpression.FieldName].Value;
+		return instance.Fields[codeFieldReferenceExpression.FieldName].Value;
 	}
 }

@@ -291,7 +291,7 @@ partial class GraphicsPanel: UserControl
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 
-		sprite.Visible( false );
+		sprite.Visible = false;
 		sprite.Dispose();
 		Sprites.Remove( sprite );
 	}
@@ -304,10 +304,10 @@ partial class GraphicsPanel: UserControl
 
 		// After the depth changes, the collection is re-sorted. A visible sprite's bounds are
 		// queued so overlapping sprites are redrawn in the new order.
-		sprite.Depth(z);
+		sprite.Depth = z;
 		Sprites.Sort();
 
-		if ( sprite.IsVisible() )
+		if ( sprite.Visible )
 			InvalidateRegion( sprite.Bounds );
 	}
 
@@ -322,7 +322,7 @@ partial class GraphicsPanel: UserControl
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 
-		sprite.Visible( true );
+		sprite.Visible = true;
 	}
 
 	public void ApplySpriteChanges(string sprite_name)
@@ -358,7 +358,7 @@ partial class GraphicsPanel: UserControl
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 
-		sprite.CanCollide( desiredCollision );		
+		sprite.CanCollide = desiredCollision;		
 	}
 
 	public void SetSpriteFrames(string sprite_name, bool animated, int[] frames )
@@ -407,7 +407,7 @@ partial class GraphicsPanel: UserControl
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 
-		return sprite.GetCurrentFrame();
+		return sprite.FrameCount;
 	}
 
 	public void SetSpriteIndex(string sprite_name, int frame)
@@ -416,7 +416,7 @@ partial class GraphicsPanel: UserControl
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 
-		sprite.CurrentFrame( frame );
+		sprite.CurrentFrame = frame;
 	}
 
 	public void StopSpriteAnimation(string sprite_name)
@@ -425,7 +425,7 @@ partial class GraphicsPanel: UserControl
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 
-		sprite.Animated( false );
+		sprite.Animated = false;
 	}
 
 	public void HideSprite(string sprite_name)
@@ -433,7 +433,7 @@ partial class GraphicsPanel: UserControl
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
-		sprite.Visible( false );
+		sprite.Visible = false;
 	}
 
 	public int GetSpriteX(string sprite_name)
@@ -496,7 +496,7 @@ partial class GraphicsPanel: UserControl
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 
-		sprite.Scale( scale );
+		sprite.Scale = scale;
 	}
 
 	public void MoveSpriteBy(string sprite_name, int dx, int dy)
@@ -518,7 +518,7 @@ partial class GraphicsPanel: UserControl
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 		
 		// A hidden sprite collides with nothing and gets an ordinary empty array.
-		if(!sprite.IsVisible())
+		if(!sprite.Visible)
 			return new string[] {};
 
 		foreach(Sprite sp in Sprites)
@@ -752,7 +752,7 @@ partial class GraphicsPanel: UserControl
 	{
 		// Hide all our sprites
 		foreach(Sprite sprite in Sprites)
-			sprite.Visible( false );
+			sprite.Visible = false;
 
 		// Every sprite is hidden and the pending regions are flushed before the collection is
 		// disposed and replaced.
@@ -1074,7 +1074,7 @@ partial class GraphicsPanel: UserControl
 
 			// Draw all the sprites on this area
 			foreach ( Sprite sprite in Sprites )
-				if ( sprite.IsVisible() && !(sprite.Mask() < 0.1f) && DirtyRegions.IntersectsWith( sprite.Bounds ) ) // This ignores all sprites below 0.1
+				if ( sprite.Visible && !(sprite.Scale < 0.1f) && DirtyRegions.IntersectsWith( sprite.Bounds ) ) // This ignores all sprites below 0.1
 					sprite.Draw( grfxBuff );
 
 			// Reset clip region

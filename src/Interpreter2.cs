@@ -271,7 +271,7 @@ internal class Interpreter2 : IDisposable
 			this.EvaluateExpression(((CodeExpressionStatement)statement).Expression);
 			return;
 		}
-		IStatementEvaluator evaluator = (IStatementEvaluator)this.evaluators[statement.GetType()];
+		KidsProgramming.IStatementEvaluator evaluator = (KidsProgramming.IStatementEvaluator)this.evaluators[statement.GetType()];
 		if (evaluator == null)
 		{
 			throw new System.Exception(string.Format(Localizer.GetString("Error.EvaluatorNotDefined", "There is no statement evaluator defined for {0}"), statement.GetType().ToString()));
@@ -319,7 +319,7 @@ internal class Interpreter2 : IDisposable
 			{
 				CodeFieldReferenceExpression codeFieldReferenceExpression = (CodeFieldReferenceExpression) expression;
 				ObjectInstance instance = (ObjectInstance)this.EvaluateExpression(codeFieldReferenceExpression.TargetObject);
-				return instance.Variables[codeFieldReferenceExpression.FieldName].Value;
+				return instance.Fields[codeFieldReferenceExpression.FieldName].Value;
 			}
 			IExpressionEvaluator evaluator = (IExpressionEvaluator)this.evaluators[expression.GetType()];
 			if (evaluator == null)

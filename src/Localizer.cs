@@ -142,7 +142,7 @@ internal class Localizer {
     }
   }
 
-  public static void LocalizeToolBar(ToolBar toolbar) {
+  public static void LocalizeToolBar(TD.SandBar.ToolBar toolbar) {
     string fullName = toolbar.FindForm().Name + "." + toolbar.Name;
     for (int i = 0; i < toolbar.Items.Count; i++) {
       string thisName = fullName + "." + i;

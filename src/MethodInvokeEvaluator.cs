@@ -7,6 +7,7 @@
  */
 using System;
 using System.CodeDom;
+using KidsProgramming;
 
 internal class MethodInvokeEvaluator : IExpressionEvaluator
 {

@@ -90,6 +90,10 @@ internal class NativeMethods {
 	/// </summary>
 	[DllImport("gdi32.dll", EntryPoint="SetPixel", ExactSpelling=true, SetLastError=true)]
 	public static extern int SetPixel(IntPtr hdc, int X, int Y, int crColor);
+	[DllImport("gdi32.dll", EntryPoint="BitBlt", ExactSpelling=true, SetLastError=true)]
+	public static extern bool BitBlt(IntPtr hdcDest, int nXDest, int nYDest, int nWidth, int nHeight, IntPtr hdcSrc, int nXSrc, int nYSrc, int dwRop);
+	[DllImport("gdi32.dll", EntryPoint="StretchBlt", ExactSpelling=true, SetLastError=true)]
+	public static extern bool StretchBlt(IntPtr hdcDest, int nXDest, int nYDest, int nWidthDest, int nHeightDest, IntPtr hdcSrc, int nXSrc, int nYSrc, int nWidthSrc, int nHeightSrc, int dwRop);
 	
 	public static bool PumpMessagesIfInput() {
 		//Processar as mensagens somente se houver entrada pendente

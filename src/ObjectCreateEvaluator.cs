@@ -5,6 +5,7 @@
  */
 using System;
 using System.CodeDom;
+using KidsProgramming;
 
 internal class ObjectCreateEvaluator : IExpressionEvaluator
 {

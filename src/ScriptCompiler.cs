@@ -39,7 +39,7 @@ internal class ScriptCompiler
 				compilerParameters.ReferencedAssemblies.Add(value);
 			}
 		}
-		CompilerResults compilerResults = codeCompiler.CompileAssemblyFromDom(compilerParameters, new CodeCompileUnit[]
+		CompilerResults compilerResults = codeCompiler.CompileAssemblyFromDomBatch(compilerParameters, new CodeCompileUnit[]
 		{
 			compileUnit
 		});

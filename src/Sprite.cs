@@ -61,6 +61,26 @@ internal class Sprite: IDisposable, IComparable {
 	private int lastFrameTick;
 	private RectangleF sourceRectangle;
 
+	public Sprite(string name, string file) : this(name, ImageCache.LoadImageStream(file)) {}
+
+	public Sprite(string name, int x, int y) : this(name, new Bitmap(1, 1)) { SetPosition(x, y); }
+
+	private Sprite(string name, Image picture) {
+		Name = name;
+		Picture = picture;
+		frameDimension = new FrameDimension(Picture.FrameDimensionsList[0]);
+		frameCount = Picture.GetFrameCount(frameDimension);
+		scale = scaleX = scaleY = 1.0f;
+		attributes = new ImageAttributes();
+		destinationPoints = new PointF[3];
+		sourceRectangle = new RectangleF(0, 0, Picture.Width, Picture.Height);
+		mask = new CollisionMask(this);
+		canCollide = true;
+		Bounds = new Rectangle(0, 0, Picture.Width, Picture.Height);
+		transformChanged = true;
+		lastFrameTick = Environment.TickCount;
+	}
+
 	internal CollisionMask Mask {
 		// Valid set to true means the mask is stale. Generate rebuilds the alpha map from the
 		// current drawing and resets the flag, so repeated reads reuse the same map until the next

@@ -170,24 +170,24 @@ namespace KidsProgramming
 			// The init statement runs in the current frame, before any body frame is pushed.
 			Interpreter.ExecuteStatement(Iteration.InitStatement);
 			
-			if ( Interpreter.Frame().WasReturnCalled ) return;
+			if ( Interpreter.CurrentScope.WasReturnCalled ) return;
             
 			// Each pass runs the test, then the body, then the increment, then the test again. If
 			// the test is false before the first pass, the body never runs. The test must yield a
 			// bool.
 			bool TestValue = (bool)Interpreter.EvaluateExpression(Iteration.TestExpression);
 			
-			while ( !Interpreter.Frame().WasReturnCalled && TestValue != false )
+			while ( !Interpreter.CurrentScope.WasReturnCalled && TestValue != false )
 			{
 				// The body runs in its own frame, which is popped before the checks below, so
 				// those checks read the frame that holds the loop.
 				CopyContentToStack( Interpreter, Statement, Iteration.Statements );
 				
-				if ( Interpreter.Frame().WasReturnCalled ) return;
+				if ( Interpreter.CurrentScope.WasReturnCalled ) return;
 				
 				Interpreter.ExecuteStatement(Iteration.IncrementStatement);
 				
-				if ( Interpreter.Frame().WasReturnCalled )
+				if ( Interpreter.CurrentScope.WasReturnCalled )
 					return;
 				
 				TestValue = (bool)Interpreter.EvaluateExpression(Iteration.TestExpression);
@@ -226,7 +226,7 @@ namespace KidsProgramming
 		{
 			// The method call being returned from is found through the contexts recorded in the
 			// frame chain.
-			CodeMethodInvokeExpression MethodInvokeExpression = (CodeMethodInvokeExpression)Interpreter.Frame().FindContext( typeof(CodeMethodInvokeExpression) );
+			CodeMethodInvokeExpression MethodInvokeExpression = (CodeMethodInvokeExpression)Interpreter.CurrentScope.FindContext( typeof(CodeMethodInvokeExpression) );
 			CodeMemberMethod MethodToCall = Interpreter.GetMethod( MethodInvokeExpression.Method.MethodName );
 			
 			CodeMethodReturnStatement ReturnStatement = (CodeMethodReturnStatement)Statement;
@@ -236,10 +236,10 @@ namespace KidsProgramming
 			if ( ValueToReturn != null )
 				ResultValue = Interpreter.EvaluateExpression( ValueToReturn );
 				
-			Interpreter.Frame().ReturnValue = ResultValue;
+			Interpreter.CurrentScope.ReturnValue = ResultValue;
 			
 			// Setting the flag on the current frame stops the statement loops that check it.
-			Interpreter.Frame().WasReturnCalled = true;
+			Interpreter.CurrentScope.WasReturnCalled = true;
 		}
 	}
 

@@ -883,8 +883,8 @@ namespace KidsProgramming
 		{
 			// Sprites are brought up to date first, so the dirty regions drawn next include their
 			// latest positions.
-			this.canvas1.Surface().UpdateAllSprites();
-            this.canvas1.Surface().RenderDirtyRegions();
+			this.canvas1.Surface.UpdateAllSprites();
+            this.canvas1.Surface.RenderDirtyRegions();
 
 
             // Pumps the message queue, which lets toolbar buttons, key presses and mouse handlers
@@ -948,7 +948,7 @@ namespace KidsProgramming
         [ShellMethod("Returns the number of seconds since KPL started running")]
         public double TickCount()
         {
-            return (double)PerformanceTimer.Elapsed() * 1000.0;
+            return (double)PerformanceTimer.Elapsed * 1000.0;
         }
 		[ShellMethod("")]
 		public string FormatString(string FormatString, object Value)
@@ -982,7 +982,7 @@ namespace KidsProgramming
 		[ShellMethod("This method is deprecated.  Use <b>SetDeviceCoordinates()</b> instead.")]
 		public void SetOrigin( int XOffset, int YOffset, bool FlipXAxis, bool FlipYAxis )
 		{
-			this.canvas1.Surface().SetOrigin2( XOffset, YOffset, FlipXAxis, FlipYAxis );
+			this.canvas1.Surface.SetOrigin2( XOffset, YOffset, FlipXAxis, FlipYAxis );
 		}
 		[ShellMethod("Causes KPL to use computer device coordinates instead of standard Algebraic coordinates")]
 		public void SetDeviceCoordinates()
@@ -990,7 +990,7 @@ namespace KidsProgramming
             // Clears the flag so that Maximize and SetScreenSize stop re-centring the origin. The
             // origin then sits at the top-left corner with Y growing downwards.
             this.IsAlgebraicCoordinates = false;
-			this.canvas1.Surface().SetOrigin2( 0, 0, false, false );
+			this.canvas1.Surface.SetOrigin2( 0, 0, false, false );
 		}
 		[ShellMethod("XXX")]
 		public void SetAlgebraCoordinates()
@@ -999,7 +999,7 @@ namespace KidsProgramming
             // by 480 viewport the origin lands at pixel (320,240). The flag makes later resizes
             // re-centre it.
             this.IsAlgebraicCoordinates = true;
-			this.canvas1.Surface().SetOrigin2( this.canvas1.ViewportWidth() / 2, this.canvas1.ViewportHeight() / 2, false, true );
+			this.canvas1.Surface.SetOrigin2( this.canvas1.ViewportWidth() / 2, this.canvas1.ViewportHeight() / 2, false, true );
 		}
 		[ShellMethod("Plays the WAV sound file specified by <b>Filename</b>")]
 		public void PlaySound(string Filename)
@@ -1030,7 +1030,7 @@ namespace KidsProgramming
 		public void PutPixel(double X, double Y)
 		{
 			// The coordinates are truncated toward zero, so 2.9 draws at 2 and -2.9 at -2.
-			this.canvas1.Surface().DrawPoint((int)X, (int)Y);
+			this.canvas1.Surface.DrawPoint((int)X, (int)Y);
             this.YieldProcessing();
         }
 		[ShellMethod("Draws a line on the screen from (StartX,Start) to (EndX,EndY), in the current color")]
@@ -1038,13 +1038,13 @@ namespace KidsProgramming
 		{
 			// Like most drawing calls here, this ends in YieldProcessing, which keeps the window
 			// responsive and redraws once the 40 ms window has passed.
-			this.canvas1.Surface().DrawSegment(StartX, StartY, EndX, EndY);
+			this.canvas1.Surface.DrawSegment(StartX, StartY, EndX, EndY);
             this.YieldProcessing();
         }
 		[ShellMethod("This method is deprecated and should not be used")]
 		public void CopyRect(int SourceX, int SourceY, int Width, int Height, int TargetX, int TargetY)
 		{
-			this.canvas1.Surface().MoveBufferRegion( SourceX, SourceY, Width, Height, TargetX, TargetY);
+			this.canvas1.Surface.MoveBufferRegion( SourceX, SourceY, Width, Height, TargetX, TargetY);
             this.YieldProcessing();
         }
 		[ShellMethod("")]
@@ -1052,20 +1052,20 @@ namespace KidsProgramming
 		{
 			// Shifts the given region of the background buffer by ScrollX and ScrollY through the
 			// surface.
-			this.canvas1.Surface().ShiftBufferRegion( X, Y, Width, Height, ScrollX, ScrollY );
+			this.canvas1.Surface.ShiftBufferRegion( X, Y, Width, Height, ScrollX, ScrollY );
             this.YieldProcessing();
         }
 		[ShellMethod("")]
 		public void TileBitmap(string Filename, int X, int Y, int Width, int Height, int SourceX, int SourceY)
 		{
-			this.canvas1.Surface().DrawImageTiled(Filename, X, Y, Width, Height, SourceX, SourceY);
+			this.canvas1.Surface.DrawImageTiled(Filename, X, Y, Width, Height, SourceX, SourceY);
 
             this.YieldProcessing();
 		}
 		[ShellMethod("")]
 		public void TileSprite(string SpriteName, int X, int Y, int Width, int Height, int OffsetX, int OffsetY)
 		{
-			this.canvas1.Surface().TileSprite(SpriteName, X, Y, Width, Height, OffsetX, OffsetY );
+			this.canvas1.Surface.TileSprite(SpriteName, X, Y, Width, Height, OffsetX, OffsetY );
 
             this.YieldProcessing();
 		}
@@ -1081,7 +1081,7 @@ namespace KidsProgramming
 			// Uses a color index like the other color calls; an index out of range throws before
 			// anything is drawn.
 			Color c = this.FindColor( color );
-			this.canvas1.Surface().FillBufferRectangle( x, y, width, height, c );
+			this.canvas1.Surface.FillBufferRectangle( x, y, width, height, c );
 			this.YieldProcessing();
 		}
 
@@ -1091,7 +1091,7 @@ namespace KidsProgramming
 			// Unlike ColorRGB, the components are not clamped here, so Color.FromArgb throws for
 			// any value outside 0 to 255.
 			Color c = System.Drawing.Color.FromArgb( Red, Green, Blue );
-			this.canvas1.Surface().FillBufferRectangle( x, y, width, height, c );
+			this.canvas1.Surface.FillBufferRectangle( x, y, width, height, c );
 			this.YieldProcessing();
 		}
 		[ShellMethod("Splits the string stored in <b>Text</b> into an array of strings.  Splits <b>Text</b> at each occurrance of <b>Delimiter</b>.")]
@@ -1341,7 +1341,7 @@ namespace KidsProgramming
 		{
 			// The rectangle starts at the surface's current drawing position, not at a point
 			// passed in.
-			this.canvas1.Surface().DrawRectangle( Width, Height, Filled );
+			this.canvas1.Surface.DrawRectangle( Width, Height, Filled );
             this.YieldProcessing();
         }
 		
@@ -1427,12 +1427,12 @@ namespace KidsProgramming
 
                 // Asks the interpreter where the program is executing, so the editor line can
                 // point at the statement that produced the trace.
-                SourceNode UserProgram = this.interp.GetLocationOfExecutingProgram();
+                SourceNode UserProgram = this.interp.CurrentParseNode;
 
                 LicensedProduct Develop = (LicensedProduct)(object)this.Owner;
 
 
-                int LineNumber = UserProgram.GetLocationOfExecutingCode().GetStartPosition().GetLine() + 1;
+                int LineNumber = UserProgram.Position.Line + 1;
 
                  
                 string s = "";
@@ -1448,18 +1448,18 @@ namespace KidsProgramming
 		[ShellMethod("Returns <i>True</i> if the point specified by (<b>X</b>,<b>Y</b>) is occupied by the sprite named by <b>SpriteName</b>")]
 		public bool SpriteContainsPoint(string SpriteName, int X, int Y)
 		{
-            return this.canvas1.Surface().IsPointInSprite(SpriteName, X, Y);
+            return this.canvas1.Surface.IsPointInSprite(SpriteName, X, Y);
 		}
         [ShellMethod("Returns <i>True</i> if the sprites named by <b>SpriteName1</b> and <b>SpriteName2</b> are touching each other (intersecting)")]
         public bool SpritesIntersect( string SpriteName1, string SpriteName2 )
 		{
-            return this.canvas1.Surface().CollidesWithSprite( SpriteName1, SpriteName2 );
+            return this.canvas1.Surface.CollidesWithSprite( SpriteName1, SpriteName2 );
 		}
         [ShellMethod("Returns a string array with the names of all sprites that are touching (intersecting) with the sprite named by <b>SpriteName</b>")]
         public Array GetSpritesThatIntersectWith(string SpriteName)
 		{
 			// Names of every sprite that the surface reports as colliding with SpriteName.
-			Array a = this.canvas1.Surface().GetCollidingSpriteNames( SpriteName );
+			Array a = this.canvas1.Surface.GetCollidingSpriteNames( SpriteName );
 
             return a;
 		}
@@ -1468,12 +1468,12 @@ namespace KidsProgramming
 		{
             // The file path is resolved through AppEnvironment before the sprite is created, the
             // same way PlaySound resolves sound files.
-            this.canvas1.Surface().AddTextSprite(SpriteName, AppEnvironment.ResolveFilePath( Filename ));
+            this.canvas1.Surface.AddTextSprite(SpriteName, AppEnvironment.ResolveFilePath( Filename ));
 		}
 		[ShellMethod("Unloads the sprite whose name is specified by <b>SpriteName</b>")]
 		public void UnloadSprite(string SpriteName)
 		{
-            this.canvas1.Surface().RemoveSprite(SpriteName);
+            this.canvas1.Surface.RemoveSprite(SpriteName);
 			// Collects right after removal so that the memory held by the removed sprite's images
 			// can be reclaimed at once.
 			System.GC.Collect();
@@ -1483,24 +1483,24 @@ namespace KidsProgramming
 		public void ClearSprites()
 		{
 			// Removes every sprite; Run also does this at the start of each run.
-			this.canvas1.Surface().ClearSprites();
+			this.canvas1.Surface.ClearSprites();
             this.YieldProcessing();
 		}
 		[ShellMethod("Makes the sprite whose name is specified by <b>SpriteName</b> visible")]
 		public void ShowSprite(string SpriteName)
 		{
-			this.canvas1.Surface().ShowSprite( SpriteName );
+			this.canvas1.Surface.ShowSprite( SpriteName );
             this.YieldProcessing();
 		}
 		[ShellMethod("Returns the number of frames that can be shown for the sprite")]
 		public int GetSpriteFrameCount(string SpriteName)
 		{
-            return this.canvas1.Surface().GetSpriteFrame( SpriteName );
+            return this.canvas1.Surface.GetSpriteFrame( SpriteName );
 		}
 		[ShellMethod("Sets the active frame for the sprite.<br/><b>FrameNumber</b> must be less than or equal to the number of available frames.")]
 		public void SetSpriteActiveFrame(string SpriteName, int FrameNumber)
 		{
-			this.canvas1.Surface().SetSpriteIndex( SpriteName, FrameNumber );
+			this.canvas1.Surface.SetSpriteIndex( SpriteName, FrameNumber );
             this.YieldProcessing();
         }
 		/**
@@ -1511,25 +1511,25 @@ namespace KidsProgramming
 		{
             // Uses the same factor on both axes; StretchSprite below passes separate X and Y
             // factors to the same surface call.
-            this.canvas1.Surface().SetSpriteScale(SpriteName, ScaleFactor, ScaleFactor);
+            this.canvas1.Surface.SetSpriteScale(SpriteName, ScaleFactor, ScaleFactor);
             this.YieldProcessing();
         }
 		[ShellMethod("XXX")]
 		public void FlipSpriteHorizontally(string SpriteName)
 		{
-            this.canvas1.Surface().ApplySpriteChanges(SpriteName);
+            this.canvas1.Surface.ApplySpriteChanges(SpriteName);
             this.YieldProcessing();
         }
 		[ShellMethod("XXX")]
 		public void FlipSpriteVertically(string SpriteName)
 		{
-            this.canvas1.Surface().RefreshSprite(SpriteName);
+            this.canvas1.Surface.RefreshSprite(SpriteName);
             this.YieldProcessing();
         }
 		[ShellMethod("XXX")]
 		public void StretchSprite(string SpriteName, float ScaleFactorX, float ScaleFactorY)
 		{
-            this.canvas1.Surface().SetSpriteScale(SpriteName, ScaleFactorX, ScaleFactorY);
+            this.canvas1.Surface.SetSpriteScale(SpriteName, ScaleFactorX, ScaleFactorY);
             this.YieldProcessing();
         }
 
@@ -1537,7 +1537,7 @@ namespace KidsProgramming
 		public void SetSpriteZIndex(string SpriteName, int ZIndex)
 		{
             // Sprites with a higher order are drawn over those with a lower one.
-            this.canvas1.Surface().SetSpriteOrder(SpriteName, ZIndex);
+            this.canvas1.Surface.SetSpriteOrder(SpriteName, ZIndex);
             this.YieldProcessing();
         }
 
@@ -1546,12 +1546,12 @@ namespace KidsProgramming
         {
             // Passing false leaves the sprite visible but lets the surface leave it out of
             // collision checks.
-            this.canvas1.Surface().SetSpriteEnabled( SpriteName, CanCollide );
+            this.canvas1.Surface.SetSpriteEnabled( SpriteName, CanCollide );
         }
         [ShellMethod("Stops the named sprite from being automatically animated.  Used to stop animation after a call to <b>SetSpriteAnimationTimeline()</b>")]
         public void StopSpriteAnimation( string SpriteName )
         {
-            this.canvas1.Surface().StopSpriteAnimation( SpriteName );
+            this.canvas1.Surface.StopSpriteAnimation( SpriteName );
             this.YieldProcessing();
         }
         [ShellMethod("Begins automatic animation of the named sprite by setting an <b>Int[]</b> array, where each<br/>element of the array specifies how long to show the frame with the same index as the element.")]
@@ -1573,7 +1573,7 @@ namespace KidsProgramming
 
 
 
-            this.canvas1.Surface().SetSpriteFrames( SpriteName, AutoRewind, Times );
+            this.canvas1.Surface.SetSpriteFrames( SpriteName, AutoRewind, Times );
             this.YieldProcessing();
         }
 
@@ -1583,7 +1583,7 @@ namespace KidsProgramming
 		{
 			// Draws the sprite into the background buffer, so the picture stays after the sprite
 			// moves or is removed.
-			this.canvas1.Surface().DrawSprite( SpriteName );
+			this.canvas1.Surface.DrawSprite( SpriteName );
             this.YieldProcessing();
         }
 
@@ -1591,20 +1591,20 @@ namespace KidsProgramming
 		public void RotateSprite(string SpriteName, float RotationAmount)
 		{
 			// Sets an absolute angle in degrees, whatever the sprite's earlier rotation.
-			this.canvas1.Surface().SetSpriteRotation( SpriteName, RotationAmount );
+			this.canvas1.Surface.SetSpriteRotation( SpriteName, RotationAmount );
             this.YieldProcessing();
         }
 		[ShellMethod("Rotates the named sprite by changing it's current rotation by the amount specified in <b>AmountOfChange</b>, which is in degrees")]
 		public void RotateSpriteBy(string SpriteName, float AmountOfChange)
 		{
-            this.canvas1.Surface().SetSpriteSpeed(SpriteName, AmountOfChange);
+            this.canvas1.Surface.SetSpriteSpeed(SpriteName, AmountOfChange);
             this.YieldProcessing();
         }
 
 		[ShellMethod("Causes the named sprite to no longer be visible")]
 		public void HideSprite(string SpriteName)
 		{
-			this.canvas1.Surface().HideSprite( SpriteName );
+			this.canvas1.Surface.HideSprite( SpriteName );
             this.YieldProcessing();
         }
 		[ShellMethod("Returns the X position of the named sprite's upper-left corner")]
@@ -1612,27 +1612,27 @@ namespace KidsProgramming
 		{
 			// The position is taken from the surface as it stands, which is not necessarily the
 			// last position that has been drawn.
-			return this.canvas1.Surface().GetSpriteX( SpriteName );
+			return this.canvas1.Surface.GetSpriteX( SpriteName );
 		}
 		[ShellMethod("Returns the Y position of the named sprite's upper-left corner")]
 		public int GetSpriteTop(string SpriteName)
 		{
-			return this.canvas1.Surface().GetSpriteY( SpriteName );
+			return this.canvas1.Surface.GetSpriteY( SpriteName );
 		}
 		[ShellMethod("Returns the current width of the named sprite's bounding box")]
 		public int GetSpriteWidth(string SpriteName)
 		{
-			return this.canvas1.Surface().GetSpriteWidth( SpriteName );
+			return this.canvas1.Surface.GetSpriteWidth( SpriteName );
 		}
 		[ShellMethod("Returns the current height of the named sprite's bounding box")]
 		public int GetSpriteHeight(string SpriteName)
 		{
-			return this.canvas1.Surface().GetSpriteHeight( SpriteName );
+			return this.canvas1.Surface.GetSpriteHeight( SpriteName );
 		}
 		[ShellMethod("Moves the named sprite by adding <b>AmountX</b> to the sprite's current <b>X</b> value, and adding <b>AmountY</b> to the sprite's current <b>Y</b> value.")]
 		public void MoveSpriteByAmount(string SpriteName, int AmountX, int AmountY)
 		{
-			this.canvas1.Surface().MoveSpriteBy( SpriteName, AmountX, AmountY );
+			this.canvas1.Surface.MoveSpriteBy( SpriteName, AmountX, AmountY );
             this.YieldProcessing();
         }
 
@@ -1641,7 +1641,7 @@ namespace KidsProgramming
         [Obsolete( "The MoveSpriteBy method is obsolete, and should be replaced by MoveSpriteByAmount()", false )]
         public void MoveSpriteBy(string SpriteName, int DeltaX, int DeltaY)
         {
-            this.canvas1.Surface().MoveSpriteBy(SpriteName, DeltaX, DeltaY);
+            this.canvas1.Surface.MoveSpriteBy(SpriteName, DeltaX, DeltaY);
             this.YieldProcessing();
         }
 		[ShellMethod("Moves the named sprite so that it's upper-left corner will be at <b>(x,y)</b>")]
@@ -1649,7 +1649,7 @@ namespace KidsProgramming
 		{
 			// Moves the sprite to an absolute position. MoveSpriteByAmount moves it relative to
 			// where it already is.
-			this.canvas1.Surface().SetSpritePosition( SpriteName, X, Y );
+			this.canvas1.Surface.SetSpritePosition( SpriteName, X, Y );
             this.YieldProcessing();
         }
 
@@ -1659,7 +1659,7 @@ namespace KidsProgramming
         [ShellMethod("Moves the named sprite so that it's upper-left corner will be at <b>(x,y)</b>")]
         public void MoveSpriteTo(string SpriteName, int x, int y)
 		{
-			this.canvas1.Surface().SetSpritePosition( SpriteName, x, y );
+			this.canvas1.Surface.SetSpritePosition( SpriteName, x, y );
 
             this.YieldProcessing();
 		}
@@ -1673,7 +1673,7 @@ namespace KidsProgramming
 
 			// The percent is turned into a fraction between 0 and 1 before it goes to the surface,
 			// so 50 becomes 0.5.
-			this.canvas1.Surface().SetSpriteSize(SpriteName, (float)OpacityPercent / (float)100.0f);
+			this.canvas1.Surface.SetSpriteSize(SpriteName, (float)OpacityPercent / (float)100.0f);
 
             this.YieldProcessing();
         }
@@ -1779,41 +1779,41 @@ namespace KidsProgramming
         [ShellMethod("")]
         public void SetFont(string FontName, int Size, bool Bold, bool Italic, bool Underline)
 		{
-			this.canvas1.Surface().SetFont( FontName, Size, Bold, Italic, Underline );
+			this.canvas1.Surface.SetFont( FontName, Size, Bold, Italic, Underline );
 		}
 
 		[ShellMethod("")]
 		public void SetSpriteClip(int X, int Y, int Width, int Height)
 		{
-            this.canvas1.Surface().SetClipRect(X, Y, Width, Height);
+            this.canvas1.Surface.SetClipRect(X, Y, Width, Height);
 		}
 
 		[ShellMethod("")]
 		public void Print(string Text)
 		{
             // The only difference from PrintLine is the false passed here in place of true.
-            this.canvas1.Surface().WriteText(Text, false);
+            this.canvas1.Surface.WriteText(Text, false);
             this.YieldProcessing();
         }
 		[ShellMethod("")]
 		public void PrintInRect(string Text, int X, int Y, int Width, int Height)
 		{
-			this.canvas1.Surface().DrawText( Text, X, Y, Width, Height );
+			this.canvas1.Surface.DrawText( Text, X, Y, Width, Height );
             this.YieldProcessing();
         }
 		[ShellMethod("")]
 		public void PrintLine(string Text)
 		{
-            this.canvas1.Surface().WriteText(Text.ToString(), true);
+            this.canvas1.Surface.WriteText(Text.ToString(), true);
             this.YieldProcessing();
         }
         [ShellMethod("")]
         public void Pen(bool IsPenDown)
         {
             if (IsPenDown == true)
-                this.canvas1.Surface().PenDown();
+                this.canvas1.Surface.PenDown();
             else
-                this.canvas1.Surface().PenUp();
+                this.canvas1.Surface.PenUp();
         }
 		[ShellMethod("Returns a random Integer (whole) number in the range from <b>MinValue</b> to <b>MaxValue</b>, inclusive.<br/>For example: <b>Random( 1, 10 )</b> returns a random number between 1 and 10.")]
 		public int Random(int MinValue, int MaxValue)
@@ -1831,14 +1831,14 @@ namespace KidsProgramming
             Color c = System.Drawing.Color.FromArgb( Math.Max( 0, Math.Min(Red, 255) ),
                 Math.Max( 0, Math.Min(Green, 255) ),
                 Math.Max( 0, Math.Min(Blue, 255) ) );	// Alpha channel is always full coverage
-			this.canvas1.Surface().SetPenColor( c );
+			this.canvas1.Surface.SetPenColor( c );
 		}
 		[ShellMethod("")]
 		public void MoveBy(int x, int y)
 		{
 			// Hands the offset to the surface's relative line call, which works from its current
 			// position.
-			this.canvas1.Surface().DrawLineRelative( x, y );
+			this.canvas1.Surface.DrawLineRelative( x, y );
             this.YieldProcessing();
         }
 		[ShellMethod("")]
@@ -1846,7 +1846,7 @@ namespace KidsProgramming
 		{
 			// Hands the target point to the surface's line-to call, which starts from its current
 			// position.
-			this.canvas1.Surface().DrawLineTo( x, y );
+			this.canvas1.Surface.DrawLineTo( x, y );
             this.YieldProcessing();
         }
 
@@ -1868,7 +1868,7 @@ namespace KidsProgramming
 		{
 			Color c = this.FindColor( Color );
 			
-			this.canvas1.Surface().SetPenColor( c );
+			this.canvas1.Surface.SetPenColor( c );
 		}
 		[ShellMethod("")]
 		public void Circle(int Size, bool Filled)
@@ -1881,13 +1881,13 @@ namespace KidsProgramming
 		public void Ellipse(int Width, int Height, bool Filled)
 		{
 			// The ellipse is placed by the surface's current position, like Rectangle.
-			this.canvas1.Surface().DrawEllipse( Width, Height, Filled );
+			this.canvas1.Surface.DrawEllipse( Width, Height, Filled );
             this.YieldProcessing();
         }
 		[ShellMethod("")]
 		public void PenWidth(int PenWidth)
 		{
-			this.canvas1.Surface().SetPenWidth( PenWidth );
+			this.canvas1.Surface.SetPenWidth( PenWidth );
 		}
 
 		[ShellMethod("")]
@@ -1896,7 +1896,7 @@ namespace KidsProgramming
             Color c = this.FindColor(Color);
             // Fills the whole canvas with the color from the table. Run uses the same surface call
             // with white at the start of every run.
-            this.canvas1.Surface().ClearCanvas(c);
+            this.canvas1.Surface.ClearCanvas(c);
             
             this.YieldProcessing();
         }
@@ -1940,7 +1940,7 @@ namespace KidsProgramming
             if (RedrawNow == true)
                 this.RefreshScreen();
             else
-                this.canvas1.Surface().UpdateAllSprites();
+                this.canvas1.Surface.UpdateAllSprites();
         }
 
 
@@ -2049,10 +2049,10 @@ namespace KidsProgramming
 
                 // Resets the sprite engine, clears to white, removes every sprite and returns to
                 // device coordinates, so nothing carries over from the previous run.
-                this.canvas1.Surface().ResetSpriteEngine();
+                this.canvas1.Surface.ResetSpriteEngine();
                 // Fill the scene with background color
-                this.canvas1.Surface().ClearCanvas( System.Drawing.Color.White );
-                this.canvas1.Surface().ClearSprites();
+                this.canvas1.Surface.ClearCanvas( System.Drawing.Color.White );
+                this.canvas1.Surface.ClearSprites();
                 // Put us in standard KPL mode.
                 this.SetDeviceCoordinates();
 
@@ -2093,7 +2093,7 @@ namespace KidsProgramming
                 // set interp to null, so any failure here just leaves UserProgram null.
                 try
                 {
-                    UserProgram = this.interp.GetLocationOfExecutingProgram();
+                    UserProgram = this.interp.CurrentParseNode;
                 }
                 catch (System.Exception)
                 {}
@@ -2265,7 +2265,7 @@ namespace KidsProgramming
                     DebugMessagesForm.ShowTrace( this.TraceMessages.ToString() );
 					break;
 				case "tbPrint":
-                    this.canvas1.Surface().PrintCanvas();
+                    this.canvas1.Surface.PrintCanvas();
 					break;
 			}
 
@@ -2308,7 +2308,7 @@ namespace KidsProgramming
                 KeysPressed.Clear();
                 KeysPressed = null;
             }
-            ((System.ComponentModel.Component)this.canvas1.Surface()).Dispose();
+            ((System.ComponentModel.Component)this.canvas1.Surface).Dispose();
 		}
 
         private void Shell_KeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)
@@ -2416,8 +2416,8 @@ namespace KidsProgramming
                     AdditionalParameters.Add(EventName);
                     // Coordinates are made relative to the surface origin. With the algebra origin
                     // at (320,240), a click at pixel (330,200) is reported as (10,-40).
-                    AdditionalParameters.Add(e.X - this.canvas1.Surface().GetOriginX());
-					AdditionalParameters.Add(e.Y - this.canvas1.Surface().GetOriginY());
+                    AdditionalParameters.Add(e.X - this.canvas1.Surface.GetOriginX());
+					AdditionalParameters.Add(e.Y - this.canvas1.Surface.GetOriginY());
                     AdditionalParameters.Add(mb);
 
                     // The handler receives the event name, x, y and button, in that order.
@@ -2485,7 +2485,7 @@ namespace KidsProgramming
             // console covers it.
             if( IsConsoleVisible == false )                 // Print Graphics
             {
-                this.canvas1.Surface().PrintCanvas();
+                this.canvas1.Surface.PrintCanvas();
             }
             else
                 this.Console.Print();                       // Or text
