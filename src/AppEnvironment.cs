@@ -303,19 +303,19 @@ internal class AppEnvironment {
 
   public static string MediaDirectory {
     get {
-      return Path.Combine(DataDirectory, @"Media\");
+      return Path.Combine(DataDirectory, "Media");
     }
   }
 
   public static string SoundsDirectory {
     get {
-      return Path.Combine(MediaDirectory, @"Sounds\");
+      return Path.Combine(MediaDirectory, "Sounds");
     }
   }
 
   public static string ImagesDirectory {
     get {
-      return Path.Combine(MediaDirectory, @"Images\");
+      return Path.Combine(MediaDirectory, "Images");
     }
   }
 

@@ -18,7 +18,7 @@ internal class AutomatonWalker
     public AutomatonWalker(GrammarReader grammar)
     {
         grammarReader = grammar;
-        startState = grammar.DfaStates[grammar.DfaStates.InitialIndex];
+        startState = grammar.DfaStates[grammar.InitialStates.First];
         Reset();
     }
 

@@ -159,14 +159,22 @@ internal class BinaryOperatorEvaluator : IExpressionEvaluator
 				// String inequality ignores case, so "Red" <> "red" is false.
 				return new System.Collections.CaseInsensitiveComparer().Compare(obj2.ToString(), obj.ToString()) != 0;
 			}
-			// Non-string values use object.Equals. Boxed values of different types are never equal
-			// this way, so int 1 and double 1.0 count as different.
+			// Numbers with a floating-point side compare as doubles, so int 1 equals 1.0; other
+			// values use object.Equals.
+			if (this.IsFloatingPoint(obj) || this.IsFloatingPoint(obj2))
+			{
+				return Convert.ToDouble(obj) != Convert.ToDouble(obj2);
+			}
 			return !obj.Equals(obj2);
 		case CodeBinaryOperatorType.IdentityEquality:
 		case CodeBinaryOperatorType.ValueEquality:
 			if (obj is string || obj2 is string)
 			{
 				return new System.Collections.CaseInsensitiveComparer().Compare(obj2.ToString(), obj.ToString()) == 0;
+			}
+			if (this.IsFloatingPoint(obj) || this.IsFloatingPoint(obj2))
+			{
+				return Convert.ToDouble(obj) == Convert.ToDouble(obj2);
 			}
 			return obj.Equals(obj2);
 		case CodeBinaryOperatorType.Assign:

@@ -117,10 +117,9 @@ class CodeScope : IDisposable
             return variable;
         }
         
-        // A method scope ends the search after its own table has been checked. For a loop scope
-        // inside a method, the lookup checks the loop, then the method, and then stops, so a
-        // method never sees its caller's variables.
-        if (parentScope == null || contextObject is CodeMemberMethod)
+        // A method scope (pushed with its call expression) ends the search after its own table
+        // has been checked, so a method never sees its caller's variables.
+        if (parentScope == null || contextObject is CodeMethodInvokeExpression)
         {
             return null;
         }
@@ -146,6 +145,20 @@ class CodeScope : IDisposable
         statementIndex++;
 
         return true;
+    }
+
+    public bool MoveToLabel(string Label)
+    {
+        for (int i = 0; statementList != null && i < statementList.Count; i++)
+        {
+            if (statementList[i] is CodeLabeledStatement && string.Compare(((CodeLabeledStatement)statementList[i]).Label, Label, true) == 0)
+            {
+                statementIndex = i;
+                return true;
+            }
+        }
+
+        return false;
     }
 
     public CodeStatement GetCurrentStatement()

@@ -647,9 +647,6 @@ partial class GraphicsPanel: UserControl
 
 	public void DrawPoint( int x, int y )
 	{
-		if(GetOriginX() != 0 || GetOriginY() != 0 || originFlipX || originFlipY)
-			throw new Exception(Localizer.GetString("Error.RequiresDeviceCoord", "You must be using device coordinates to use sprites.\r\nCall SetOrigin( 0, 0, false, false ) to switch to device coordinates"));	
-
 		int scrolledX = GetOriginX(), scrolledY = GetOriginY();
 
 		if(originFlipX)
@@ -668,8 +665,9 @@ partial class GraphicsPanel: UserControl
 		
 		NativeMethods.SetPixel(grfxOffHdc, scrolledX, scrolledY, RGB);
 
-		Rectangle rect = new Rectangle(scrolledX, scrolledY, 1, 1);
-		// Inflating by one turns the single pixel into a 3x3 update area around it.
+		// The update area is logical, as InvalidateRegion maps it; inflating by one turns the
+		// single pixel into a 3x3 area around it.
+		Rectangle rect = new Rectangle(x, y, 1, 1);
 		rect.Inflate(1,1);
 
 		InvalidateRegion( rect );

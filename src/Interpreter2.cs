@@ -223,9 +223,8 @@ internal class Interpreter2 : IDisposable
 		return variable;
 	}
 	/// <summary>
-	/// Removes the top frame and always copies its return value into the new top frame.
-	/// WasReturnCalled is carried up only when the popped frame was not pushed for a method call.
-	/// So a return inside such a frame also ends the enclosing method, while a return inside a
+	/// Removes the top frame. A return inside a frame not pushed for a method call carries its
+	/// value and WasReturnCalled up, so it also ends the enclosing method, while a return inside a
 	/// called method ends only that method. Returns the remaining stack depth.
 	/// </summary>
 	public int PopFrame()
@@ -233,16 +232,33 @@ internal class Interpreter2 : IDisposable
 		object returnValue = this.currentScope.ReturnValue;
 		bool wasReturnCalled = !(this.currentScope.Context is CodeMethodInvokeExpression) && this.currentScope.WasReturnCalled;
 		this.callStack.Pop();
+		this.currentScope = null;
 		if (this.callStack.Count > 0)
 		{
 			this.currentScope = (CodeScope)this.callStack.Peek();
-			this.currentScope.ReturnValue = returnValue;
 			if (wasReturnCalled)
 			{
+				this.currentScope.ReturnValue = returnValue;
 				this.currentScope.WasReturnCalled = true;
 			}
 		}
 		return this.callStack.Count;
+	}
+	/// <summary>
+	/// Called by a statement runner that caught a GotoException: when its frame holds the label,
+	/// the frames above it are popped and the frame resumes at the label.
+	/// </summary>
+	internal bool JumpToLabel(CodeScope frame, GotoException jump)
+	{
+		if (!frame.MoveToLabel(jump.Label))
+		{
+			return false;
+		}
+		while (this.currentScope != frame)
+		{
+			this.PopFrame();
+		}
+		return true;
 	}
 	public CodeScope PushFrame(CodeObject context)
 	{
@@ -309,6 +325,7 @@ internal class Interpreter2 : IDisposable
 			if (num < 1 || num > array.Length)
 			{
 				string text = Localizer.GetString("Error.InvalidIndex", "Index {0} is outside the bounds of the array ({1} to {2})");
+				this.currentNode = expression;
 				throw new System.IndexOutOfRangeException(string.Format(text, num, array.GetLowerBound(0), array.GetUpperBound(0)));
 			}
 			return array.GetValue(num);
@@ -349,6 +366,8 @@ internal class Interpreter2 : IDisposable
 		this.evaluators.Add(typeof(CodeVariableDeclarationStatement), new VariableDeclarationEvaluator());
 		this.evaluators.Add(typeof(CodeSnippetStatement), new EmptyStatementEvaluator());
 		this.evaluators.Add(typeof(CodeCommentStatement), new EmptyStatementEvaluator());
+		this.evaluators.Add(typeof(CodeGotoStatement), new GotoStatementEvaluator());
+		this.evaluators.Add(typeof(CodeLabeledStatement), new LabeledStatementEvaluator());
 	}
 	/// <summary>
 	/// Indexes the nested type declarations of the program by name. A duplicate name makes

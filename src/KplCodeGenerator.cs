@@ -19,6 +19,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using KidsProgramming;
 using KidsProgramming.Interpreter;
 
 /// <summary>
@@ -1585,7 +1586,7 @@ class KplCodeGenerator
             }
             if (caseDefault != null)
             {
-                if (parsedBlocks.Count == 1)
+                if (parsedBlocks.Count == 0)
                 {
                     throw new NodeException(Localizer.GetString("Error.InvalidSelectStatement", "A SELECT statement must contain at least one CASE <Expression> clause to be valid."), caseDefault);
                 }
@@ -1666,7 +1667,7 @@ class KplCodeGenerator
             // resource key ObsoleteMethod.Type.Method, falling back to the attribute's message or
             // a generic text; a warning is recorded when that method's name equals the called
             // method's name exactly.
-            foreach (MethodInfo methodInfo in ShellMethodRegistry.GetShellMethods())
+            foreach (MethodInfo methodInfo in ShellMethodRegistry.GetShellMethods)
             {
                 // See if the MethodInfo has an Obsolete attribute tag
                 object[] attributeArray = methodInfo.GetCustomAttributes(typeof(System.ObsoleteAttribute), true);

@@ -12,6 +12,7 @@ using System.IO;
 using System.Windows.Forms;
 using TD.SandBar;
 using TD.SandDock;
+using KidsProgramming;
 
 [LicenseProvider(typeof(Xheo.Licensing.ExtendedLicenseProvider))]
 internal class LicensedProduct : Form

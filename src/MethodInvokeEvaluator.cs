@@ -38,20 +38,28 @@ internal class MethodInvokeEvaluator : IExpressionEvaluator
 			{
 				throw new System.Exception(string.Format(Localizer.GetString("Error.MethodNotFound", "Method {0} was not found"), methodName));
 			}
-			// The frame must be pushed before BindArguments, because AddVariable places variables
-			// in the current scope whenever the stack is not empty. Without the push, parameters
-			// would land in the caller's scope or among the globals.
-			CodeScope context = Interpreter.PushFrame(Expression);
-			this.BindArguments(codeMemberMethod, codeMethodInvokeExpression);
+			// BindArguments evaluates the arguments in the caller's scope, then pushes the frame, so
+			// AddVariable places the parameters in it.
+			CodeScope context = this.BindArguments(codeMemberMethod, codeMethodInvokeExpression);
 			context.Statements = codeMemberMethod.Statements;
 			while (!context.WasReturnCalled && context.GetCurrentStatement() != null)
 			{
 				CodeStatement codeStatement = context.GetCurrentStatement();
-				this.interpreter.ExecuteStatement(codeStatement);
+				try
+				{
+					this.interpreter.ExecuteStatement(codeStatement);
+				}
+				catch (GotoException jump)
+				{
+					if (!Interpreter.JumpToLabel(context, jump))
+					{
+						throw;
+					}
+					continue;
+				}
 				context.MoveNext();
 			}
-			// PopFrame also copies this value into the caller's scope, so it is read first and
-			// returned directly.
+			// The value is read before the frame is popped and returned directly.
 			object returnValue = context.ReturnValue;
 			Interpreter.PopFrame();
 			return returnValue;
@@ -75,20 +83,21 @@ internal class MethodInvokeEvaluator : IExpressionEvaluator
 	}
 	/// <summary>
 	/// Evaluates each argument in order and stores it as a new variable named after the matching
-	/// declared parameter. If the method declares no parameter collection, no arguments are bound
-	/// at all.
+	/// declared parameter, in the method's new frame, which it returns. If the method declares no
+	/// parameter collection, no arguments are bound at all.
 	/// </summary>
-	private void BindArguments(CodeMemberMethod method, CodeMethodInvokeExpression invocation)
+	private CodeScope BindArguments(CodeMemberMethod method, CodeMethodInvokeExpression invocation)
 	{
 		if (method.Parameters == null)
 		{
-			return;
+			return this.interpreter.PushFrame(invocation);
 		}
 		if (method.Parameters.Count != invocation.Parameters.Count)
 		{
 			string text = Localizer.GetString("Error.MethodArgumentMismatch", "An invalid number of arguments was passed to method {0}");
 			throw new System.Exception(string.Format(text, method.Name));
 		}
+		object[] values = new object[invocation.Parameters.Count];
 		for (int i = 0; i < invocation.Parameters.Count; i++)
 		{
 			object obj = this.interpreter.EvaluateExpression(invocation.Parameters[i]);
@@ -103,9 +112,15 @@ internal class MethodInvokeEvaluator : IExpressionEvaluator
 			{
 				obj = ((ObjectInstance)obj).Clone();
 			}
+			values[i] = obj;
+		}
+		CodeScope context = this.interpreter.PushFrame(invocation);
+		for (int i = 0; i < values.Length; i++)
+		{
 			Variable variable = new Variable(method.Parameters[i]);
-			variable.Value = obj;
+			variable.Value = values[i];
 			this.interpreter.AddVariable(variable);
 		}
+		return context;
 	}
 }

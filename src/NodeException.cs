@@ -1,6 +1,7 @@
 /*
  * Wraps an error message together with the source node it came from, so the error can be reported
- * with its place in the source; all three position numbers read as 0 when no node was given.
+ * with its place in the source. Line and Column count from 1 as a person counts them, Offset is the
+ * character index from 0; all three read as 0 when no node was given.
  */
 using System;
 using System.CodeDom;
@@ -26,21 +27,17 @@ class NodeException : System.Exception
         get
         {
             if (node != null)
-                return node.CodeObject.UserData.Line();
+                return node.Position.Line + 1;
             return 0;
         }
     }
 
-    /// <summary>
-    /// Column is read from the node's Row value and Offset from its Column value, so the property
-    /// names do not line up one-for-one with the user data calls.
-    /// </summary>
     public int Column
     {
         get
         {
             if (node != null)
-                return node.CodeObject.UserData.Row();
+                return node.Position.Column + 1;
             return 0;
         }
     }
@@ -50,7 +47,7 @@ class NodeException : System.Exception
         get
         {
             if (node != null)
-                return node.CodeObject.UserData.Column();
+                return node.Position.Index;
             return 0;
         }
     }

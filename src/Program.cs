@@ -3,10 +3,7 @@
  * the main window runs.
  */
 using System;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-
-[assembly: InternalsVisibleTo("KidsProgramming.Tests")]
 
 internal static class Program
 {

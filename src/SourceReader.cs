@@ -73,10 +73,11 @@ internal class SourceReader
         TextPosition matchStart = null;
         while (!this.EndOfInput)
         {
+            TextPosition before = position.Clone();
             if (this.ReadChar() == text[matched])
             {
                 if (matched == 0)
-                    matchStart = new TextPosition(position.Index - 1, position.Line, position.Column - 1);
+                    matchStart = before;
                 matched++;
                 if (matched == textLength)
                 {

@@ -226,13 +226,13 @@ internal class Sprite: IDisposable, IComparable {
 	
 	public void SetPosition(int newX, int newY) {
 		//Set the position of the sprite
-		transformChanged = newX == positionX && newY == positionY ? false : true;
+		transformChanged |= newX == positionX && newY == positionY ? false : true;
 		positionX = newX;
 		positionY = newY;
 	}
 	public void SetScale(float newScaleX, float newScaleY) {
 		//Set the zoom of the sprite
-		transformChanged = scaleX == newScaleX && scaleY == newScaleY ? false : true;
+		transformChanged |= scaleX == newScaleX && scaleY == newScaleY ? false : true;
 		scaleX = newScaleX;
 		scaleY = newScaleY;
 	}
@@ -242,7 +242,7 @@ internal class Sprite: IDisposable, IComparable {
 	}
 	public void SetRotation(float angle) {
 		//Set the rotation of the sprite 
-		transformChanged = rotation == angle ? false : true;
+		transformChanged |= rotation == angle ? false : true;
 		// The remainder keeps the sign of the angle, so 370 becomes 10 and -30 stays -30.
 		rotation = angle % 360.0f;
 	}
@@ -260,11 +260,10 @@ internal class Sprite: IDisposable, IComparable {
 		int x = positionX, y = positionY;
 		float angle = rotation;
 		// A negative scale mirrors the picture across its origin. The position is pushed by the
-		// picture's width or height times the truncated absolute scale, which at -1 is exactly one
-		// width. The angle is reversed as well, so the mirrored picture turns the same visible
-		// way.
-		if(scaleX < 0) { x += Picture.Width * (int)Math.Abs(scaleX); angle = -angle; }
-		if(scaleY < 0) { y += Picture.Height * (int)Math.Abs(scaleY); angle = -angle; }
+		// picture's width or height times the absolute scale, which at -1 is exactly one width.
+		// The angle is reversed as well, so the mirrored picture turns the same visible way.
+		if(scaleX < 0) { x += (int)(Picture.Width * Math.Abs(scaleX)); angle = -angle; }
+		if(scaleY < 0) { y += (int)(Picture.Height * Math.Abs(scaleY)); angle = -angle; }
 
 		Matrix matrix = new Matrix();
 		if(scaleX != 1 || scaleY != 1)matrix.Scale(scaleX, scaleY, MatrixOrder.Append);				//Scale

@@ -61,7 +61,7 @@ internal class Tokenizer
         DfaState state = walker.Advance(reader.ReadChar());
         while (state != null)
         {
-            if (state.IsAccepting)
+            if (state.IsAcceptState)
             {
                 // Cloned because ReadChar advances the reader's position object in place.
                 acceptPosition = reader.Position.Clone();
@@ -82,7 +82,7 @@ internal class Tokenizer
             reader.Position = acceptPosition;
             int length = acceptPosition.Index - start.Index;
             string text = reader.Substring(start.Index, length);
-            return new Token2(acceptState.Symbol, start.Clone(), text);
+            return new Token2(acceptState.AcceptSymbol, start.Clone(), text);
         }
         // Nothing accepted, so the error token covers every character read, including the one
         // without an edge, which always moves the reader at least one character.

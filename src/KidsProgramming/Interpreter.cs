@@ -69,6 +69,7 @@ namespace KidsProgramming
 				if ( (Index < 1) || (Index > TargetArray.Length) )
 				{
 					string ErrorMessage = Localizer.GetString("Error.InvalidIndex","Index {0} is outside the bounds of the array ({1} to {2})");
+					Interpreter.SetCurrentNode( LeftArrayIndexer );
 					throw new System.IndexOutOfRangeException( String.Format( ErrorMessage, Index, TargetArray.GetLowerBound(0), TargetArray.GetUpperBound(0) ) );
 				}
 				
@@ -137,7 +138,15 @@ namespace KidsProgramming
 				CodeStatement StatementToExecute = CurrentFrame.GetCurrentStatement();
 				CurrentFrame.MoveNext();
 				
-				Interpreter.ExecuteStatement( StatementToExecute );
+				try
+				{
+					Interpreter.ExecuteStatement( StatementToExecute );
+				}
+				catch ( GotoException Jump )
+				{
+					if ( !Interpreter.JumpToLabel( CurrentFrame, Jump ) )
+						throw;
+				}
 			}
 			
 			Interpreter.PopFrame();
@@ -208,7 +217,16 @@ namespace KidsProgramming
 			{
 				CodeStatement StatementToExecute = CurrentFrame.GetCurrentStatement();
 				
-				Interpreter.ExecuteStatement( StatementToExecute );
+				try
+				{
+					Interpreter.ExecuteStatement( StatementToExecute );
+				}
+				catch ( GotoException Jump )
+				{
+					if ( !Interpreter.JumpToLabel( CurrentFrame, Jump ) )
+						throw;
+					continue;
+				}
 				
 				CurrentFrame.MoveNext();
 			}

@@ -62,14 +62,24 @@ namespace KidsProgramming
 		}
 		
 		/// <summary>
-		/// The field collection is cloned shallowly, so the copy shares its Variable objects with
-		/// this instance. A field assigned through one is seen through the other.
+		/// Copies every field into a new Variable; nested structures and arrays are copied too, so
+		/// a field assigned through the copy is not seen through this instance.
 		/// </summary>
 		public ObjectInstance Clone()
 		{
 		    ObjectInstance ret = new ObjectInstance();
 		
-		    ret.m_Fields = m_Fields.Clone();
+		    foreach ( Variable Field in m_Fields )
+		    {
+		        Variable Copy = new Variable( Field.VariableType, Field.Name );
+		        object Value = Field.Value;
+		        if ( Value is ObjectInstance )
+		            Value = ((ObjectInstance)Value).Clone();
+		        else if ( Value is Array )
+		            Value = ((Array)Value).Clone();
+		        Copy.Value = Value;
+		        ret.m_Fields.Add( Copy );
+		    }
 		    ret.m_Name = m_Name;
 		
 		    return ret;

@@ -945,7 +945,7 @@ namespace KidsProgramming
 			this.Refresh();
 			this.RefreshScreen();
 		}
-        [ShellMethod("Returns the number of seconds since KPL started running")]
+        [ShellMethod("Returns the number of milliseconds since KPL started running")]
         public double TickCount()
         {
             return (double)PerformanceTimer.Elapsed * 1000.0;
@@ -1106,11 +1106,12 @@ namespace KidsProgramming
 			string s = Text.ToLower();
 			// Text and s are always cut at the same offsets. For ("a,B,,c", ",") the pieces are
 			// "a", "B", "", "c". A trailing delimiter leaves s empty and ends the loop with no
-			// empty last piece, and an empty Text gives an empty array.
+			// empty last piece, an empty Text gives an empty array, and an empty Delimiter gives
+			// the whole Text as one piece.
 			while ( s.Length > 0 )
 			{
 				int x = s.IndexOf( Delimiter );
-				if ( x == -1 )
+				if ( x == -1 || Delimiter.Length == 0 )
 				{
 					al.Add( Text );
 					break;
@@ -1509,9 +1510,9 @@ namespace KidsProgramming
 		[ShellMethod("Sets the named sprite's size by scaling it to the indicated ScaleFactor (in percent)")]
 		public void ScaleSprite(string SpriteName, Single ScaleFactor)
 		{
-            // Uses the same factor on both axes; StretchSprite below passes separate X and Y
-            // factors to the same surface call.
-            this.canvas1.Surface.SetSpriteScale(SpriteName, ScaleFactor, ScaleFactor);
+            // The percent becomes the same factor on both axes (50 gives 0.5); StretchSprite below
+            // passes separate X and Y factors to the same surface call.
+            this.canvas1.Surface.SetSpriteScale(SpriteName, ScaleFactor / 100.0f, ScaleFactor / 100.0f);
             this.YieldProcessing();
         }
 		[ShellMethod("XXX")]

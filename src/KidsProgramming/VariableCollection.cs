@@ -74,9 +74,8 @@ namespace KidsProgramming
 		{
 			get 
 			{
-				// Returns null when no variable has that name. The Hashtable's default key
-				// comparison is case-sensitive.
-				return (Variable) m_Table[Name];
+				// Returns null when no variable has that name. Keys are lower-cased names.
+				return (Variable) m_Table[Name.ToLower()];
 			}
 		}
 
@@ -107,7 +106,7 @@ namespace KidsProgramming
 			int Ret = m_Vector.Add( value );
 			// Hashtable.Add throws ArgumentException if a variable with the same name is already
 			// present.
-			m_Table.Add( value.Name, value );
+			m_Table.Add( value.Name.ToLower(), value );
 			
 			return Ret;
 		}

@@ -759,7 +759,7 @@ namespace KidsProgramming.Graphics_Shell
         #region Printing Stuff
         private void prnDoc_BeginPrint(object sender, PrintEventArgs e)
 		{
-			
+			currentCharIndex = 0;
 		}
 
 		private void prnDoc_EndPrint(object sender, PrintEventArgs e)
