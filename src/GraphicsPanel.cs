@@ -940,7 +940,9 @@ partial class GraphicsPanel: UserControl
 		catch( Exception ) { 
 		}
 
-		// Clean up everything here
+		// Clean up everything here; Mono destroys the handle again inside Dispose, which must not
+		// come back here.
+		HandleDestroyed -= new EventHandler( OnHandleDestroyed );
 		Dispose( true );
 	}
 

@@ -325,7 +325,6 @@ internal class Interpreter2 : IDisposable
 			if (num < 1 || num > array.Length)
 			{
 				string text = Localizer.GetString("Error.InvalidIndex", "Index {0} is outside the bounds of the array ({1} to {2})");
-				this.currentNode = expression;
 				throw new System.IndexOutOfRangeException(string.Format(text, num, array.GetLowerBound(0), array.GetUpperBound(0)));
 			}
 			return array.GetValue(num);

@@ -69,7 +69,6 @@ namespace KidsProgramming
 				if ( (Index < 1) || (Index > TargetArray.Length) )
 				{
 					string ErrorMessage = Localizer.GetString("Error.InvalidIndex","Index {0} is outside the bounds of the array ({1} to {2})");
-					Interpreter.SetCurrentNode( LeftArrayIndexer );
 					throw new System.IndexOutOfRangeException( String.Format( ErrorMessage, Index, TargetArray.GetLowerBound(0), TargetArray.GetUpperBound(0) ) );
 				}
 				

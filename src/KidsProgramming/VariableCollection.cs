@@ -74,8 +74,9 @@ namespace KidsProgramming
 		{
 			get 
 			{
-				// Returns null when no variable has that name. Keys are lower-cased names.
-				return (Variable) m_Table[Name.ToLower()];
+				// Returns null when no variable has that name. The Hashtable's default key
+				// comparison is case-sensitive.
+				return (Variable) m_Table[Name];
 			}
 		}
 
@@ -106,7 +107,7 @@ namespace KidsProgramming
 			int Ret = m_Vector.Add( value );
 			// Hashtable.Add throws ArgumentException if a variable with the same name is already
 			// present.
-			m_Table.Add( value.Name.ToLower(), value );
+			m_Table.Add( value.Name, value );
 			
 			return Ret;
 		}
@@ -118,7 +119,7 @@ namespace KidsProgramming
 		{
 			UpdateVersion();
 			m_Vector.Remove( value );
-			m_Table.Remove( value.Name.ToLower() );
+			m_Table.Remove( value.Name );
 		}
 
         /// <summary>
@@ -134,12 +135,12 @@ namespace KidsProgramming
 		{
 			UpdateVersion();
 			m_Vector.Insert(index, value);
-			m_Table.Add( value.Name.ToLower(), value );
+			m_Table.Add( value.Name, value );
 		}
 		
 		public virtual bool Contains(Variable value) 
 		{
-			return m_Table.ContainsKey(value.Name.ToLower());
+			return m_Table.ContainsKey(value.Name);
 		}
 		/// <summary>
 		/// Cleans the vector, eliminate all the  Variables

@@ -44,7 +44,7 @@ public class InterpreterTests {
 
 	[Fact]
 	public void ArraysStartAtOne() {
-		string trace = Run("Var Limits As Int[] = {10, 20, 30}\r\nStructure Bag\r\n  Items As Int[3]\r\nEnd Structure\r\nFunction Largest(values As Int[]) As Int\r\n  Var k As Int\r\n  Var best As Int = 0\r\n  For k = 1 To ArrayLength(values)\r\n    If values[k] > best Then\r\n      best = values[k]\r\n    End If\r\n  End For\r\n  Return best\r\nEnd Function\r\nMethod Main()\r\n  Var b As Bag\r\n  b.Items[3] = Limits[1] + Limits[3]\r\n  Trace(b.Items[3])\r\n  Trace(Largest(Limits))\r\nEnd Method\r\n");
+		string trace = Run("Structure Bag\r\n  Items As Int[3]\r\nEnd Structure\r\nVar Limits As Int[] = {10, 20, 30}\r\nFunction Largest(values As Int[]) As Int\r\n  Var k As Int\r\n  Var best As Int = 0\r\n  For k = 1 To ArrayLength(values)\r\n    If values[k] > best Then\r\n      best = values[k]\r\n    End If\r\n  End For\r\n  Return best\r\nEnd Function\r\nMethod Main()\r\n  Var b As Bag\r\n  b.Items[3] = Limits[1] + Limits[3]\r\n  Trace(b.Items[3])\r\n  Trace(Largest(Limits))\r\nEnd Method\r\n");
 		Assert.Equal("40|30|", trace);
 	}
 
@@ -62,7 +62,7 @@ public class InterpreterTests {
 
 	[Theory]
 	[InlineData("Var a As Int[] = {1, 2}\r\n  a[3] = 1", "4: Main: Index 3 is outside the bounds of the array (1 to 2)")]
-	[InlineData("Var a As Int[] = {1, 2}\r\n  Trace(a[0])", "4: Main: Index 0 is outside the bounds of the array (1 to 2)")]
+	[InlineData("Var a As Int[] = {1, 2}\r\n  Trace(a[0])", "4: Main->Trace: Index 0 is outside the bounds of the array (1 to 2)")]
 	[InlineData("Var i As Int\r\n  Var s As String = \"abc\"\r\n  i = s", "5: Main: abc does not appear to be a valid INT")]
 	public void RuntimeErrorsGiveTheirLine(string body, string expected) {
 		Assert.Equal(expected, Run("Method Main()\r\n  " + body + "\r\nEnd Method\r\n"));

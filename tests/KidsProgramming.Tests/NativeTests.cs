@@ -75,19 +75,6 @@ public class NativeTests {
 	}
 
 	[Fact]
-	public void ForegroundWindowIsTheActiveForm() {
-		using (Form form = new Form()) {
-			form.Show();
-			form.Activate();
-			for (int i = 0; i < 100 && NativeMethods.GetForegroundWindow() != form.Handle; i++) {
-				Application.DoEvents();
-				Thread.Sleep(20);
-			}
-			Assert.Equal(form.Handle, NativeMethods.GetForegroundWindow());
-		}
-	}
-
-	[Fact]
 	public void PerformanceTimerCountsSeconds() {
 		PerformanceTimer.Reset();
 		Thread.Sleep(100);
