@@ -126,7 +126,7 @@ internal class DocumentTab : DockControl, IEditableDocument
 
 	private void ReloadChangedFile()
 	{
-		if (!File.Exists(this.filename) || File.ReadAllText(this.filename) == this.editor.Text)
+		if (!File.Exists(this.filename) || File.ReadAllText(this.filename).Replace("\r\n", "\n") == this.editor.Text.Replace("\r\n", "\n"))
 		{
 			return;
 		}

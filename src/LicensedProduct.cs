@@ -237,7 +237,7 @@ internal class LicensedProduct : Form
 		foreach (TabPage page in this.documents.TabPages)
 		{
 			DocumentTab open = (DocumentTab)page.Controls[0];
-			if (fileName != null && AppEnvironment.CompareValues(open.Filename, fileName) == 0)
+			if (fileName != null && AppEnvironment.CompareValues(open.Filename, Path.GetFullPath(fileName)) == 0)
 			{
 				this.documents.SelectedTab = page;
 				return open;

@@ -1,0 +1,97 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+public class MainWindowTests {
+	private const string Program = "Program P\r\nMethod Main()\r\n  Trace(\"hi\")\r\nEnd Method\r\nEnd Program\r\n";
+
+	private static string NewProgramFile(string text) {
+		Directory.CreateDirectory(AppEnvironment.UserProgramsDirectory);
+		string path = Path.Combine(AppEnvironment.UserProgramsDirectory, Guid.NewGuid().ToString("N") + ".kpl");
+		File.WriteAllText(path, text);
+		return path;
+	}
+
+	private static void PumpUntil(Func<bool> condition) {
+		DateTime end = DateTime.Now.AddSeconds(10);
+		while (!condition() && DateTime.Now < end) {
+			Application.DoEvents();
+			Thread.Sleep(50);
+		}
+	}
+
+	[Fact]
+	public void BrowserListsUserProgramsAndMedia() {
+		string path = NewProgramFile(Program);
+		Directory.CreateDirectory(AppEnvironment.ImagesDirectory);
+		using (LicensedProduct form = new LicensedProduct()) {
+			TreeNode programs = form.browserTree.Nodes[0];
+			TreeNode media = form.browserTree.Nodes[1];
+			Assert.Contains(programs.Nodes.Cast<TreeNode>(), n => n.Text == Path.GetFileName(path));
+			Assert.Contains(media.Nodes.Cast<TreeNode>(), n => n.Text == "Images");
+		}
+	}
+
+	[Fact]
+	public void TabOpensEditsSavesAndRenames() {
+		string path = NewProgramFile(Program);
+		using (LicensedProduct form = new LicensedProduct()) {
+			DocumentTab tab = form.OpenDocument(path);
+			Assert.Same(tab, form.ActiveTab());
+			Assert.Equal(Path.GetFileName(path), tab.Parent.Text);
+			tab.Editor.SelectedView.InsertText("// note\r\n");
+			Assert.True(tab.IsDirty);
+			Assert.EndsWith("*", tab.Parent.Text);
+			tab.Save();
+			Assert.False(tab.IsDirty);
+			Assert.StartsWith("// note", File.ReadAllText(path));
+			string renamed = Path.ChangeExtension(path, ".2.kpl");
+			tab.SaveAs(renamed);
+			Assert.Equal(Path.GetFileName(renamed), tab.Parent.Text);
+			Assert.Same(tab, form.OpenDocument(renamed));
+		}
+	}
+
+	[Fact]
+	public void ChangeOnDiskReloadsACleanTab() {
+		string path = NewProgramFile(Program);
+		using (LicensedProduct form = new LicensedProduct()) {
+			form.Show();
+			DocumentTab tab = form.OpenDocument(path);
+			File.WriteAllText(path, "Program Q\r\n");
+			PumpUntil(() => tab.Editor.Text.StartsWith("Program Q"));
+			Assert.StartsWith("Program Q", tab.Editor.Text);
+		}
+	}
+
+	[Fact]
+	public void CompileErrorIsListedAtItsLine() {
+		using (LicensedProduct form = new LicensedProduct()) {
+			DocumentTab tab = form.OpenDocument(NewProgramFile("Program P\r\nMethod Main()\r\n  Foo()\r\nEnd Method\r\nEnd Program\r\n"));
+			Assert.Null(form.CompileActive());
+			Assert.Contains("Line 3, column 3", (string)form.messageList.Items[form.messageList.Items.Count - 1].ToString());
+			tab.Editor.Text = Program;
+			Assert.NotNull(form.CompileActive());
+		}
+	}
+
+	[Fact]
+	public void WorkingFolderIsKeptAcrossStarts() {
+		string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(folder);
+		using (LicensedProduct form = new LicensedProduct()) {
+			form.Show();
+			AppEnvironment.WorkingDirectory = folder;
+			form.Close();
+		}
+		Assert.Equal(folder, new StoredPropertyBag("KPLSettings.xml").GetProperty("WorkingDirectory"));
+		AppEnvironment.WorkingDirectory = AppEnvironment.UserProgramsDirectory;
+		using (LicensedProduct form = new LicensedProduct()) {
+			Assert.Equal(folder, AppEnvironment.WorkingDirectory);
+		}
+	}
+}
