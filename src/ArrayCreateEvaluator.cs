@@ -3,8 +3,8 @@
  * from the size expression if there is one, otherwise from the number of initializers, otherwise
  * it is 0. Elements of a type declared in the program are filled with fresh ObjectInstance
  * objects; other element types use the runtime type named in the expression. Initializer values
- * are then checked against the element type and stored from index 1 upward. The interpreter's
- * current node is set to this expression whether evaluation succeeds or throws.
+ * are then converted to and checked against the element type and stored from index 1 upward. The
+ * interpreter's current node is set to this expression whether evaluation succeeds or throws.
  */
 using System;
 using System.CodeDom;
@@ -42,6 +42,11 @@ class ArrayCreateEvaluator : IExpressionEvaluator
                 // The lower bound is 1, so a size of 3 gives valid indexes 1 to 3.
                 array = Array.CreateInstance(elementType, new int[] { size }, new int[] { 1 }); 
                 array.Initialize();
+                // String elements start empty, as a String variable does.
+                for (int i = 1; elementType == typeof(string) && i <= size; i++)
+                {
+                    array.SetValue("", i);
+                }
             }
             else
             {
@@ -65,6 +70,10 @@ class ArrayCreateEvaluator : IExpressionEvaluator
                 {
                     CodeExpression expr = createExpr.Initializers[i];
                     object elementValue = Interpreter.EvaluateExpression(expr);
+                    // Converted as a variable of the element type would convert it.
+                    Variable element = new Variable(arrayType, "");
+                    element.Value = elementValue;
+                    elementValue = element.Value;
 
                     if (!arrayType.IsAssignableFrom(elementValue.GetType()))
                     {

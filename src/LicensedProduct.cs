@@ -41,7 +41,11 @@ internal class LicensedProduct : Form
 	public LicensedProduct()
 	{
 		InitializeComponent();
-		AppEnvironment.WorkingDirectory = AppEnvironment.Settings.GetProperty(WorkingDirectoryKey, AppEnvironment.UserProgramsDirectory);
+		string workingDirectory = AppEnvironment.Settings.GetProperty(WorkingDirectoryKey, AppEnvironment.UserProgramsDirectory);
+		if (Directory.Exists(workingDirectory))
+		{
+			AppEnvironment.WorkingDirectory = workingDirectory;
+		}
 		try
 		{
 			Localizer.LocalizeMenuBar(this.menuBar);

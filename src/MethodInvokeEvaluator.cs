@@ -1,8 +1,8 @@
 /*
  * Calls a method by name for the interpreter. Host methods registered as reflected methods are
- * handed to ReflectedMethodEvaluator. Script methods are run here: a new frame is pushed,
- * arguments are bound into it, and the method's statements are executed until a return sets
- * WasReturnCalled or the statements run out. The frame's return value is read before PopFrame.
+ * handed to ReflectedMethodEvaluator. Script methods are run here: the arguments are evaluated,
+ * a new frame is pushed and they are bound into it, and the statements are executed until a
+ * return sets WasReturnCalled or they run out. The frame's return value is read before PopFrame.
  * Errors are rethrown with the method name prepended, which builds a readable call chain.
  */
 using System;

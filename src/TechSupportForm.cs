@@ -145,7 +145,16 @@ internal class TechSupportForm : System.Windows.Forms.Form
     }
     private void btnGoToForums_Click(object sender, System.EventArgs e)
     {
-        System.Diagnostics.Process.Start("http://velrenor.example/forums/18/ShowForum.aspx");
+        string url = "http://velrenor.example/forums/18/ShowForum.aspx";
+        try
+        {
+            System.Diagnostics.Process.Start(url);
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            // Mono on Linux opens no address itself; the desktop's opener takes it instead.
+            System.Diagnostics.Process.Start("xdg-open", url);
+        }
     }
     private void TechSupportForm_Load(object sender, EventArgs e)
     {

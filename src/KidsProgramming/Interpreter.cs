@@ -73,7 +73,10 @@ namespace KidsProgramming
 				}
 				
 			
-				TargetArray.SetValue( Interpreter.EvaluateExpression( Assign.Right ), Index );
+				// The value is converted as a variable of the element type would convert it.
+				Variable Element = new Variable( TargetArray.GetType().GetElementType(), "" );
+				Element.Value = Interpreter.EvaluateExpression( Assign.Right );
+				TargetArray.SetValue( Element.Value, Index );
 			}
 			
 			else if ( Assign.Left is CodeFieldReferenceExpression )
@@ -284,6 +287,9 @@ namespace KidsProgramming
 			// unconverted. Assigning it again through Value converts it to the declared type, so a
 			// DECIMAL declared with 3 stores the double 3.0.
 			Variable Variable = new Variable( Declaration );
+			// A declaration run again (after a Goto back) replaces the variable it made before.
+			if ( Interpreter.StackDepth > 0 && Interpreter.CurrentScope.Variables[Variable.Name] != null )
+				Interpreter.CurrentScope.Variables.Remove( Interpreter.CurrentScope.Variables[Variable.Name] );
 			Interpreter.AddVariable( Variable );
 			
 			if ( Declaration.InitExpression != null )

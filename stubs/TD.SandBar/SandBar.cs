@@ -208,6 +208,7 @@ namespace TD.SandBar {
       strip.GripStyle = ToolStripGripStyle.Hidden;
       Controls.Add(strip);
       Height = strip.PreferredSize.Height;
+      Dock = DockStyle.Top;
       items.Changed += new EventHandler(this.ItemsChanged);
     }
 

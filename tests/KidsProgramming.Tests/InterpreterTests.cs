@@ -44,8 +44,8 @@ public class InterpreterTests {
 
 	[Fact]
 	public void ArraysStartAtOne() {
-		string trace = Run("Structure Bag\r\n  Items As Int[3]\r\nEnd Structure\r\nVar Limits As Int[] = {10, 20, 30}\r\nFunction Largest(values As Int[]) As Int\r\n  Var k As Int\r\n  Var best As Int = 0\r\n  For k = 1 To ArrayLength(values)\r\n    If values[k] > best Then\r\n      best = values[k]\r\n    End If\r\n  End For\r\n  Return best\r\nEnd Function\r\nMethod Main()\r\n  Var b As Bag\r\n  b.Items[3] = Limits[1] + Limits[3]\r\n  Trace(b.Items[3])\r\n  Trace(Largest(Limits))\r\nEnd Method\r\n");
-		Assert.Equal("40|30|", trace);
+		string trace = Run("Structure Bag\r\n  Items As Int[3]\r\nEnd Structure\r\nVar Limits As Int[] = {10, 20, 30}\r\nFunction Largest(values As Int[]) As Int\r\n  Var k As Int\r\n  Var best As Int = 0\r\n  For k = 1 To ArrayLength(values)\r\n    If values[k] > best Then\r\n      best = values[k]\r\n    End If\r\n  End For\r\n  Return best\r\nEnd Function\r\nMethod Main()\r\n  Var b As Bag\r\n  Var d As Decimal[] = {1.5, 2}\r\n  Var s As String[2]\r\n  b.Items[3] = Limits[1] + Limits[3]\r\n  d[2] = 2.5\r\n  Trace(b.Items[3])\r\n  Trace(Largest(Limits))\r\n  Trace(s[1] + (d[1] + d[2]))\r\nEnd Method\r\n");
+		Assert.Equal("40|30|4|", trace);
 	}
 
 	[Fact]
@@ -56,8 +56,8 @@ public class InterpreterTests {
 
 	[Fact]
 	public void LoopsSelectAndGoto() {
-		string trace = Run("Method Main()\r\n  Var i As Int\r\n  Var n As Int = 0\r\n  Var s As String = \"\"\r\n  For i = 1 To 7 Step 3\r\n    Select i\r\n      Case 1\r\n        s = s + \"a\"\r\n      End Case\r\n      Case 4\r\n        s = s + \"b\"\r\n      End Case\r\n      Case Else\r\n        s = s + i\r\n      End Case\r\n    End Select\r\n  End For\r\n  Loop 2\r\n    s = s + \"L\"\r\n  End Loop\r\n  While n < 3\r\n    n = n + 1\r\n  End While\r\nagain:\r\n  n = n + 1\r\n  If n < 6 Then\r\n    Goto again\r\n  Else\r\n    s = s + n\r\n  End If\r\n  For i = 1 To 5\r\n    If i = 2 Then\r\n      Goto done\r\n    End If\r\n    s = s + \"f\"\r\n  End For\r\n  s = s + \"skipped\"\r\ndone:\r\n  Trace(s)\r\nEnd Method\r\n");
-		Assert.Equal("ab7LL6f|", trace);
+		string trace = Run("Method Main()\r\n  Var i As Int\r\n  Var n As Int = 0\r\n  Var s As String = \"\"\r\n  For i = 1 To 7 Step 3\r\n    Select i\r\n      Case 1\r\n        s = s + \"a\"\r\n      End Case\r\n      Case 4\r\n        s = s + \"b\"\r\n      End Case\r\n      Case Else\r\n        s = s + i\r\n      End Case\r\n    End Select\r\n  End For\r\n  While n < 3\r\n    n = n + 1\r\n  End While\r\nagain:\r\n  n = n + 1\r\n  Loop 1\r\n    s = s + \"L\"\r\n  End Loop\r\n  If n < 6 Then\r\n    Goto again\r\n  Else\r\n    s = s + n\r\n  End If\r\n  For i = 1 To 5\r\n    If i = 2 Then\r\n      Goto done\r\n    End If\r\n    s = s + \"f\"\r\n  End For\r\n  s = s + \"skipped\"\r\ndone:\r\n  Trace(s)\r\nEnd Method\r\n");
+		Assert.Equal("ab7LLL6f|", trace);
 	}
 
 	[Theory]

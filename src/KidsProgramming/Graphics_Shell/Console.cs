@@ -374,10 +374,11 @@ namespace KidsProgramming.Graphics_Shell
                 // inside one message.
                 Color colCurrentColor = this.m_colTextColor;
 
-                // Split gives the text pieces around each tag, and Matches gives each tag's start
-                // position within Message. The loop below lines the two up by keeping a running
-                // character offset.
-                string[] strTextParts = m_oRegEx.Split(Message);
+                // The pieces are the text around each tag (Regex.Split would also return the
+                // groups the tag pattern captures), and Matches gives each tag's start position
+                // within Message. The loop below lines the two up by keeping a running character
+                // offset.
+                string[] strTextParts = m_oRegEx.Replace(Message, "\0").Split('\0');
                 MatchCollection matches = m_oRegEx.Matches(Message);
 
                 // Offset into Message of the next piece. It moves forward past each matched tag
