@@ -871,10 +871,19 @@ partial class GraphicsPanel: UserControl
 
 	public void PrintCanvas()
 	{
-		// Print raises PrintPage on the default printer, which pd_PrintPage handles.
+		// Print raises PrintPage on the default printer, which pd_PrintPage handles. With no
+		// printer Print itself throws, and the same message as pd_PrintPage's shows.
 		PrintDocument pd = new PrintDocument();
 		pd.PrintPage += new PrintPageEventHandler(pd_PrintPage);
-		pd.Print();
+		try
+		{
+			pd.Print();
+		}
+		catch(InvalidPrinterException)
+		{
+			MessageBox.Show("There was an unexpected error during printing", 
+				"Kid's Programming Language" );
+		}
 	}
 
 	private void GraphicsPanel_Load(object sender, System.EventArgs e)

@@ -486,7 +486,9 @@ internal class LicensedProduct : Form
 		this.ClearTrace();
 		try
 		{
-			CodeCompileUnit unit = ProgramCompiler.Compile(tab.TabText, tab.Editor.Text);
+			// The text box keeps bare line feeds; the Include lines are found by their line ends in
+			// the text the editor hands on, which on Windows are CR LF.
+			CodeCompileUnit unit = ProgramCompiler.Compile(tab.TabText, tab.Editor.Text.Replace("\r\n", "\n").Replace("\n", "\r\n"));
 			BuildMessage(string.Format(Localizer.GetString("Message.CompileSucceeded", "{0} compiled without errors"), Path.GetFileName(tab.TabText)));
 			return unit;
 		}

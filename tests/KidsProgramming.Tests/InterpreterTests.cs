@@ -44,8 +44,8 @@ public class InterpreterTests {
 
 	[Fact]
 	public void ArraysStartAtOne() {
-		string trace = Run("Structure Bag\r\n  Items As Int[3]\r\nEnd Structure\r\nVar Limits As Int[] = {10, 20, 30}\r\nFunction Largest(values As Int[]) As Int\r\n  Var k As Int\r\n  Var best As Int = 0\r\n  For k = 1 To ArrayLength(values)\r\n    If values[k] > best Then\r\n      best = values[k]\r\n    End If\r\n  End For\r\n  Return best\r\nEnd Function\r\nMethod Main()\r\n  Var b As Bag\r\n  Var d As Decimal[] = {1.5, 2}\r\n  Var s As String[2]\r\n  b.Items[3] = Limits[1] + Limits[3]\r\n  d[2] = 2.5\r\n  Trace(b.Items[3])\r\n  Trace(Largest(Limits))\r\n  Trace(s[1] + (d[1] + d[2]))\r\nEnd Method\r\n");
-		Assert.Equal("40|30|4|", trace);
+		string trace = Run("Structure Bag\r\n  Items As Int[3]\r\nEnd Structure\r\nVar Limits As Int[] = {10, 20, 30}\r\nFunction Largest(values As Int[]) As Int\r\n  Var k As Int\r\n  Var best As Int = 0\r\n  For k = 1 To ArrayLength(values)\r\n    If values[k] > best Then\r\n      best = values[k]\r\n    End If\r\n  End For\r\n  Return best\r\nEnd Function\r\nMethod Main()\r\n  Var b As Bag\r\n  Var d As Decimal[] = {1.5, 2}\r\n  Var s As String[2]\r\n  b.Items[3] = Limits[1] + Limits[3]\r\n  d[2] = 2.5\r\n  Trace(b.Items[3])\r\n  Trace(Largest(Limits))\r\n  Trace(s[1] + \"s\" + (d[1] + d[2]))\r\nEnd Method\r\n");
+		Assert.Equal("40|30|s4|", trace);
 	}
 
 	[Fact]
