@@ -419,8 +419,8 @@ internal class LicensedProduct : Form
 		BasicSemanticParser parser = tab.Parser;
 		foreach (TokenException error in parser.Errors)
 		{
-			int line = tab.Editor.Document.OffsetToPosition(error.Token.StartOffset).Line + 1;
-			this.errorList.Items.Add(new ErrorItem(error.Message, line, 1));
+			ActiproSoftware.SyntaxEditor.Position place = tab.Editor.Document.OffsetToPosition(error.Token.StartOffset);
+			this.errorList.Items.Add(new ErrorItem(error.Message, place.Line + 1, place.Character + 1));
 		}
 		TreeNode root = this.partsTree.Nodes.Add(parser.ProgramName == null ? "" : parser.ProgramName);
 		AddParts(root, Localizer.GetString("Explorer.Structures", "Structures"), parser.Types);

@@ -69,6 +69,20 @@ public class MainWindowTests {
 	}
 
 	[Fact]
+	public void LiveCheckListsErrorsAndProgramParts() {
+		using (LicensedProduct form = new LicensedProduct()) {
+			form.Show();
+			form.OpenDocument(NewProgramFile("Program P\r\nVar g As Int\r\nMethod Main()\r\n  y = 5\r\nEnd Method\r\nEnd Program\r\n"));
+			PumpUntil(() => form.errorList.Items.Count > 0);
+			Assert.StartsWith("Line 4, column 3:", form.errorList.Items[0].ToString());
+			TreeNode parts = form.partsTree.Nodes[0];
+			Assert.Equal("P", parts.Text);
+			Assert.Equal("g", parts.Nodes[1].Nodes[0].Text);
+			Assert.Equal("Main", parts.Nodes[2].Nodes[0].Text);
+		}
+	}
+
+	[Fact]
 	public void CompileErrorIsListedAtItsLine() {
 		using (LicensedProduct form = new LicensedProduct()) {
 			DocumentTab tab = form.OpenDocument(NewProgramFile("Program P\r\nMethod Main()\r\n  Foo()\r\nEnd Method\r\nEnd Program\r\n"));
