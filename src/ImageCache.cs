@@ -31,14 +31,14 @@ class ImageCache
 		}
 
 		// Make filename lowercase for compare
-		strFilename = strFilename.ToLower();
+		string key = strFilename.ToLower();
 
 		// Add new image to cache
-		if ( !pngFiles.ContainsKey( strFilename ) )
-			pngFiles.Add( strFilename, Image.FromFile(strFilename) );
+		if ( !pngFiles.ContainsKey( key ) )
+			pngFiles.Add( key, Image.FromFile(strFilename) );
 
 		// Return bitmap
-		return (Bitmap)pngFiles[strFilename];
+		return (Bitmap)pngFiles[key];
 	}
 
 	// Loads an image into memory (caches it) and returns a clone
@@ -52,20 +52,20 @@ class ImageCache
 		}
 
 		// Make filename lowercase for compare
-		strFilename = strFilename.ToLower();
+		string key = strFilename.ToLower();
 
 		// Get souce image
 		MemoryStream ms;
-		if(!imageFiles.ContainsKey(strFilename))
+		if(!imageFiles.ContainsKey(key))
 		{
 			// Read bits into a memory stream
 			ms = LoadFileIntoMemory(strFilename);
 
 			// Add stream to image cache
-			imageFiles.Add(strFilename, ms);
+			imageFiles.Add(key, ms);
 		}
 		else
-			ms = (MemoryStream)imageFiles[strFilename];
+			ms = (MemoryStream)imageFiles[key];
 
 		// Copy bits into a NEW memory stream
 		ms = new MemoryStream( ms.GetBuffer() );

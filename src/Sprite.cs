@@ -253,8 +253,8 @@ internal class Sprite: IDisposable, IComparable {
 		//Determine the points of the sprite
 		PointF[] src = new PointF[] {new PointF(0, 0), new PointF(Picture.Width, 0), new PointF(0, Picture.Height), new PointF(Picture.Width, Picture.Height)};
 		
-		//Determine center of rotation
-		PointF center = new PointF(Picture.Width / 2f, Picture.Height / 2f);
+		//Determine center of rotation (of the scaled picture, as the rotation follows the scale)
+		PointF center = new PointF(Picture.Width * scaleX / 2f, Picture.Height * scaleY / 2f);
 		
 		//Apply translate, rotate, and scale, respectively
 		int x = positionX, y = positionY;
@@ -268,8 +268,9 @@ internal class Sprite: IDisposable, IComparable {
 		Matrix matrix = new Matrix();
 		if(scaleX != 1 || scaleY != 1)matrix.Scale(scaleX, scaleY, MatrixOrder.Append);				//Scale
 		if(rotation != 0)matrix.RotateAt(angle, center, MatrixOrder.Append);				//Rotate
-		// With Prepend the translation acts on the points before the appended scale and rotation.
-		matrix.Translate(x, y, MatrixOrder.Prepend);								//Translate
+		// Appended, the translation acts on the points after the scale and rotation, so neither
+		// moves the sprite's position.
+		matrix.Translate(x, y, MatrixOrder.Append);								//Translate
 		
 		//Apply matrix to the points of the sprite
 		matrix.TransformPoints(src);
@@ -387,8 +388,15 @@ internal class Sprite: IDisposable, IComparable {
 		if(transformChanged)this.UpdateTransform();
 		if(animated)this.NextFrame();
 		// Draws the current frame onto the parallelogram given by destinationPoints, with the
-		// alpha from Scale applied through attributes.
-		graphics.DrawImage(Picture, destinationPoints, sourceRectangle, GraphicsUnit.Pixel, attributes);
+		// alpha from Scale applied through attributes. The points are mapped by the world
+		// transform here (the collision mask draws translated), since libgdiplus ignores it for
+		// drawing onto points.
+		PointF[] points = (PointF[])destinationPoints.Clone();
+		graphics.Transform.TransformPoints(points);
+		GraphicsState state = graphics.Save();
+		graphics.ResetTransform();
+		graphics.DrawImage(Picture, points, sourceRectangle, GraphicsUnit.Pixel, attributes);
+		graphics.Restore(state);
 	}
 	
 	private void Invalidate(params Rectangle[] rectangles) {

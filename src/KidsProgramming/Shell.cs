@@ -2080,8 +2080,9 @@ namespace KidsProgramming
                 interp.RunMain();
 
                 // A final redraw, so the last frame of a program that ended normally stays on
-                // screen.
-                RefreshScreen();
+                // screen; a stopped one may have had its window closed under it.
+                if ( IsProgramRunning == true )
+                    RefreshScreen();
             }
             catch( System.Exception e )
             {
@@ -2465,10 +2466,11 @@ namespace KidsProgramming
 
 				// When a program is running, a second Close is posted to the message queue, so the
 				// window also closes once the running program's call stack has returned after the
-				// stop.
-				this.BeginInvoke( new System.Windows.Forms.MethodInvoker( this.Close ) );
-				
+				// stop. It is posted after the stop, whose message pumping would otherwise run it
+				// before the interpreter is ended.
 				StopProgram();
+				
+				this.BeginInvoke( new System.Windows.Forms.MethodInvoker( this.Close ) );
 			}
 			
 			Close();
