@@ -881,8 +881,7 @@ partial class GraphicsPanel: UserControl
 		}
 		catch(InvalidPrinterException)
 		{
-			MessageBox.Show("There was an unexpected error during printing", 
-				"Kid's Programming Language" );
+			ShowPrintError();
 		}
 	}
 
@@ -1247,8 +1246,7 @@ partial class GraphicsPanel: UserControl
 		}
 		catch(Exception)
 		{
-			MessageBox.Show("There was an unexpected error during printing", 
-				"Kid's Programming Language" );
+			ShowPrintError();
 		}
 		finally
 		{
@@ -1258,6 +1256,12 @@ partial class GraphicsPanel: UserControl
 			FindForm().Activate();
 			FindForm().Focus();
 		}
+	}
+
+	private static void ShowPrintError()
+	{
+		MessageBox.Show("There was an unexpected error during printing", 
+			"Kid's Programming Language" );
 	}
 
 	public void UpdateAllSprites()

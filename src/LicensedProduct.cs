@@ -280,7 +280,7 @@ internal class LicensedProduct : Form
 		using (OpenFileDialog dialog = new OpenFileDialog())
 		{
 			dialog.InitialDirectory = AppEnvironment.WorkingDirectory;
-			dialog.Filter = Localizer.GetString("FileFilter", "KPL programs (*.kpl)|*.kpl|All files (*.*)|*.*");
+			dialog.Filter = Localizer.GetString("FileFilter", "Programs (*.kpl)|*.kpl|All files (*.*)|*.*");
 			if (dialog.ShowDialog(this) == DialogResult.OK)
 			{
 				AppEnvironment.WorkingDirectory = Path.GetDirectoryName(dialog.FileName);
@@ -316,7 +316,7 @@ internal class LicensedProduct : Form
 		using (SaveFileDialog dialog = new SaveFileDialog())
 		{
 			dialog.InitialDirectory = AppEnvironment.WorkingDirectory;
-			dialog.Filter = Localizer.GetString("FileFilter", "KPL programs (*.kpl)|*.kpl|All files (*.*)|*.*");
+			dialog.Filter = Localizer.GetString("FileFilter", "Programs (*.kpl)|*.kpl|All files (*.*)|*.*");
 			dialog.FileName = tab.Filename == null ? "" : Path.GetFileName(tab.Filename);
 			if (dialog.ShowDialog(this) == DialogResult.OK)
 			{
