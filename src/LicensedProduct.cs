@@ -270,6 +270,11 @@ internal class LicensedProduct : Form
 		ShowParseResults();
 	}
 
+	private static string ProgramFilter
+	{
+		get { return Localizer.GetString("FileFilter", "Programs (*.kpl)|*.kpl|All files (*.*)|*.*"); }
+	}
+
 	private void New_Activate(object sender, EventArgs e)
 	{
 		OpenDocument(null);
@@ -280,7 +285,7 @@ internal class LicensedProduct : Form
 		using (OpenFileDialog dialog = new OpenFileDialog())
 		{
 			dialog.InitialDirectory = AppEnvironment.WorkingDirectory;
-			dialog.Filter = Localizer.GetString("FileFilter", "Programs (*.kpl)|*.kpl|All files (*.*)|*.*");
+			dialog.Filter = ProgramFilter;
 			if (dialog.ShowDialog(this) == DialogResult.OK)
 			{
 				AppEnvironment.WorkingDirectory = Path.GetDirectoryName(dialog.FileName);
@@ -316,7 +321,7 @@ internal class LicensedProduct : Form
 		using (SaveFileDialog dialog = new SaveFileDialog())
 		{
 			dialog.InitialDirectory = AppEnvironment.WorkingDirectory;
-			dialog.Filter = Localizer.GetString("FileFilter", "Programs (*.kpl)|*.kpl|All files (*.*)|*.*");
+			dialog.Filter = ProgramFilter;
 			dialog.FileName = tab.Filename == null ? "" : Path.GetFileName(tab.Filename);
 			if (dialog.ShowDialog(this) == DialogResult.OK)
 			{

@@ -16,8 +16,6 @@ namespace ActiproSoftware.SyntaxEditor {
 			this.flags = flags;
 		}
 
-		public DocumentModificationFlags Flags { get { return flags; } }
-
 		public bool HasFlag(DocumentModificationFlags flag) {
 			return (flags & flag) == flag;
 		}

@@ -105,10 +105,6 @@ namespace TD.SandBar {
       OnChanged();
     }
 
-    public void Remove(ToolbarItemBase item) {
-      List.Remove(item);
-    }
-
     internal void Build(ToolStripItemCollection target, bool inMenu) {
       target.Clear();
       foreach (ToolbarItemBase item in InnerList) {
@@ -133,10 +129,6 @@ namespace TD.SandBar {
 
     public MenuBarItem() {
       items.Changed += new EventHandler(this.ItemsChanged);
-    }
-
-    public MenuBarItem(string text) : this() {
-      Text = text;
     }
 
     public ToolbarItemCollection Items {
