@@ -1469,12 +1469,21 @@ class KplCodeGenerator
     {
         // Generate a FOR (x <= 10) condition
         CodeBinaryOperatorExpression result = new CodeBinaryOperatorExpression();
-        // The end value is child 5 and is evaluated again before each pass; the test is always <=,
-        // whatever the step.
+        // The end value is child 5 and is evaluated again before each pass; the test is <=, and
+        // with a STEP below 0 it is >=: (step >= 0 And x <= end) Or (step < 0 And x >= end).
         result.Left = forDecl.Left;
         result.Operator = CodeBinaryOperatorType.LessThanOrEqual;
         result.Right = WalkExpression(node.FindChildren()[5]);
-        return result;
+        SourceNode stepOpt = node.FindChild("Step Opt");
+        if (stepOpt.FindChildren().Count == 0)
+        {
+            return result;
+        }
+        CodeExpression step = WalkExpression(stepOpt.FindChildren()[1]);
+        CodeExpression down = new CodeBinaryOperatorExpression(forDecl.Left, CodeBinaryOperatorType.GreaterThanOrEqual, WalkExpression(node.FindChildren()[5]));
+        CodeExpression up = new CodeBinaryOperatorExpression(new CodeBinaryOperatorExpression(step, CodeBinaryOperatorType.GreaterThanOrEqual, new CodePrimitiveExpression(0)), CodeBinaryOperatorType.BooleanAnd, result);
+        down = new CodeBinaryOperatorExpression(new CodeBinaryOperatorExpression(step, CodeBinaryOperatorType.LessThan, new CodePrimitiveExpression(0)), CodeBinaryOperatorType.BooleanAnd, down);
+        return new CodeBinaryOperatorExpression(up, CodeBinaryOperatorType.BooleanOr, down);
     }
 
     private void AddToList(IList toList, IEnumerable fromList)

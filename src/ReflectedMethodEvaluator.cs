@@ -95,6 +95,9 @@ internal class ReflectedMethodEvaluator : IExpressionEvaluator
 			}
 			array2[i] = obj;
 		}
+		// The call is the current node while the shell method runs, so Trace and an error raised
+		// inside it name the line of the call, not the last part of its arguments.
+		Interpreter.SetCurrentNode(Expression);
 		object result = method.Invoke(Interpreter.RuntimeShell, array2);
 		// Clears the argument array after the call, so it no longer refers to the argument values.
 		for (int j = 0; j < array.Length; j++)

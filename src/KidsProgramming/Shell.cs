@@ -962,6 +962,9 @@ namespace KidsProgramming
 				if (Value is double)
 				return ((double)Value).ToString(FormatString);
 			else
+				if (Value is decimal)
+				return ((decimal)Value).ToString(FormatString);
+			else
 				return String.Format(FormatString, Value);
 		}
 		[ShellMethod("Returns the width of the KPL screen, in pixels")]

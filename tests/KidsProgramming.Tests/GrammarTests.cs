@@ -229,7 +229,7 @@ End Program";
 	[InlineData("  Var s As String = \"a\\x41\\\"b\" /* note\r\n */\r\n  s = \"C:\\temp\" // end", "strings=\"aA\\\"b\";s=\"C:\\\\temp\";")]
 	[InlineData("  Var x As Int\r\n  If x > 1 Then\r\n    x = 1\r\n  Else\r\n    x = 2\r\n  End If", "if((x>1)){x=1;}else{x=2;}")]
 	[InlineData("  Var x As Int\r\n  While x < 5\r\n    x = x + 1\r\n  End While\r\n  Loop 3\r\n    x = 0\r\n  End Loop", "for(;(x<5);){x=(x+1);}for(int_TMPVAR_")]
-	[InlineData("  Var i As Int\r\n  For i = 1 To 10 Step i * 2\r\n    PrintLine(i)\r\n  End For", "for(i=1;(i<=10);i=(i+(i*2))){PrintLine(i);}")]
+	[InlineData("  Var i As Int\r\n  For i = 1 To 10 Step i * 2\r\n    PrintLine(i)\r\n  End For", "for(i=1;((((i*2)>=0)&&(i<=10))||(((i*2)<0)&&(i>=10)));i=(i+(i*2))){PrintLine(i);}")]
 	[InlineData("  Var x As Int\r\n  Select x\r\n    Case 1\r\n      x = 2\r\n    End Case\r\n    Case Else\r\n      x = 3\r\n    End Case\r\n  End Select", "if((x==1)){x=2;}else{x=3;}")]
 	[InlineData("again:\r\n  Goto again", "again:gotoagain;")]
 	public void StatementsBecomeTheirCode(string body, string expected) {

@@ -32,8 +32,8 @@ public class InterpreterTests {
 
 	[Fact]
 	public void VariablesConstantsAndOperators() {
-		string trace = Run("Define Limit As Int = 7\r\nVar Total As Decimal = 2.5\r\nMethod Main()\r\n  Var n As Int = 17\r\n  Var b As Bool = False\r\n  Trace(\"n=\" + n Mod 5 + \", t=\" + Total)\r\n  b = Not b And (n < Limit Or Total = 2.5)\r\n  Trace(b)\r\n  Trace(Green)\r\nEnd Method\r\n");
-		Assert.Equal("n=2, t=2.5|True|" + ConstantExporter.ConstantValues.IndexOf(Color.Green) + "|", trace);
+		string trace = Run("Define Limit As Int = 7\r\nVar Total As Decimal = 2.5\r\nMethod Main()\r\n  Var n As Int = 17\r\n  Var b As Bool = False\r\n  Trace(\"n=\" + n Mod 5 + \", t=\" + Total)\r\n  b = Not b And (n < Limit Or Total = 2.5)\r\n  Trace(b)\r\n  Trace(Green)\r\n  Trace(FormatString(\"0.00\", 3.14159))\r\nEnd Method\r\n");
+		Assert.Equal("n=2, t=2.5|True|" + ConstantExporter.ConstantValues.IndexOf(Color.Green) + "|3.14|", trace);
 	}
 
 	[Fact]
@@ -56,8 +56,8 @@ public class InterpreterTests {
 
 	[Fact]
 	public void LoopsSelectAndGoto() {
-		string trace = Run("Method Main()\r\n  Var i As Int\r\n  Var n As Int = 0\r\n  Var s As String = \"\"\r\n  For i = 1 To 7 Step 3\r\n    Select i\r\n      Case 1\r\n        s = s + \"a\"\r\n      End Case\r\n      Case 4\r\n        s = s + \"b\"\r\n      End Case\r\n      Case Else\r\n        s = s + i\r\n      End Case\r\n    End Select\r\n  End For\r\n  While n < 3\r\n    n = n + 1\r\n  End While\r\nagain:\r\n  n = n + 1\r\n  Loop 1\r\n    s = s + \"L\"\r\n  End Loop\r\n  If n < 6 Then\r\n    Goto again\r\n  Else\r\n    s = s + n\r\n  End If\r\n  For i = 1 To 5\r\n    If i = 2 Then\r\n      Goto done\r\n    End If\r\n    s = s + \"f\"\r\n  End For\r\n  s = s + \"skipped\"\r\ndone:\r\n  Trace(s)\r\nEnd Method\r\n");
-		Assert.Equal("ab7LLL6f|", trace);
+		string trace = Run("Method Main()\r\n  Var i As Int\r\n  Var n As Int = 0\r\n  Var s As String = \"\"\r\n  For i = 1 To 7 Step 3\r\n    Select i\r\n      Case 1\r\n        s = s + \"a\"\r\n      End Case\r\n      Case 4\r\n        s = s + \"b\"\r\n      End Case\r\n      Case Else\r\n        s = s + i\r\n      End Case\r\n    End Select\r\n  End For\r\n  For i = 10 To 1 Step 0 - 3\r\n    s = s + \",\" + i\r\n  End For\r\n  While n < 3\r\n    n = n + 1\r\n  End While\r\nagain:\r\n  n = n + 1\r\n  Loop 1\r\n    s = s + \"L\"\r\n  End Loop\r\n  If n < 6 Then\r\n    Goto again\r\n  Else\r\n    s = s + n\r\n  End If\r\n  For i = 1 To 5\r\n    If i = 2 Then\r\n      Goto done\r\n    End If\r\n    s = s + \"f\"\r\n  End For\r\n  s = s + \"skipped\"\r\ndone:\r\n  Trace(s)\r\nEnd Method\r\n");
+		Assert.Equal("ab7,10,7,4,1LLL6f|", trace);
 	}
 
 	[Theory]
@@ -66,5 +66,11 @@ public class InterpreterTests {
 	[InlineData("Var i As Int\r\n  Var s As String = \"abc\"\r\n  i = s", "5: Main: abc does not appear to be a valid INT")]
 	public void RuntimeErrorsGiveTheirLine(string body, string expected) {
 		Assert.Equal(expected, Run("Method Main()\r\n  " + body + "\r\nEnd Method\r\n"));
+	}
+
+	[Fact]
+	public void TraceInTheEditorNamesTheLineOfItsCall() {
+		string messages = RunWindowTests.Run("Function Square(n As Int) As Int\r\n  Return n * n\r\nEnd Function\r\nMethod Main()\r\n  Trace(\"sq7=\" + Square(7))\r\n  Trace(\"no: \" + (Not (1 > 2)))\r\nEnd Method\r\n", RunWindowTests.Ended);
+		Assert.Equal("P Line 6 - sq7=49|P Line 7 - no: True|", messages);
 	}
 }
