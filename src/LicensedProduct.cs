@@ -244,6 +244,7 @@ internal class LicensedProduct : Form
 			if (fileName != null && AppEnvironment.CompareValues(open.Filename, Path.GetFullPath(fileName)) == 0)
 			{
 				this.documents.SelectedTab = page;
+				open.Editor.Focus();
 				return open;
 			}
 		}
@@ -256,6 +257,7 @@ internal class LicensedProduct : Form
 		this.documents.TabPages.Add(tabPage);
 		this.documents.SelectedTab = tabPage;
 		this.Document_Changed(tab, EventArgs.Empty);
+		tab.Editor.Focus();
 		return tab;
 	}
 
@@ -338,6 +340,12 @@ internal class LicensedProduct : Form
 		if (tab != null && ConfirmDiscard(tab))
 		{
 			TabPage page = this.documents.SelectedTab;
+			// A neighbour is selected first: Mono's TabControl, losing its selected and focused
+			// page, points at an index that no longer exists.
+			if (this.documents.TabCount > 1)
+			{
+				this.documents.SelectedIndex = this.documents.SelectedIndex == 0 ? 1 : this.documents.SelectedIndex - 1;
+			}
 			this.documents.TabPages.Remove(page);
 			page.Dispose();
 			ShowParseResults();
@@ -566,11 +574,15 @@ internal class LicensedProduct : Form
 		{
 			return;
 		}
-		foreach (string directory in Directory.GetDirectories(path))
+		string[] directories = Directory.GetDirectories(path);
+		string[] files = Directory.GetFiles(path);
+		Array.Sort(directories, StringComparer.OrdinalIgnoreCase);
+		Array.Sort(files, StringComparer.OrdinalIgnoreCase);
+		foreach (string directory in directories)
 		{
 			AddFolder(folder.Nodes, Path.GetFileName(directory), directory);
 		}
-		foreach (string file in Directory.GetFiles(path))
+		foreach (string file in files)
 		{
 			TreeNode node = folder.Nodes.Add(Path.GetFileName(file));
 			node.Tag = file;
@@ -596,6 +608,7 @@ internal class LicensedProduct : Form
 		}
 		else if (extension == ".kpl")
 		{
+			AppEnvironment.WorkingDirectory = Path.GetDirectoryName(path);
 			OpenDocument(path);
 		}
 	}

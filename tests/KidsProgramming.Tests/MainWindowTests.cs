@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -56,6 +57,30 @@ public class MainWindowTests {
 		}
 	}
 
+	private static void Command(LicensedProduct form, string handler) {
+		typeof(LicensedProduct).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, EventArgs.Empty });
+	}
+
+	[Fact]
+	public void ClosingEitherOfTwoTabsLeavesTheOtherInFront() {
+		using (LicensedProduct form = new LicensedProduct()) {
+			form.Show();
+			DocumentTab first = form.OpenDocument(NewProgramFile(Program));
+			DocumentTab second = form.OpenDocument(NewProgramFile(Program));
+			form.OpenDocument(first.Filename);
+			Application.DoEvents();
+			Command(form, "Close_Activate");
+			Assert.Same(second, form.ActiveTab());
+			Assert.True(second.Parent.Visible);
+			DocumentTab third = form.OpenDocument(NewProgramFile(Program));
+			Application.DoEvents();
+			Command(form, "Close_Activate");
+			Application.DoEvents();
+			Assert.Same(second, form.ActiveTab());
+			Assert.True(second.Parent.Visible);
+		}
+	}
+
 	[Fact]
 	public void ChangeOnDiskReloadsACleanTab() {
 		string path = NewProgramFile(Program);
@@ -91,6 +116,21 @@ public class MainWindowTests {
 			string library = NewProgramFile("Program L\r\nMethod Hello()\r\nEnd Method\r\nEnd Program\r\n");
 			tab.Editor.Text = "// Include \"" + Path.GetFileName(library) + "\"\nProgram P\nMethod Main()\n  Hello()\nEnd Method\nEnd Program\n";
 			AppEnvironment.WorkingDirectory = AppEnvironment.UserProgramsDirectory;
+			Assert.NotNull(form.CompileActive());
+		}
+	}
+
+	[Fact]
+	public void ProgramOpenedFromTheBrowserFindsItsIncludesBesideIt() {
+		string library = NewProgramFile("Program L\r\nMethod Hello()\r\nEnd Method\r\nEnd Program\r\n");
+		string path = NewProgramFile("// Include \"" + Path.GetFileName(library) + "\"\r\nProgram P\r\nMethod Main()\r\n  Hello()\r\nEnd Method\r\nEnd Program\r\n");
+		AppEnvironment.WorkingDirectory = Path.GetTempPath();
+		using (LicensedProduct form = new LicensedProduct()) {
+			TreeNode[] programs = form.browserTree.Nodes[0].Nodes.Cast<TreeNode>().ToArray();
+			Assert.Equal(programs.Select(n => n.Text).OrderBy(n => n, StringComparer.OrdinalIgnoreCase), programs.Select(n => n.Text));
+			form.browserTree.SelectedNode = programs.First(n => n.Text == Path.GetFileName(path));
+			Command(form, "BrowserTree_DoubleClick");
+			Assert.Equal(Path.GetFullPath(path), form.ActiveTab().Filename);
 			Assert.NotNull(form.CompileActive());
 		}
 	}
