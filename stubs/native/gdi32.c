@@ -193,6 +193,30 @@ int BitBlt(void *dst, int x, int y, int w, int h, void *src, int sx, int sy, uns
 	return ok;
 }
 
+/*
+ * Graphics.GetHdc hands out the Graphics itself as the DC and marks it busy, so the copy is drawn
+ * on it while the DC is released. A device unit is a dot at the Graphics' resolution; libgdiplus
+ * draws images in cairo units, which are pixels on the screen but points on a printer page, the
+ * one Graphics whose resolution differs from the screen's.
+ */
+static int draw_device(GpGraphics *dst, int x, int y, int w, int h, GpGraphics *screen, GpImage *bitmap)
+{
+	float dpi = 0, screen_dpi = 0;
+	int busy = GdipReleaseDC(dst, dst) == 0, ok;
+	unsigned state;
+	void *hdc;
+	GdipGetDpiX(dst, &dpi);
+	GdipGetDpiX(screen, &screen_dpi);
+	GdipSaveGraphics(dst, &state);
+	if (dpi != screen_dpi)
+		GdipScaleWorldTransform(dst, 72 / dpi, 72 / dpi, MATRIX_ORDER_PREPEND);
+	ok = GdipDrawImageRectRectI(dst, bitmap, x, y, w, h, 0, 0, w, h, UNIT_PIXEL, NULL, NULL, NULL) == 0;
+	GdipRestoreGraphics(dst, state);
+	if (busy)
+		GdipGetDC(dst, &hdc);
+	return ok;
+}
+
 int StretchBlt(void *dst, int x, int y, int w, int h, void *src, int sx, int sy, int sw, int sh, unsigned rop)
 {
 	GpImage *from, *to;
@@ -207,7 +231,7 @@ int StretchBlt(void *dst, int x, int y, int w, int h, void *src, int sx, int sy,
 	if (b) {
 		ok = gdiplus_blit(a, 0, 0, sw, sh, src, sx, sy) &&
 			GdipDrawImageRectRectI(b, from, 0, 0, w, h, 0, 0, sw, sh, UNIT_PIXEL, NULL, NULL, NULL) == 0 &&
-			gdiplus_blit(dst, x, y, w, h, b, 0, 0);
+			draw_device(dst, x, y, w, h, b, to);
 		GdipDeleteGraphics(b);
 		GdipDisposeImage(to);
 	}

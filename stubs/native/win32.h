@@ -13,6 +13,7 @@ typedef void GpImage;
 
 #define PIXEL_FORMAT_32BPP_PARGB 0xE200B
 #define UNIT_PIXEL 2
+#define MATRIX_ORDER_PREPEND 0
 
 GpStatus GdipCreateBitmapFromScan0(int width, int height, int stride, int format, void *scan0, GpImage **bitmap);
 GpStatus GdipGetImageGraphicsContext(GpImage *image, GpGraphics **graphics);
@@ -22,6 +23,12 @@ GpStatus GdipGetImageWidth(GpImage *image, unsigned *width);
 GpStatus GdipGetImageHeight(GpImage *image, unsigned *height);
 GpStatus GdipSetCompositingMode(GpGraphics *graphics, int mode);
 GpStatus GdipSetInterpolationMode(GpGraphics *graphics, int mode);
+GpStatus GdipGetDC(GpGraphics *graphics, void **hdc);
+GpStatus GdipReleaseDC(GpGraphics *graphics, void *hdc);
+GpStatus GdipGetDpiX(GpGraphics *graphics, float *dpi);
+GpStatus GdipSaveGraphics(GpGraphics *graphics, unsigned *state);
+GpStatus GdipRestoreGraphics(GpGraphics *graphics, unsigned state);
+GpStatus GdipScaleWorldTransform(GpGraphics *graphics, float sx, float sy, int order);
 GpStatus GdipBitmapSetPixel(GpImage *bitmap, int x, int y, unsigned argb);
 GpStatus GdipDrawImageRectRectI(GpGraphics *graphics, GpImage *image, int dx, int dy, int dw, int dh,
 	int sx, int sy, int sw, int sh, int unit, void *attributes, void *callback, void *data);
