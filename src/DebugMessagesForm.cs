@@ -1,6 +1,7 @@
 /*
  * The "Program Trace Messages" window: a modeless, read-only view of the text a running program
- * sent with Trace. One window is kept and refilled on each ShowTrace.
+ * sent with Trace. One window is kept and refilled on each ShowTrace, which shows it owned by the
+ * run window, so it comes in front of it.
  */
 using System;
 using System.Drawing;
@@ -36,6 +37,7 @@ internal class DebugMessagesForm : Form
 			instance = new DebugMessagesForm();
 		}
 		instance.txtMessages.Text = text;
+		instance.Owner = KidsProgramming.Shell.Instance;
 		instance.Show();
 		instance.Activate();
 	}

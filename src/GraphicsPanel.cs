@@ -831,6 +831,15 @@ partial class GraphicsPanel: UserControl
 	{
 		return originY;
 	}
+
+	/// <summary>
+	/// The logical point that the drawing calls map to the device pixel (x, y): the origin is
+	/// taken off and a flipped axis mirrored.
+	/// </summary>
+	public Point GetLogicalPoint( int x, int y )
+	{
+		return new Point( originFlipX ? originX - x : x - originX, originFlipY ? originY - y : y - originY );
+	}
 	
 	public void SetOrigin2( int x, int y, bool flipx, bool flipy )
 	{
@@ -1088,8 +1097,10 @@ partial class GraphicsPanel: UserControl
 			// Reset clip region
 			grfxBuff.ResetClip();
 
-			// Prepare to blit Buffer bitmap to window Hdc
-			IntPtr hdcWindow = grfxScreen.GetHdc();
+			// Prepare to blit Buffer bitmap to window Hdc, through a Graphics made for this render:
+			// under Mono the one made in Load keeps the window's first size
+			Graphics grfxWindow = CreateGraphics();
+			IntPtr hdcWindow = grfxWindow.GetHdc();
 			// Sprites are drawn whole on the buffer, but only the queued rectangles reach the
 			// window, so sprite parts outside them stay off screen until their area is queued.
 			try
@@ -1104,7 +1115,7 @@ partial class GraphicsPanel: UserControl
 			}
 			finally 
 			{
-				grfxScreen.ReleaseHdc(hdcWindow);
+				grfxWindow.ReleaseHdc(hdcWindow);
 			}
 			
 			// Render rectangles for "PaintUpdates" mode
@@ -1117,13 +1128,14 @@ partial class GraphicsPanel: UserControl
 				try
 				{
 					foreach ( Rectangle rect in DirtyRegions )
-						grfxScreen.DrawRectangle(updatepen, rect);
+						grfxWindow.DrawRectangle(updatepen, rect);
 				}
 				finally 
 				{
 					updatepen.Dispose();
 				}
 			}
+			grfxWindow.Dispose();
 
 			// Clearing the queue only after the blits, while still holding the lock, means
 			// rectangles added during the render are not lost half-way.

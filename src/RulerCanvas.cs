@@ -293,7 +293,7 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 	public int ViewportWidth()
 	{
 		//get the width of the picture
-		return (this.ClientRectangle.Width-VRuler.Width+2);
+		return (this.ClientRectangle.Width-VRuler.Width);
 	}
 
 	public int ViewportHeight()

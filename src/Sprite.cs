@@ -304,9 +304,9 @@ internal class Sprite: IDisposable, IComparable {
 			minY = Math.Min(minY, points[i].Y);
 			maxY = Math.Max(maxY, points[i].Y);
 		}
-		// Bounds are rounded down and widened by one pixel: x values from 10.4 to 30.7 give X 10
-		// and Width 21.
-		return new Rectangle((int)minX, (int)minY, (int)(maxX - minX + 1), (int)(maxY - minY + 1));
+		// Bounds run from the floor of the least corner to the ceiling of the greatest: x values
+		// from 10.4 to 30.7 give X 10 and Width 21, and 0 to 40 give Width 40.
+		return Rectangle.FromLTRB((int)Math.Floor(minX), (int)Math.Floor(minY), (int)Math.Ceiling(maxX), (int)Math.Ceiling(maxY));
 	}
 	
 	public bool Visible {

@@ -195,7 +195,7 @@ namespace KidsProgramming
                         | System.Windows.Forms.AnchorStyles.Right));
             this.canvas1.Location = new System.Drawing.Point(0, 24);
             this.canvas1.Name = "canvas1";
-            this.canvas1.Size = new System.Drawing.Size(480, 368);
+            this.canvas1.Size = new System.Drawing.Size(482, 368);
             this.canvas1.TabIndex = 1;
             this.canvas1.MouseUp += new System.Windows.Forms.MouseEventHandler(this.canvas1_MouseUp);
             this.canvas1.KeyDown += new System.Windows.Forms.KeyEventHandler(this.Shell_KeyDown);
@@ -265,7 +265,6 @@ namespace KidsProgramming
             // 
             // Shell
             // 
-            this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
             this.ClientSize = new System.Drawing.Size(482, 388);
             this.ControlBox = false;
             this.Controls.Add(this.toolBar1);
@@ -927,7 +926,7 @@ namespace KidsProgramming
 		{
 			this.WindowState = System.Windows.Forms.FormWindowState.Normal;
 			// Adds a 10-pixel margin each way, plus the status bar and toolbar heights less 4, so
-			// that the drawing viewport itself ends up close to Width by Height. For the default
+			// that the drawing viewport itself ends up exactly Width by Height. For the default
 			// 640 by 480 the client area becomes 650 wide.
 			this.ClientSize = new System.Drawing.Size(Width+10, Height+10+canvas1.StatusBarHeight()+toolBar1.Height-4);
 
@@ -2082,9 +2081,9 @@ namespace KidsProgramming
                 this.interp = new Interpreter2( CompilationUnit, this );
                 interp.RunMain();
 
-                // A final redraw, so the last frame of a program that ended normally stays on
-                // screen; a stopped one may have had its window closed under it.
-                if ( IsProgramRunning == true )
+                // A final redraw, so the last frame stays on screen, also after a Stop; a window
+                // closed under the program has dropped its program and disposed its surface.
+                if ( CompilationUnit != null )
                     RefreshScreen();
             }
             catch( System.Exception e )
@@ -2419,10 +2418,12 @@ namespace KidsProgramming
 
                     ArrayList AdditionalParameters = new ArrayList();
                     AdditionalParameters.Add(EventName);
-                    // Coordinates are made relative to the surface origin. With the algebra origin
-                    // at (320,240), a click at pixel (330,200) is reported as (10,-40).
-                    AdditionalParameters.Add(e.X - this.canvas1.Surface.GetOriginX());
-					AdditionalParameters.Add(e.Y - this.canvas1.Surface.GetOriginY());
+                    // Coordinates are made relative to the surface origin, a flipped axis mirrored
+                    // as the drawing calls do. With the algebra origin at (320,240), a click at
+                    // pixel (330,200) is reported as (10,40).
+                    Point p = this.canvas1.Surface.GetLogicalPoint(e.X, e.Y);
+                    AdditionalParameters.Add(p.X);
+					AdditionalParameters.Add(p.Y);
                     AdditionalParameters.Add(mb);
 
                     // The handler receives the event name, x, y and button, in that order.

@@ -106,6 +106,20 @@ public class RunWindowTests {
 		Assert.Equal(Color.Blue.ToArgb(), center);
 	}
 
+	/// <summary>
+	/// The default screen and SetScreenSize give the size asked for, all of it on the canvas.
+	/// </summary>
+	[Fact]
+	public void ScreenHasTheSizeAsked() {
+		Size canvas = Size.Empty;
+		string messages = Run("Method Main()\r\n  Trace(ScreenWidth() + \"x\" + ScreenHeight())\r\n  SetScreenSize(400, 300)\r\n  Trace(ScreenWidth() + \"x\" + ScreenHeight())\r\nEnd Method\r\n", delegate(Shell shell) {
+			canvas = Surface(shell).ClientSize;
+			return Ended(shell);
+		});
+		Assert.Equal("P Line 3 - 640x480|P Line 5 - 400x300|", messages);
+		Assert.Equal(new Size(400, 300), canvas);
+	}
+
 	[Fact]
 	public void ConsoleEchoesTypedInputWithoutItsMarkup() {
 		string text = null;
@@ -187,5 +201,17 @@ public class RunWindowTests {
 			return Ended(shell);
 		});
 		Assert.EndsWith("- q ButtonDown 30,40 2|", messages);
+	}
+
+	[Fact]
+	public void MouseArrivesInAlgebraCoordinates() {
+		string messages = Run("Var At As String = \"\"\r\nMethod OnMouse(kind As String, x As Int, y As Int, button As Int)\r\n  At = x + \",\" + y\r\nEnd Method\r\nMethod Main()\r\n  SetAlgebraCoordinates()\r\n  Color(Red)\r\n  PutPixel(100.0, 100.0)\r\n  SetMouseEvent(\"OnMouse\")\r\n  While At = \"\"\r\n    RefreshScreen()\r\n  End While\r\n  Trace(At)\r\nEnd Method\r\n", delegate(Shell shell) {
+			int x = shell.ScreenWidth() / 2 + 100, y = shell.ScreenHeight() / 2 - 100;
+			if (shell.IsRunning && Pixel(shell, x, y) == Color.Red.ToArgb()) {
+				typeof(Shell).GetMethod("canvas1_MouseDown", Private).Invoke(shell, new object[] { shell, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+			}
+			return Ended(shell);
+		});
+		Assert.EndsWith("- 100,100|", messages);
 	}
 }

@@ -37,7 +37,7 @@ public class SpriteTests {
 	[Fact]
 	public void TransformsKeepTheSpriteInPlace() {
 		string messages = RunWindowTests.Run("Method Show()\r\n  Trace(GetSpriteLeft(\"b\") + \",\" + GetSpriteTop(\"b\") + \" \" + GetSpriteWidth(\"b\") + \"x\" + GetSpriteHeight(\"b\"))\r\nEnd Method\r\nMethod Main()\r\n  LoadSprite(\"b\", \"ball.png\")\r\n  LoadSprite(\"g\", \"two.gif\")\r\n  MoveSpriteToPoint(\"b\", 100, 50)\r\n  ScaleSprite(\"b\", 200)\r\n  RotateSprite(\"b\", 270)\r\n  FlipSpriteHorizontally(\"b\")\r\n  Show()\r\n  RotateSprite(\"b\", 0)\r\n  StretchSprite(\"b\", 0.5, 1.0)\r\n  FlipSpriteHorizontally(\"b\")\r\n  Show()\r\n  Trace(GetSpriteFrameCount(\"g\"))\r\nEnd Method\r\n", RunWindowTests.Ended);
-		Assert.Equal("P Line 3 - 100,50 81x81|P Line 3 - 100,50 21x41|P Line 17 - 2|", messages);
+		Assert.Equal("P Line 3 - 100,50 80x80|P Line 3 - 100,50 20x40|P Line 17 - 2|", messages);
 	}
 
 	/// <summary>
@@ -51,7 +51,7 @@ public class SpriteTests {
 			sprite.SetScale(2, 2);
 			sprite.SetPosition(0, 0);
 			sprite.UpdateAnimation();
-			Assert.Equal(81, sprite.Bounds.Width);
+			Assert.Equal(80, sprite.Bounds.Width);
 		}
 	}
 
