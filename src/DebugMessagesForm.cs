@@ -1,7 +1,7 @@
 /*
  * The "Program Trace Messages" window: a modeless, read-only view of the text a running program
- * sent with Trace. One window is kept and refilled on each ShowTrace, which shows it owned by the
- * run window, so it comes in front of it.
+ * sent with Trace. One window is kept for each run window, owned by it so that it comes in front
+ * of it, and refilled on each ShowTrace.
  */
 using System;
 using System.Drawing;
@@ -32,12 +32,17 @@ internal class DebugMessagesForm : Form
 
 	public static void ShowTrace(string text)
 	{
-		if (instance == null || instance.IsDisposed)
+		// A window kept from an earlier run window went off the screen with it under Mono.
+		if (instance == null || instance.IsDisposed || instance.Owner != KidsProgramming.Shell.Instance)
 		{
+			if (instance != null)
+			{
+				instance.Dispose();
+			}
 			instance = new DebugMessagesForm();
+			instance.Owner = KidsProgramming.Shell.Instance;
 		}
 		instance.txtMessages.Text = text;
-		instance.Owner = KidsProgramming.Shell.Instance;
 		instance.Show();
 		instance.Activate();
 	}
