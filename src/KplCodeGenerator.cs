@@ -1480,7 +1480,7 @@ class KplCodeGenerator
             return result;
         }
         CodeExpression step = WalkExpression(stepOpt.FindChildren()[1]);
-        CodeExpression down = new CodeBinaryOperatorExpression(forDecl.Left, CodeBinaryOperatorType.GreaterThanOrEqual, WalkExpression(node.FindChildren()[5]));
+        CodeExpression down = new CodeBinaryOperatorExpression(forDecl.Left, CodeBinaryOperatorType.GreaterThanOrEqual, result.Right);
         CodeExpression up = new CodeBinaryOperatorExpression(new CodeBinaryOperatorExpression(step, CodeBinaryOperatorType.GreaterThanOrEqual, new CodePrimitiveExpression(0)), CodeBinaryOperatorType.BooleanAnd, result);
         down = new CodeBinaryOperatorExpression(new CodeBinaryOperatorExpression(step, CodeBinaryOperatorType.LessThan, new CodePrimitiveExpression(0)), CodeBinaryOperatorType.BooleanAnd, down);
         return new CodeBinaryOperatorExpression(up, CodeBinaryOperatorType.BooleanOr, down);
