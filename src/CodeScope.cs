@@ -205,7 +205,7 @@ class CodeScope : IDisposable
             variableTable.Dispose();
             variableTable = null;
             contextObject = null;
-            statementList.Clear();
+            // The list is the method's or loop's own statement collection, so it is only let go.
             statementList = null;
             parentScope = null;
         }

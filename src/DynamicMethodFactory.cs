@@ -22,7 +22,7 @@ class DynamicMethodFactory
         CodeNamespace ns = new CodeNamespace(GenerateNamespaceName());
         ccu.Namespaces.Add(ns);
 
-        string[] imports = { "System", "System.Collections", typeof(DynamicMethodFactory).Namespace };
+        string[] imports = { "System", "System.Collections", typeof(IDynamicMethod).Namespace };
 
         foreach (string import in imports)
         {
@@ -50,6 +50,11 @@ class DynamicMethodFactory
 
         CodeMemberField field = new CodeMemberField(typeof(MethodInfo), "methodInfo");
         field.Attributes = MemberAttributes.Public;
+        // The field holds the wrapped method, found again by its name and parameter types.
+        CodeArrayCreateExpression parameterTypes = new CodeArrayCreateExpression(typeof(Type));
+        foreach (ParameterInfo pi in Method.GetParameters())
+            parameterTypes.Initializers.Add(new CodeTypeOfExpression(pi.ParameterType));
+        field.InitExpression = new CodeMethodInvokeExpression(new CodeTypeOfExpression(Method.DeclaringType), "GetMethod", new CodePrimitiveExpression(Method.Name), parameterTypes);
         type.Members.Add(field);
         
         CodeMemberProperty property = new CodeMemberProperty();

@@ -60,10 +60,12 @@ class DynamicObjectFactory
         // declared on this exact type, and drops property and event accessors (special names) and
         // static methods.
         MethodInfo[] methods = declaringType.GetMethods();
+        ArrayList wrappedNames = new ArrayList();
         foreach (MethodInfo method in methods)
         {
-            if (method.DeclaringType == declaringType && !method.IsSpecialName && !method.IsStatic)
+            if (method.DeclaringType == declaringType && !method.IsSpecialName && !method.IsStatic && !wrappedNames.Contains(method.Name))
             {
+                wrappedNames.Add(method.Name);
                 CodeTypeDeclaration methodDec = DynamicMethodFactory.CreateWrapperType(method);
                 ns.Types.Add(methodDec);
 
@@ -73,9 +75,8 @@ class DynamicObjectFactory
                 CodeMethodInvokeExpression mi = new CodeMethodInvokeExpression();
                 mi.Method.MethodName = "Add";
                 mi.Method.TargetObject = methodsRE;
-                // The key is the bare, case-sensitive method name. If a type has two public
-                // instance overloads with the same name, the second Add in the generated
-                // constructor throws when the object is created.
+                // The key is the bare, case-sensitive method name. Of public instance overloads
+                // that share a name, only the first that GetMethods returns is wrapped.
                 mi.Parameters.Add(new CodePrimitiveExpression(method.Name));
                 mi.Parameters.Add(objExpr);
                 ctor.Statements.Add(mi);

@@ -30,11 +30,11 @@ internal class ReflectedMethodEvaluator : IExpressionEvaluator
 			throw new System.Exception(string.Format(Localizer.GetString("Error.InvalidFormatINT", "{0} does not appear to be a valid INT"), value.ToString()));
 		}
 	}
-	private double ToDecimal(object value)
+	private decimal ToDecimal(object value)
 	{
 		try
 		{
-			return Convert.ToDouble(value);
+			return Convert.ToDecimal(value);
 		}
 		catch (System.Exception)
 		{

@@ -2,8 +2,8 @@
  * Stores typed values in a binary data file and reads them back. Each value is written as a type
  * tag followed by its data. Every write opens a short-lived BinaryWriter and every read a
  * BinaryReader over one shared stream, both using UTF-16 for strings and both left open so the
- * stream outlives them. Arrays and structures are written recursively: a tag, then a count where
- * one is written, then each element or field with its own tag. A file is opened for either reading
+ * stream outlives them. Arrays and structures are written recursively: a tag (for an array, also
+ * the element tag), then a count, then each element or field with its own tag. A file is opened for either reading
  * or writing, and disposing a file opened for writing appends an end-of-file tag before closing
  * it.
  */
@@ -207,6 +207,8 @@ namespace  KidsProgramming
 			// GetValue, and a null first element throws on GetType.
 			PersistentDataType ArrayType = PersistentDataTypeFromType( Value.GetValue( Value.GetLowerBound(0) ).GetType() );
 			
+			// The Array tag that ReadArray checks first, then the element tag.
+			this.WriteHeader( PersistentDataType.Array );
 			this.WriteHeader( ArrayType );
 			// The length is written through WriteInt, so it carries its own Int tag.
 			this.WriteInt(Value.Length);
@@ -236,6 +238,8 @@ namespace  KidsProgramming
 		public void WriteObjectInstance( ObjectInstance Value )
 		{
 			WriteHeader(PersistentDataType.Structure);
+			// The field count goes first, as ReadObjectInstance reads it before the fields.
+			WriteInt( Value.Fields.Count );
 			
 			// Each field is written as a type tag, then its name as a tagged string, then its
 			// value through WriteValue.
@@ -290,9 +294,11 @@ namespace  KidsProgramming
 			
 			using ( BinaryReader Reader = OpenReader() )
 			{
-				// PeekChar decodes the next character with the reader's UTF-16 encoding and
-				// restores the stream position. It returns -1 at the end of the stream.
-				int ReadByteValue = Reader.PeekChar();
+				// The tag is one byte: it is read and the stream is moved back over it. ReadByte
+				// returns -1 at the end of the stream, and then the position has not moved.
+				int ReadByteValue = Reader.BaseStream.ReadByte();
+				if ( ReadByteValue != -1 )
+					Reader.BaseStream.Seek( -1, SeekOrigin.Current );
 			
 				return (PersistentDataType)ReadByteValue;
 			}

@@ -169,13 +169,13 @@ namespace KidsProgramming
 						// now make sure we're assiging all data in array is of the
 						// same type array was declared of
 						
-						if (!(ValueType.IsAssignableFrom(DestType)))
+						if (!(DestType.IsAssignableFrom(ValueType)))
 						{
 						    ErrorMsg = Localizer.GetString("Error.CannotAssignTypeToArray","Cannot assign a value of type {0} to the the variable {1}");
                             ErrorMsg = String.Format(ErrorMsg,AppEnvironment.GetTypeDisplayName(ValueType)+"[]",Name);
 							throw new Exception(ErrorMsg);
 						}
-						// The check passes when the value's element type is assignable from the
+						// The check passes when the value's element type can be assigned to the
 						// declared one. The declared type then becomes the value's actual array
 						// type, which makes the two types equal, so the conversions below are
 						// skipped.
@@ -314,7 +314,7 @@ namespace KidsProgramming
 		/// </summary>
 		public ArrayElementVariable( Variable ArrayVariable, int Index )
 		{
-			if ( ArrayVariable.VariableType.GetArrayRank() == 0)
+			if ( !ArrayVariable.VariableType.IsArray )
             {
 			    throw new System.Exception(String.Format(Localizer.GetString("Error.VariableIsNotAnArray", "Variable '{0}' is not an array"), ArrayVariable.Name) );
             }

@@ -103,11 +103,11 @@ namespace KidsProgramming
 		/// <returns>The index where the variable has been added</returns>
 		public virtual int Add( Variable value )
 		{
+			// Hashtable.Add throws ArgumentException if a variable with the same name is already
+			// present, before the list or the version change.
+			m_Table.Add( value.Name, value );
 			UpdateVersion();
 			int Ret = m_Vector.Add( value );
-			// Hashtable.Add throws ArgumentException if a variable with the same name is already
-			// present.
-			m_Table.Add( value.Name, value );
 			
 			return Ret;
 		}
@@ -133,9 +133,9 @@ namespace KidsProgramming
    
 		public virtual void Insert(int index, Variable value) 
 		{
+			m_Table.Add( value.Name, value );
 			UpdateVersion();
 			m_Vector.Insert(index, value);
-			m_Table.Add( value.Name, value );
 		}
 		
 		public virtual bool Contains(Variable value) 

@@ -1,6 +1,7 @@
 using System;
 using System.CodeDom;
 using System.Drawing;
+using System.IO;
 using System.Reflection;
 using System.Text;
 using KidsProgramming;
@@ -72,5 +73,75 @@ public class InterpreterTests {
 	public void TraceInTheEditorNamesTheLineOfItsCall() {
 		string messages = RunWindowTests.Run("Function Square(n As Int) As Int\r\n  Return n * n\r\nEnd Function\r\nMethod Main()\r\n  Trace(\"sq7=\" + Square(7))\r\n  Trace(\"no: \" + (Not (1 > 2)))\r\nEnd Method\r\n", RunWindowTests.Ended);
 		Assert.Equal("P Line 6 - sq7=49|P Line 7 - no: True|", messages);
+	}
+
+	[Fact]
+	public void GlobalInitialiserCallsAFunction() {
+		string trace = Run("Var x As Int = 1\r\nVar y As Int = Twice(4)\r\nVar z As Int = x + y\r\nFunction Twice(n As Int) As Int\r\n  Var x As Int = 100\r\n  Return n * 2\r\nEnd Function\r\nMethod Main()\r\n  Trace(z)\r\nEnd Method\r\n");
+		Assert.Equal("9|", trace);
+	}
+
+	[Fact]
+	public void DisposedScopeLeavesTheMethodBody() {
+		CodeMemberMethod method = new CodeMemberMethod();
+		method.Statements.Add(new CodeCommentStatement("body"));
+		CodeScope scope = new CodeScope(null, method);
+		scope.Statements = method.Statements;
+		scope.Dispose();
+		new CodeScope(null, method).Dispose();
+		Assert.Single(method.Statements);
+	}
+
+	[Fact]
+	public void VariablesKeepTheirNamesAndArrayTypes() {
+		VariableCollection variables = new VariableCollection();
+		Variable total = new Variable(typeof(int), "Total");
+		variables.Add(total);
+		Assert.Throws<ArgumentException>(() => variables.Add(new Variable(typeof(int), "Total")));
+		Assert.Equal(1, variables.Count);
+		Assert.Equal(1, variables.Version);
+		Assert.True(variables.Contains(total));
+		Assert.Same(total, variables["Total"]);
+		variables.Remove(total);
+		variables.Add(total);
+
+		Variable things = new Variable(typeof(object[]), "Things");
+		things.Value = new string[] { "a" };
+		Variable numbers = new Variable(typeof(int[]), "Numbers");
+		Assert.Throws<Exception>(() => numbers.Value = new object[] { "a" });
+	}
+
+	public class Overloads {
+		public int Twice(int n) { return n * 2; }
+		public string Twice(string s) { return s + s; }
+	}
+
+	[Fact]
+	public void DynamicWrappersCallOverloadedMethods() {
+		IDynamicObject shell = DynamicObjectFactory.Create(typeof(Overloads));
+		Assert.NotNull(shell.GetMethod("Twice"));
+		IDynamicMethod method = DynamicMethodFactory.Create(typeof(Overloads).GetMethod("Twice", new Type[] { typeof(int) }));
+		Assert.Equal(8, method.Invoke(new Overloads(), 4));
+	}
+
+	[Fact]
+	public void DataFileReadsBackArraysAndStructures() {
+		AppEnvironment.WorkingDirectory = Path.GetTempPath();
+		Array numbers = Array.CreateInstance(typeof(int), new int[] { 2 }, new int[] { 1 });
+		numbers.SetValue(10, 1);
+		numbers.SetValue(20, 2);
+		ObjectInstance point = new ObjectInstance();
+		point.Fields.Add(new Variable(typeof(int), "X"));
+		point.Fields["X"].Value = 7;
+		using (DataFile file = new DataFile("data.dat", FileAccess.Write)) {
+			file.WriteValue(numbers);
+			file.WriteValue(point);
+		}
+		using (DataFile file = new DataFile(Path.Combine(Path.GetTempPath(), "data.dat"), FileAccess.Read)) {
+			Assert.Equal(PersistentDataType.Array, file.PeekType());
+			Assert.Equal(20, file.ReadArray().GetValue(2));
+			Assert.Equal(PersistentDataType.Structure, file.PeekType());
+			Assert.Equal(7, file.ReadObjectInstance().Fields["X"].Value);
+		}
 	}
 }
