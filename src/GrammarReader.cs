@@ -113,9 +113,12 @@ internal partial class GrammarReader
 
     internal byte PeekByte()
     {
-        // PeekChar returns -1 at the end of the stream or when the stream cannot seek, and the
-        // cast turns that into 255.
-        return (byte)reader.PeekChar();
+        // Reads the raw byte and goes back to its place; ReadByte returns -1 at the end of the
+        // stream, and the cast turns that into 255.
+        long place = reader.BaseStream.Position;
+        int value = reader.BaseStream.ReadByte();
+        reader.BaseStream.Position = place;
+        return (byte)value;
     }
 
     internal RecordKind ReadRecordKind()

@@ -96,7 +96,13 @@ internal class IntList : ICollection
 
     public override int GetHashCode()
     {
-        return items.GetHashCode();
+        // Built from the values in order, so lists that Equals calls equal hash alike.
+        int hash = items.Count;
+        for (int i = 0; i < items.Count; i++)
+        {
+            hash = hash * 31 + this[i];
+        }
+        return hash;
     }
 
     public IEnumerator GetEnumerator()

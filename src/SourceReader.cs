@@ -1,7 +1,7 @@
 /// <summary>
 /// Holds the whole text in a buffer with one mutable TextPosition that every read advances in
-/// place, starting a new line on '\n' and moving a column otherwise. Callers rewind by assigning
-/// Position.
+/// place, starting a new line on '\n' and moving a column otherwise. Position hands out and takes
+/// copies, so callers rewind by assigning a Position they read earlier.
 /// </summary>
 internal class SourceReader
 {
@@ -33,8 +33,8 @@ internal class SourceReader
 
     public TextPosition Position
     {
-        get { return position; }
-        set { position = value; }
+        get { return position.Clone(); }
+        set { position = value.Clone(); }
     }
 
     public string Substring(int start, int count)

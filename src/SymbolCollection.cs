@@ -10,7 +10,7 @@ internal class SymbolCollection : ICollection
 {
     private ArrayList items;
     /// <summary>
-    /// Incremented by Add, Remove, Insert and Clear, and RemoveAt goes through Remove. Clone copies
+    /// Incremented by Add, Remove, RemoveAt, Insert and Clear. Clone copies
     /// it, so a clone starts with the same value as its source.
     /// </summary>
     private int version;
@@ -94,10 +94,8 @@ internal class SymbolCollection : ICollection
 
     public virtual void RemoveAt(int index)
     {
-        // Removal goes by value, not by position. If one Symbol object sits at both index 0 and
-        // index 3, RemoveAt(3) removes the element at index 0.
-        object item = items[index];
-        Remove((Symbol)item);
+        IncrementVersion();
+        items.RemoveAt(index);
     }
 
     public virtual void Insert(int index, Symbol value)

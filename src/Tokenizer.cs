@@ -63,7 +63,7 @@ internal class Tokenizer
         {
             if (state.IsAcceptState)
             {
-                // Cloned because ReadChar advances the reader's position object in place.
+                // A copy, like every Position the reader hands out, so later reads leave it as it is.
                 acceptPosition = reader.Position.Clone();
                 acceptState = state;
             }
