@@ -47,8 +47,8 @@ class KplCodeGenerator
     private CodeTypeDeclaration codeClass;
     /// <summary>
     /// Method whose body is being walked, or null before the first method. Parameter and local
-    /// lookup, return checks and label checks all read it, and it is not cleared when a method
-    /// ends.
+    /// lookup, return checks and label checks all read it; it is not cleared when a method ends,
+    /// only when Generate starts.
     /// </summary>
     private CodeMemberMethod codeMethod;
     /// <summary>
@@ -157,6 +157,7 @@ class KplCodeGenerator
         syntaxErrors = new ArrayList();
 
         blockStack = new Stack();
+        codeMethod = null;
 
         // Both lists must exist before any method is walked, because WalkMethod and
         // WalkFunctionMethodCall append to them.
@@ -582,7 +583,7 @@ class KplCodeGenerator
             if (HasReturnStatement(method) == false)
             {
                 // Thrown for a function with no RETURN among its top-level statements or, as
-                // HasReturnStatement checks them, in the branches of a top-level IF or SELECT;
+                // HasReturnStatement checks them, in every branch of a top-level IF or SELECT;
                 // procedures always pass.
                 throw new NodeException(String.Format(Localizer.GetString("Error.NoReturnValue", "Function '{0}' does not return a value to the caller."), method.Name), identifier);
             }
@@ -1024,8 +1025,8 @@ class KplCodeGenerator
                 try
                 {
                     // The invariant culture means 1.5 is always read with a dot; the result is a
-                    // System.Decimal constant.
-                    return new CodePrimitiveExpression(Decimal.Parse(symbol.Value, NumberFormatInfo.InvariantInfo));
+                    // System.Double constant, the type KPL decimal maps to.
+                    return new CodePrimitiveExpression(Double.Parse(symbol.Value, NumberFormatInfo.InvariantInfo));
                 }
                 catch (Exception)
                 {
@@ -2336,25 +2337,23 @@ class KplCodeGenerator
 
     private bool HasReturnStatement(CodeConditionStatement ccs)
     {
-        // Only direct children of each branch are scanned. If the true branch holds a RETURN the
-        // result is true; otherwise it is whether the false branch holds one, so an IF whose true
-        // branch returns passes even when its ELSE does not.
+        // Both branches must return, so an IF whose true branch returns fails when its ELSE does
+        // not; a branch passes with a RETURN or a nested IF or SELECT chain that passes.
         bool true_result = HasReturnStatement(ccs.TrueStatements);
         bool false_result = HasReturnStatement(ccs.FalseStatements);
 
         if (true_result == false)
         {
             // We've found the (empty) then case
-            // If that else case has the return statement then it should contain a return statement
-            return false_result;
+            return false;
         }
-        return true;
+        return false_result;
     }
 
     private bool HasReturnStatement(CodeStatementCollection collection)
     {
-        // A null or empty collection has no return, and only this level of the collection is
-        // examined.
+        // A null or empty collection has no return; at this level a RETURN counts, and so does an
+        // IF or SELECT chain whose branches all return.
         if (collection == null || collection.Count == 0)
         {
             return false;
@@ -2362,6 +2361,8 @@ class KplCodeGenerator
         foreach (CodeStatement cs in collection)
         {
             if (cs is CodeMethodReturnStatement == true)
+                return true;
+            if (cs is CodeConditionStatement && HasReturnStatement((CodeConditionStatement)cs))
                 return true;
         }
         return false;
