@@ -52,8 +52,8 @@ internal class BasicSemanticParser : SemanticDefaultParser
 
 	/// <summary>
 	/// Number of errors at which the strict check stops; the default is 1. The count is compared
-	/// with ==, so a value of zero or less is never reached and the check runs to the end of the
-	/// document.
+	/// with >= when an error is thrown, so errors added without throwing count too; a value of zero
+	/// or less sets no limit and the check runs to the end of the document.
 	/// </summary>
 	public int ErrorLimit {
 		get { return maxErrorsToReport; }
@@ -252,6 +252,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 									break;
 								case "MethodReservedWordToken":
 								case "FunctionReservedWordToken":
+								case "StartMethodMain":
 									ParseMethodOrFunction(tokenStream, token);
 									break;
 								case "EndNamespaceReservedWordToken":
@@ -284,7 +285,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 							_errors.Add(ex);
 
 							// Check to see if we've hit the last error to report
-							if (_errors.Count == maxErrorsToReport) {
+							if (maxErrorsToReport > 0 && _errors.Count >= maxErrorsToReport) {
 								// Yes, so signal that we're done
 								shouldStop = true;
 							}
@@ -607,7 +608,8 @@ internal class BasicSemanticParser : SemanticDefaultParser
 		codeDomProgram.Members.Add(method);
 
 		bool isFunction = token.Key == "FunctionReservedWordToken";
-		string endKey = "End" + token.Key;
+		// The Main entry point ends with End Method like any other method.
+		string endKey = token.Key == "StartMethodMain" ? "EndMethodReservedWordToken" : "End" + token.Key;
 
 		ParseMethodOrFunction(tokenStream, method);
 
@@ -901,7 +903,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 		// The bracket must follow the type directly, because no whitespace is skipped before this
 		// peek.
 		if (tokenStream.Document.GetTokenText(tokenStream.Peek()) == "[") {
-			codeDomType.ArrayElementType = codeDomType;
+			codeDomType = new CodeTypeReference(codeDomType, 1);
 			ParseArrayDefinition(tokenStream);
 		}
 
@@ -944,6 +946,13 @@ internal class BasicSemanticParser : SemanticDefaultParser
 			if (tokenStream.Peek().Key == "EndStructureReservedWordToken") {
 				// We're done
 				break;
+			}
+
+			// A comment line between the members is passed over.
+			if (tokenStream.Peek().Key == "CommentStartToken") {
+				tokenStream.Read();
+				ParseSingleLineComment(tokenStream);
+				continue;
 			}
 
 			// We should be at the start of a structure member definition now.  Read the variable name.
@@ -1296,7 +1305,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 	private void ParseDocumentPreview(Document document) {
 		// Restarts the timer first, then rebuilds every list from scratch on each edit. Globals
 		// are collected only while no method or function has been seen. An end-of-document token
-		// returns before the sort step.
+		// ends the walk, and the lists are sorted after it.
 		CreatePauseTimer(document);
 
 		_doc = document;
@@ -1317,7 +1326,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 
 				if (token.IsEndOfDocument) {
 					// Ignore the rest of the file
-					return;
+					break;
 				}
 
 				switch (token.Key) {
@@ -1480,6 +1489,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 				}
 			}
 		}
+		tokenStream.Dispose();
 
 		// Replace from the end so the earlier offsets stay valid
 		indentTokens.Reverse();
