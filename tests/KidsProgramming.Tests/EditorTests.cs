@@ -52,6 +52,13 @@ public class EditorTests {
 		Assert.Equal(new object[] { "3: A variable or parameter named 'total' could not be found" }, errors.ToArray());
 	}
 
+	[Theory]
+	[InlineData("Program T\nMethod Main()\n  var i As Int\n  i = total + 1\nEnd Method\nFoo\nBar\nEnd Program\n", "3: A variable or parameter named 'total' could not be found|5: Unexpected identifier")]
+	[InlineData("Program T\nStructure P\n  // the place\n  X As Int\nEnd Structure\nEnd Program\n", "")]
+	public void CheckStopsAtTheLimitAndPassesComments(string program, string expected) {
+		Assert.Equal(expected, String.Join("|", (string[])Check(program).ToArray(typeof(string))));
+	}
+
 	[Fact]
 	public void StructureAfterGlobalIsReportedAtItsLine() {
 		ArrayList errors = Check("Program T\nvar g As Int\nStructure P\n  X As Int\nEnd Structure\nEnd Program\n");

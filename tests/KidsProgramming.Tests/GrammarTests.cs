@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.CodeDom;
 using System.CodeDom.Compiler;
 using System.IO;
@@ -232,6 +233,7 @@ End Program";
 	[InlineData("  Var i As Int\r\n  For i = 1 To 10 Step i * 2\r\n    PrintLine(i)\r\n  End For", "for(i=1;((((i*2)>=0)&&(i<=10))||(((i*2)<0)&&(i>=10)));i=(i+(i*2))){PrintLine(i);}")]
 	[InlineData("  Var x As Int\r\n  Select x\r\n    Case 1\r\n      x = 2\r\n    End Case\r\n    Case Else\r\n      x = 3\r\n    End Case\r\n  End Select", "if((x==1)){x=2;}else{x=3;}")]
 	[InlineData("again:\r\n  Goto again", "again:gotoagain;")]
+	[InlineData("  Var d As Decimal = 1.5\r\n  d = d * 2.25", "doubled=1.5D;d=(d*2.25D);")]
 	public void StatementsBecomeTheirCode(string body, string expected) {
 		Assert.Contains(expected, Code(Program("", body)));
 	}
@@ -260,5 +262,36 @@ End Program";
 		Assert.Equal("2 0 2", reader.Position.Index + " " + reader.Position.Line + " " + reader.Position.Column);
 		reader.SkipPast("f");
 		Assert.Equal("7 2 1", reader.Position.Index + " " + reader.Position.Line + " " + reader.Position.Column);
+	}
+
+	[Fact]
+	public void ReaderRewindsToASavedPosition() {
+		SourceReader reader = new SourceReader("abc");
+		TextPosition start = reader.Position;
+		reader.ReadChar();
+		reader.ReadChar();
+		reader.Position = start;
+		Assert.Equal('a', reader.ReadChar());
+	}
+
+	[Fact]
+	public void GeneratorBuildsTheSameTreeTwice() {
+		SourceNode tree = new LalrParser(AppEnvironment.KIDSGrammar).Parse(Program("Var g As Int\r\n", "  Var x As Int\r\n  x = g"));
+		KplCodeGenerator generator = new KplCodeGenerator();
+		generator.Generate(tree);
+		Assert.Single(generator.Generate(tree).Namespaces);
+	}
+
+	[Fact]
+	public void EqualIntListsFindTheSameHashtableEntry() {
+		IntList first = new IntList();
+		IntList second = new IntList();
+		foreach (IntList list in new IntList[] { first, second }) {
+			list.Add(1);
+			list.Add(2);
+		}
+		Hashtable table = new Hashtable();
+		table[first] = "found";
+		Assert.Equal("found", table[second]);
 	}
 }
