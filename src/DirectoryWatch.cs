@@ -98,6 +98,7 @@ internal class DirectoryWatch: IDisposable {
 	}
 
 	public void Dispose() {
+		if(timer != null)timer.Dispose();
 		watchedFiles = null;
 		changedFiles = null;
 		watcher.EnableRaisingEvents = false;
@@ -134,8 +135,10 @@ internal class DirectoryWatch: IDisposable {
 	}
 	
 	private void OnWatcherRenamed(object sender, RenamedEventArgs e) {
-		// RenamedEventArgs derives from FileSystemEventArgs and its Name is the new name, so a
-		// rename is reported under the name the file ends up with.
+		// A rename is reported as a deletion under the name the file had, and, since
+		// RenamedEventArgs derives from FileSystemEventArgs and its Name is the new name, under the
+		// name the file ends up with.
+		this.OnWatcherChanged(sender, new FileSystemEventArgs(WatcherChangeTypes.Deleted, folderPath, e.OldName));
 		this.OnWatcherChanged(sender, (FileSystemEventArgs)e);
 	}
 	

@@ -58,6 +58,7 @@ internal class FileWatch: IDisposable {
 			// Decrements this file's count. Once the folder watcher has no names left it is
 			// dropped from the list, so a later FileWatch for that folder creates a new one.
 			watch.Release(fileName);
+			watch.RemoveChanged(new FileSystemEventHandler(this.OnWatchChanged));
 			
 			//Te mato se não há mais ninguém usando o provedor
 			if(watch.WatchedCount == 0)watches.Remove(watch);

@@ -53,10 +53,10 @@ class ProjectItem
     private ArrayList getIncludes()
     {
         // A matching line has optional non-word characters, then Include in any case, then a
-        // quoted name, then at least one non-word character before the line end (such as a
-        // carriage return). Because the text is trimmed, an Include on the very last line has
-        // nothing after its quote and is not found.
-        string pattern = @"^([\W]+)?Include([\W]+)?""(?<filename>.+)""[\W]+$";
+        // quoted name, then only non-word characters, if any, before the line end (such as a
+        // carriage return), so an Include on the very last line or before a bare line feed is
+        // found too.
+        string pattern = @"^([\W]+)?Include([\W]+)?""(?<filename>.+)""[\W]*$";
         ArrayList results = new ArrayList();
         RegexOptions options = RegexOptions.Multiline | RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture;
         Regex regex = new Regex(pattern, options);

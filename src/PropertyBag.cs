@@ -225,9 +225,8 @@ class PropertyBag : IProperties, IPersistable
     {
         StringBuilder sb = new StringBuilder();
         SerializeToString(sb);
-        // The bytes use the system's default ANSI code page, so characters that code page cannot
-        // represent are replaced.
-        MemoryStream ms = new MemoryStream(Encoding.Default.GetBytes(sb.ToString()));
+        // The bytes are UTF-8, as DeserializeFromStream reads them.
+        MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(sb.ToString()));
         return ms;
     }
     public virtual void SerializeToStream(Stream Target)
@@ -335,8 +334,8 @@ class PropertyBag : IProperties, IPersistable
             else
             {
                 // Converts the text back with the current culture, mirroring the culture-dependent
-                // ToString used when saving.
-                obj = Convert.ChangeType(obj, objType);
+                // ToString used when saving; an enum is parsed back from its name.
+                obj = objType.IsEnum ? Enum.Parse(objType, (string)obj) : Convert.ChangeType(obj, objType);
             }
             // Add throws ArgumentException when two elements share a name, so duplicate keys in
             // the input abort the load part way through.

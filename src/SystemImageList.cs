@@ -133,8 +133,8 @@ internal partial class SystemImageList : IDisposable {
 
 
   /// <summary>
-  /// Returns null when the call yields no handle; otherwise the Icon wraps the native handle
-  /// through Icon.FromHandle.
+  /// Returns null when the call yields no handle; otherwise the Icon is a copy of the native
+  /// icon, whose handle is then destroyed.
   /// </summary>
   public Icon GetIcon2(int i) {
     Icon ico = null;
@@ -148,7 +148,8 @@ internal partial class SystemImageList : IDisposable {
     }
 
     if (hIcon != IntPtr.Zero) {
-      ico = Icon.FromHandle(hIcon);
+      ico = (Icon)Icon.FromHandle(hIcon).Clone();
+      DestroyIcon(hIcon);
     }
 
     return ico;

@@ -150,4 +150,60 @@ public class MainWindowTests {
 			Assert.Equal(folder, AppEnvironment.WorkingDirectory);
 		}
 	}
+
+	[Fact]
+	public void SettingsReloadAnEnumValue() {
+		PropertyBag bag = new PropertyBag();
+		bag.SetProperty("Day", DayOfWeek.Friday);
+		PropertyBag loaded = new PropertyBag();
+		loaded.DeserializeFromString(bag.SerializeToString());
+		Assert.Equal(DayOfWeek.Friday, (DayOfWeek)loaded.GetProperty("Day", DayOfWeek.Monday));
+	}
+
+	[Fact]
+	public void SettingsStreamKeepsNonAsciiText() {
+		PropertyBag bag = new PropertyBag();
+		bag.SetProperty("Name", "Zo\u00eb \u65e5\u672c");
+		PropertyBag loaded = new PropertyBag();
+		loaded.DeserializeFromStream(bag.SerializeToStream());
+		Assert.Equal("Zo\u00eb \u65e5\u672c", loaded.GetProperty("Name"));
+	}
+
+	[Fact]
+	public void DisposedFileWatchNoLongerReports() {
+		string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+		string a = Path.Combine(folder, "a.kpl"), b = Path.Combine(folder, "b.kpl");
+		File.WriteAllText(a, "");
+		File.WriteAllText(b, "");
+		int disposedCalls = 0, calls = 0;
+		FileWatch other = new FileWatch(b);
+		FileWatch disposed = new FileWatch(a);
+		disposed.AddChanged(delegate { Interlocked.Increment(ref disposedCalls); });
+		disposed.Dispose();
+		FileWatch current = new FileWatch(a);
+		current.AddChanged(delegate { Interlocked.Increment(ref calls); });
+		File.WriteAllText(a, "changed");
+		PumpUntil(() => calls > 0);
+		current.Dispose();
+		other.Dispose();
+		Assert.True(calls > 0);
+		Assert.Equal(0, disposedCalls);
+	}
+
+	[Fact]
+	public void DisposedDirectoryWatchStopsItsTimer() {
+		string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+		DirectoryWatch watch = new DirectoryWatch(folder, 100);
+		FieldInfo timer = typeof(DirectoryWatch).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance);
+		File.WriteAllText(Path.Combine(folder, "a.kpl"), "x");
+		PumpUntil(() => timer.GetValue(watch) != null);
+		watch.Dispose();
+		Assert.False(((System.Timers.Timer)timer.GetValue(watch)).Enabled);
+	}
+
+	[Fact]
+	public void IncludesOnTheLastLineOrBeforeALineFeedAreFound() {
+		ProjectItem item = new ProjectItem("p.kpl", "// Include \"a.kpl\"\nProgram P\nEnd Program\n// Include \"b.kpl\"");
+		Assert.Equal(new object[] { "a.kpl", "b.kpl" }, item.Includes.ToArray());
+	}
 }
