@@ -45,6 +45,7 @@ internal class AppEnvironment {
       string s = Localizer.GetString("Error.GrammarNotFound", "Could not find the grammar file: {0}");
       MessageBox.Show(string.Format(s, path), Localizer.GetString("FatalErrorCaption", "KPL Fatal Error"));
       Application.Exit();
+      return;
     }
     try {
       grammar = new GrammarReader(path);

@@ -119,7 +119,8 @@ internal class ColorPickerButton : System.Windows.Forms.Button
         rect.Inflate(-4, -4);
         // The swatch is a square; at height 21 it is 13x13 at (4, 4).
         rect.Width = rect.Height;
-        g.FillRectangle(new System.Drawing.SolidBrush(color), rect);
+        using (System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(color))
+            g.FillRectangle(brush, rect);
         g.DrawRectangle(System.Drawing.SystemPens.ControlText, rect.Left, rect.Top, (rect.Width - 1), (rect.Height - 1));
         // Numeric R, G, B is the fallback; an empty color reads "Automatic", and a named color
         // shows its name.
@@ -133,6 +134,7 @@ internal class ColorPickerButton : System.Windows.Forms.Button
         // The caption starts 4 pixels right of the swatch; at width 100 it spans x 21 to 84.
         rect = new System.Drawing.Rectangle((rect.Right + 4), this.ClientRectangle.Top, (this.ClientRectangle.Width - rect.Right - 20), this.ClientRectangle.Height);
         g.DrawString(caption, this.Font, (this.Focused ? System.Drawing.SystemBrushes.HighlightText : System.Drawing.SystemBrushes.ControlText), rect, format);
+        format.Dispose();
 
     }
 

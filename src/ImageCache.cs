@@ -85,7 +85,7 @@ class ImageCache
 		{
 			// Read in a chunk at a time
 			byte[] buffer = new byte[4096];
-			// The reading ends at the first chunk shorter than the 4096-byte buffer.
+			// The reading ends when a read returns no bytes, at the end of the file.
 			int nRead;
 			do {
 				// Read our chunk
@@ -94,7 +94,7 @@ class ImageCache
 				// Write chunk to memory stream
 				ms.Write( buffer, 0, nRead );
 			}
-			while( nRead >= buffer.Length );
+			while( nRead > 0 );
 		}
 
 		// Return memory stream

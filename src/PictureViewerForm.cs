@@ -41,6 +41,10 @@ internal class PictureViewerForm : System.Windows.Forms.Form
         {
             components.Dispose();
         }
+        if( disposing && this.image != null )
+        {
+            this.image.Dispose();
+        }
         base.Dispose( disposing );
     }
 
@@ -138,10 +142,12 @@ internal class PictureViewerForm : System.Windows.Forms.Form
     {
         try
         {
-            PictureViewerForm viewer = new PictureViewerForm();
-            Localizer.LocalizeControls(viewer);
-            viewer.LoadPicture(fileName);
-            viewer.ShowDialog(owner);
+            using (PictureViewerForm viewer = new PictureViewerForm())
+            {
+                Localizer.LocalizeControls(viewer);
+                viewer.LoadPicture(fileName);
+                viewer.ShowDialog(owner);
+            }
         }
         catch (Exception)
         {
@@ -188,12 +194,16 @@ internal class PictureViewerForm : System.Windows.Forms.Form
     {
         try
         {
-            string format = Localizer.GetString(this.Name + "lblFrameNumber.Text", "Frame {0} of {1}");
+            string format = Localizer.GetString(this.Name + ".lblFrameNumber.Text", "Frame {0} of {1}");
             this.lblFrameNumber.Text = String.Format(format, frame + 1, this.frameCount);
             this.currentFrame = frame;
             this.image.SelectActiveFrame(this.frameDimension, this.currentFrame);
-            // The selected frame is copied into a new bitmap, so the box keeps showing that frame.
+            // The selected frame is copied into a new bitmap, so the box keeps showing that frame;
+            // the copy of the frame shown before is released.
+            Image shown = this.picture.Image;
             this.picture.Image = new Bitmap(this.image);
+            if (shown != null)
+                shown.Dispose();
         }
         catch (Exception)
         {

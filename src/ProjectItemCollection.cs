@@ -77,11 +77,10 @@ class ProjectItemCollection : ICollection
 
     internal void RemoveAt(int index)
     {
-        // Removal goes through Remove, which takes out the first occurrence of that object; if the
-        // same object was also added at an earlier position, that earlier entry is the one
-        // removed.
-        object value = list[index];
-        Remove((ProjectItem)value);
+        // Removes the entry at index itself, even when the same object was also added at an
+        // earlier position.
+        Updated();
+        list.RemoveAt(index);
     }
 
     internal void Insert(int index, ProjectItem value)

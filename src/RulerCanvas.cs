@@ -198,7 +198,8 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 		HRuler.Image = new Bitmap(HRuler.Width,HRuler.Height);
 		Graphics g = Graphics.FromImage(HRuler.Image);
 		//first make the whole picture white
-		Pen p = new Pen(new SolidBrush(Color.Black),1);
+		SolidBrush b = new SolidBrush(Color.Black);
+		Pen p = new Pen(b,1);
 		g.Clear(Color.FromArgb(250,250,250));
 		//then draw the tics
 		for(int i=0; i<HRuler.Width; i++)
@@ -206,6 +207,9 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 				g.DrawLine(p, i, 0, i, HRuler.Height);
 			else if(i%10 == 0)
 				g.DrawLine(p, i, HRuler.Height-2, i, HRuler.Height/2-1);
+		p.Dispose();
+		b.Dispose();
+		g.Dispose();
 	}
 
 	/// <summary>
@@ -217,7 +221,8 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 		VRuler.Image = new Bitmap(VRuler.Width,VRuler.Height);
 		Graphics g = Graphics.FromImage(VRuler.Image);
 		//first make the whole picture white
-		Pen p = new Pen(new SolidBrush(Color.Black),1);
+		SolidBrush b = new SolidBrush(Color.Black);
+		Pen p = new Pen(b,1);
 		g.Clear(Color.FromArgb(250,250,250));
 		//then draw the tics
 		for(int i=0; i<VRuler.Height; i++)
@@ -225,6 +230,9 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 				g.DrawLine(p, 0, i, VRuler.Width, i);
 			else if(i%10 == 0)
 				g.DrawLine(p, VRuler.Width-2, i, VRuler.Width/2-1, i);
+		p.Dispose();
+		b.Dispose();
+		g.Dispose();
 	}
 	#endregion
 	#region "Function Calls"

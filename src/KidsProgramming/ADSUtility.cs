@@ -80,7 +80,11 @@ namespace KidsProgramming
                     0,																	 /*no flags or attributes*/
                     IntPtr.Zero);
             }
-
+            // CreateFile gives INVALID_HANDLE_VALUE on failure; its Win32 error is reported.
+            if (hFile == new IntPtr(-1))
+            {
+                throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+            }
 
             // The FileStream takes over the raw handle and closes it when the stream is disposed.
             FileStream fsTemp = new FileStream(hFile, Access);
