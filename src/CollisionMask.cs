@@ -56,6 +56,7 @@ internal class CollisionMask: IDisposable {
 		Matrix m = new Matrix();
 		m.Translate(-sprite.Bounds.X, -sprite.Bounds.Y);
 		graphics.Transform = m;
+		m.Dispose();
 
 		//Paint sprite
 		sprite.Draw(graphics);

@@ -37,8 +37,8 @@ partial class GraphicsPanel: UserControl
 
 	/// <summary>
 	/// Rectangles in device coordinates that still have to reach the window. It is also the lock
-	/// object for MarkFullyDirty, HasDirtyRegions and RenderDirtyRegions, and it is emptied after
-	/// each render.
+	/// object for MarkFullyDirty, HasDirtyRegions, InvalidateRegion and RenderDirtyRegions, and it
+	/// is emptied after each render.
 	/// </summary>
 	public IRectangleCollection DirtyRegions;
 
@@ -120,13 +120,10 @@ partial class GraphicsPanel: UserControl
 		// Repeats one tile of the cached image across the destination. The tile starts at sheetX,
 		// sheetY and is clipped to the image and to the destination size. Example: a 100x80 image
 		// with sheetX=60, sheetY=0, W=H=50 gives a 40x50 tile, so columns are blitted at X and
-		// X+40.
+		// X+40, the second cut to the last 10 pixels of the destination.
 		Bitmap image = ImageCache.LoadBitmap( png );
 		if(image == null)
 			return;
-
-		// GetHbitmap creates a separate GDI bitmap, which is deleted after the blits.
-		IntPtr ipHbitmap = image.GetHbitmap();
 
 		Rectangle rectDest = new Rectangle( X, Y, W, H );
 		Rectangle rectSource = new Rectangle( 0, 0, image.Width, image.Height );
@@ -143,6 +140,9 @@ partial class GraphicsPanel: UserControl
 		if(srcRect.IsEmpty)
 			return;
 
+		// GetHbitmap creates a separate GDI bitmap, which is deleted after the blits.
+		IntPtr ipHbitmap = image.GetHbitmap();
+
 		// The image is selected into a memory DC compatible with the off-screen one so BitBlt can
 		// read from it. The old selection is restored before the DC is deleted.
 		IntPtr hbmMem = NativeMethods.CreateCompatibleDC( grfxOffHdc );
@@ -152,7 +152,7 @@ partial class GraphicsPanel: UserControl
 		{
 			for ( int x = X; x < X + W; x += srcRect.Width)
 			{
-				NativeMethods.BitBlt(grfxOffHdc, x, y, srcRect.Width, srcRect.Height, hbmMem, srcRect.X, srcRect.Y, SRCCOPY);
+				NativeMethods.BitBlt(grfxOffHdc, x, y, Math.Min(srcRect.Width, X + W - x), Math.Min(srcRect.Height, Y + H - y), hbmMem, srcRect.X, srcRect.Y, SRCCOPY);
 			}
 		}
 		NativeMethods.SelectObject(hbmMem, hOld);
@@ -240,7 +240,8 @@ partial class GraphicsPanel: UserControl
 
 	public void FillBufferRectangle( int x, int y, int width, int height, Color fillColor )
 	{
-		grfxOff.FillRectangle( new SolidBrush( fillColor ), x, y, width, height );
+		using( SolidBrush fill = new SolidBrush( fillColor ) )
+			grfxOff.FillRectangle( fill, x, y, width, height );
 
 		InvalidateRegion( new Rectangle( x, y, width, height ) );
 	}
@@ -573,8 +574,9 @@ partial class GraphicsPanel: UserControl
 
 	public void SetFont(string desiredFontFamily, int desiredFontSize, bool desiredFontBold, bool desiredFontItalics, bool desiredFontUnderline)
 	{
-		// The old font is released before the new one is built.
-		this.font.Dispose();
+		// The old font is released after the new one is built, so a font that cannot be built
+		// leaves the old one in use.
+		Font oldFont = this.font;
 
 		// The style flags combine with OR; when none is requested the value stays Regular.
 		FontStyle newfs = 0;
@@ -589,6 +591,7 @@ partial class GraphicsPanel: UserControl
 			newfs |= FontStyle.Underline;
 
 		this.font = new Font( desiredFontFamily, desiredFontSize, newfs );
+		oldFont.Dispose();
 	}
 
 	public void DrawText(string text, int x, int y, int width, int height)
@@ -782,9 +785,12 @@ partial class GraphicsPanel: UserControl
 	public void SetPenColor(Color color)
 	{
 		// The brush also fills shapes and draws text, so one color applies to all three. The pen's
-		// width carries over to the new pen.
+		// width carries over to the new pen, and the old pen and brush are released.
+		this.brush.Dispose();
 		this.brush = new SolidBrush( color );
-		this.pen = new Pen( brush, this.pen.Width );
+		Pen oldPen = this.pen;
+		this.pen = new Pen( brush, oldPen.Width );
+		oldPen.Dispose();
 	}
 	
 	//
@@ -925,6 +931,7 @@ partial class GraphicsPanel: UserControl
 		grfxOffHdc = NativeMethods.CreateCompatibleDC(hdcScreen);
 		hbmpOff = bmp.GetHbitmap();
 		hbmpOffOld = NativeMethods.SelectObject(grfxOffHdc, hbmpOff );
+		bmp.Dispose();
 		grfxOff = Graphics.FromHdc( grfxOffHdc );
 		
 		// The drawing starts white.
@@ -1154,7 +1161,7 @@ partial class GraphicsPanel: UserControl
 	internal void InvalidateRegion( Rectangle rcUpdate )
 	{
 		// Lock update queue thread
-		Monitor.Enter(this);
+		Monitor.Enter( DirtyRegions );
 		
 		int x, y;
 		
@@ -1180,7 +1187,7 @@ partial class GraphicsPanel: UserControl
 			// Unlock update queue thread
 		finally 
 		{
-			Monitor.Exit(this);
+			Monitor.Exit( DirtyRegions );
 		}
 	}
 
@@ -1291,7 +1298,7 @@ partial class GraphicsPanel: UserControl
 		{
 			while(this.Visible)
 			{
-				if(Monitor.Wait(this))
+				if(Monitor.TryEnter(this))
 				{
 					this.UpdateAllSprites();
 

@@ -58,7 +58,7 @@ internal class NativeMethods {
 	[DllImport("User32.dll", EntryPoint="BeginPaint")]
 	public static extern IntPtr BeginPaint(IntPtr hwnd, ref PaintStruct ps);
 	[DllImport("user32.dll", EntryPoint="ReleaseDC")]
-	public static extern IntPtr ReleaseDC(IntPtr hwnd);
+	public static extern int ReleaseDC(IntPtr hwnd, IntPtr hdc);
 	[DllImport("user32.dll", EntryPoint="GetWindowDC")]
 	public static extern IntPtr GetWindowDC(IntPtr hwnd);
 	/// <summary>

@@ -99,6 +99,7 @@ internal class Sprite: IDisposable, IComparable {
 			scale = value;
 			// A fresh ImageAttributes drops any earlier matrix, so returning to 1.0 draws with no
 			// color adjustment.
+			attributes.Dispose();
 			attributes = new ImageAttributes();
 			if(value != 1.0f) {
 				ColorMatrix matrix = new ColorMatrix();
@@ -125,28 +126,28 @@ internal class Sprite: IDisposable, IComparable {
 	public int FrameCount { get { return frameCount; } }
 
 	public int CurrentFrame {
-		get { return currentFrame; }
+		get { return currentFrame + 1; }
 		set {
 			//Changes the active frame of the sprite
-			try {
-				string message;
-				if(value < 1 || value > frameCount) {
-					message = Localizer.GetString("Error.InvalidFrameNumber", "Invalid frame number: Image {0} contains {1} frames.");
-					throw new Exception(string.Format(message, Name, frameCount));
-				}
-				// The property is 1-based while the image frame index is 0-based, so setting 3
-				// selects frame index 2.
-				currentFrame = value - 1;
-				Picture.SelectActiveFrame(frameDimension, currentFrame);
-				mask.Valid = true;
-				this.Invalidate(new Rectangle[1] {Bounds});
-			} catch(Exception) { }
+			string message;
+			if(value < 1 || value > frameCount) {
+				message = Localizer.GetString("Error.InvalidFrameNumber", "Invalid frame number: Image {0} contains {1} frames.");
+				throw new Exception(string.Format(message, Name, frameCount));
+			}
+			// The property is 1-based while the image frame index is 0-based, so setting 3
+			// selects frame index 2, and reading gives 3 back.
+			currentFrame = value - 1;
+			Picture.SelectActiveFrame(frameDimension, currentFrame);
+			mask.Valid = true;
+			this.Invalidate(new Rectangle[1] {Bounds});
 		}
 	}
 
 	public void Clear(Color color) {
 		//Paints the sprite image with a specified color
 		using(Graphics graphics = Graphics.FromImage(Picture))graphics.Clear(color);
+		mask.Valid = true;
+		this.Invalidate(new Rectangle[1] {Bounds});
 	}
 
 	public bool ContainsPoint(int pointX, int pointY) {
@@ -274,6 +275,7 @@ internal class Sprite: IDisposable, IComparable {
 		
 		//Apply matrix to the points of the sprite
 		matrix.TransformPoints(src);
+		matrix.Dispose();
 		
 		//Determine the update rectangle
 		Rectangle r = Bounds;
@@ -322,15 +324,16 @@ internal class Sprite: IDisposable, IComparable {
 		//Starts the sprite animation. 
 		//loop: when true, the animation is repeated when it is completed
 		//frames: an int array representing a timeline for the animation
-		loopAnimation = loop;
-		// An empty timeline turns animation off.
-		animated = frames.Length > 0;
 		if(frames.Length > frameCount) {
 			//Throw an error if this sprite has too many frames
 			string message = Localizer.GetString("Error.SetAnimationTimeline", "You cannot send a timeline with {0} frames when the image only has {1} frames.");
-			// This check runs after loopAnimation and animated have already been assigned.
+			// This check runs before anything is assigned, so a refused timeline leaves the old
+			// animation as it was.
 			throw new System.Exception(string.Format(message, frames.Length, frameCount));
 		}
+		loopAnimation = loop;
+		// An empty timeline turns animation off.
+		animated = frames.Length > 0;
 		timeline = frames;
 		// Goes through the CurrentFrame setter, so the first image frame is selected and the mask
 		// and area are refreshed.
@@ -344,8 +347,9 @@ internal class Sprite: IDisposable, IComparable {
 		//Cycle the sprite frames
 		//Exit if there is not enough time to change frames.
 		int elapsed = System.Environment.TickCount - this.lastFrameTick;
-		// Nothing happens until the current frame has been shown for its timeline duration.
-		if(elapsed < timeline[currentFrame])return;
+		// Nothing happens until the current frame has been shown for its timeline duration. A
+		// frame past the end of the timeline is due at once.
+		if(currentFrame < timeline.Length && elapsed < timeline[currentFrame])return;
 		this.lastFrameTick = Environment.TickCount;
 
 		//Change active frame
@@ -373,7 +377,7 @@ internal class Sprite: IDisposable, IComparable {
 			int elapsed = System.Environment.TickCount - this.lastFrameTick;
 			// Only requests the repaint. The frame itself advances in Draw through NextFrame,
 			// which repeats the same time check.
-			if(elapsed >= timeline[currentFrame])
+			if(currentFrame >= timeline.Length || elapsed >= timeline[currentFrame])
 			{
 				this.Invalidate(new Rectangle[1] {Bounds}); //Repaint self
 				return true;
@@ -429,6 +433,7 @@ internal class Sprite: IDisposable, IComparable {
 		frameDimension = null;
 		timeline = null;
 		if(mask != null) { mask.Dispose(); mask = null; }
+		if(attributes != null) { attributes.Dispose(); attributes = null; }
 		if(Picture != null){ Picture.Dispose(); Picture = null; }
 		
 	}

@@ -82,10 +82,9 @@ internal class SpriteCollection: ICollection {
 
 	public virtual void RemoveAt(int index) {
 		//Removes an sprite from the collection
-		object item = items[index];
-		// Goes through Remove, so it drops the first occurrence of that sprite. That is the entry
-		// at index only if the sprite is not listed earlier too.
-		this.Remove((Sprite)item);
+		this.IncrementVersion();
+		// Drops the entry at index itself, even where the same sprite is listed earlier too.
+		items.RemoveAt(index);
 	}
 	public virtual void Insert(int index, Sprite value) {
 		//Insert an sprite in the specified position

@@ -1060,7 +1060,9 @@ namespace KidsProgramming
 		[ShellMethod("")]
 		public void TileBitmap(string Filename, int X, int Y, int Width, int Height, int SourceX, int SourceY)
 		{
-			this.canvas1.Surface.DrawImageTiled(Filename, X, Y, Width, Height, SourceX, SourceY);
+			// The name is looked up like a sprite's picture, so a bare name is found in the media
+			// folders.
+			this.canvas1.Surface.DrawImageTiled(AppEnvironment.ResolveFilePath( Filename ), X, Y, Width, Height, SourceX, SourceY);
 
             this.YieldProcessing();
 		}
@@ -1982,8 +1984,10 @@ namespace KidsProgramming
 
                 sh.Owner = Parent;
                 // ShowDialog blocks until the window closes. The program itself starts from
-                // Shell_Activated and runs inside this modal loop.
+                // Shell_Activated and runs inside this modal loop. A closed modal window is not
+                // disposed by closing, so it is disposed here.
                 sh.ShowDialog( Parent );
+                sh.Dispose();
 
             }
             finally

@@ -87,7 +87,7 @@ int GetInputState(void)
 /* Window device contexts are not handed out: the window's Graphics is the way to draw on it. */
 void *GetDC(void *hwnd) { return NULL; }
 void *GetWindowDC(void *hwnd) { return NULL; }
-void *ReleaseDC(void *hwnd) { return NULL; }
+int ReleaseDC(void *hwnd, void *hdc) { return 0; }
 void *BeginPaint(void *hwnd, void *paint) { return NULL; }
 int EndPaint(void *hwnd, void *paint) { return 1; }
 

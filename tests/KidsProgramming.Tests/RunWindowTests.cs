@@ -120,6 +120,90 @@ public class RunWindowTests {
 		Assert.Equal(new Size(400, 300), canvas);
 	}
 
+	/// <summary>
+	/// A 40-wide tile over 50 pixels fills them and stops there.
+	/// </summary>
+	[Fact]
+	public void TilesStayInsideTheirArea() {
+		using (Bitmap tile = new Bitmap(40, 40)) {
+			using (Graphics graphics = Graphics.FromImage(tile)) {
+				graphics.Clear(Color.Blue);
+			}
+			Directory.CreateDirectory(AppEnvironment.ImagesDirectory);
+			tile.Save(Path.Combine(AppEnvironment.ImagesDirectory, "tile.png"), ImageFormat.Png);
+		}
+		int[] pixels = null;
+		Run("Method Main()\r\n  Color(Red)\r\n  Rectangle(100, 100, True)\r\n  TileBitmap(\"tile.png\", 0, 0, 50, 50, 0, 0)\r\nEnd Method\r\n", delegate(Shell shell) {
+			if (!Ended(shell)) {
+				return false;
+			}
+			Surface(shell).MarkFullyDirty();
+			pixels = new int[] { Pixel(shell, 45, 45), Pixel(shell, 55, 10), Pixel(shell, 10, 55) };
+			return true;
+		});
+		Assert.Equal(new int[] { Color.Blue.ToArgb(), Color.Red.ToArgb(), Color.Red.ToArgb() }, pixels);
+	}
+
+	/// <summary>
+	/// Shows a GraphicsPanel in a form for the drawing, then closes it.
+	/// </summary>
+	private static void Shown(Action<GraphicsPanel> drawing) {
+		using (Form form = new Form()) {
+			GraphicsPanel panel = new GraphicsPanel();
+			form.Controls.Add(panel);
+			form.Show();
+			Application.DoEvents();
+			drawing(panel);
+		}
+	}
+
+	/// <summary>
+	/// The panel's update thread brings a sprite's pending move up to date on its own.
+	/// </summary>
+	[Fact]
+	public void UpdateThreadAppliesPendingMoves() {
+		Shown(delegate(GraphicsPanel panel) {
+			Sprite sprite = new Sprite("s", 30, 20);
+			sprite.Sink = panel;
+			panel.Sprites.Add(sprite);
+			for (int i = 0; i < 100 && sprite.Bounds.X != 30; i++) {
+				System.Threading.Thread.Sleep(20);
+			}
+			Assert.Equal(new Point(30, 20), sprite.Bounds.Location);
+		});
+	}
+
+	/// <summary>
+	/// Rectangles queued from another thread while the panel renders neither break the render nor
+	/// the queueing.
+	/// </summary>
+	[Fact]
+	public void QueueingWhileRenderingIsSafe() {
+		Shown(delegate(GraphicsPanel panel) {
+			bool done = false;
+			Exception error = null;
+			System.Threading.Thread other = new System.Threading.Thread(delegate() {
+				try {
+					for (int i = 0; !done; i++) {
+						panel.InvalidateRegion(new Rectangle(i % 300 * 2, 0, 1, 1));
+					}
+				} catch (Exception e) {
+					error = e;
+				}
+			});
+			other.Start();
+			try {
+				for (int i = 0; i < 200; i++) {
+					panel.RenderDirtyRegions();
+				}
+			} finally {
+				done = true;
+				other.Join();
+			}
+			Assert.Null(error);
+		});
+	}
+
 	[Fact]
 	public void ConsoleEchoesTypedInputWithoutItsMarkup() {
 		string text = null;

@@ -55,6 +55,43 @@ public class SpriteTests {
 		}
 	}
 
+	/// <summary>
+	/// CurrentFrame reads back the number it was set to, and a frame past the end of a shorter
+	/// timeline is due at once, so a looping animation starts over.
+	/// </summary>
+	[Fact]
+	public void FramesReadBackAndOutrunTheTimeline() {
+		using (GraphicsPanel panel = new GraphicsPanel())
+		using (Bitmap canvas = new Bitmap(16, 16))
+		using (Graphics graphics = Graphics.FromImage(canvas)) {
+			Sprite sprite = new Sprite("g", Path.Combine(AppEnvironment.ImagesDirectory, "two.gif"));
+			sprite.Sink = panel;
+			sprite.CurrentFrame = 2;
+			sprite.CurrentFrame = sprite.CurrentFrame;
+			Assert.Equal(2, sprite.CurrentFrame);
+			sprite.SetAnimation(true, new int[] { 1000 });
+			sprite.CurrentFrame = 2;
+			Assert.True(sprite.UpdateAnimation());
+			sprite.Draw(graphics);
+			Assert.Equal(1, sprite.CurrentFrame);
+		}
+	}
+
+	/// <summary>
+	/// Clearing the picture after a hit test makes the next hit test see the new pixels.
+	/// </summary>
+	[Fact]
+	public void ClearedPictureIsWhatCollides() {
+		using (GraphicsPanel panel = new GraphicsPanel()) {
+			Sprite sprite = new Sprite("b", Path.Combine(AppEnvironment.ImagesDirectory, "ball.png"));
+			sprite.Sink = panel;
+			sprite.UpdateAnimation();
+			Assert.False(sprite.ContainsPoint(1, 1));
+			sprite.Clear(Color.Red);
+			Assert.True(sprite.ContainsPoint(1, 1));
+		}
+	}
+
 	[Fact]
 	public void CollisionsArePerPixel() {
 		string messages = RunWindowTests.Run("Method Main()\r\n  Var hits As String[]\r\n  LoadSprite(\"a\", \"ball.png\")\r\n  LoadSprite(\"b\", \"ball.png\")\r\n  ShowSprite(\"a\")\r\n  ShowSprite(\"b\")\r\n  MoveSpriteToPoint(\"b\", 36, 36)\r\n  Trace(SpritesIntersect(\"a\", \"b\") + \" \" + SpriteContainsPoint(\"a\", 1, 1) + \" \" + SpriteContainsPoint(\"a\", 20, 20))\r\n  MoveSpriteToPoint(\"b\", 20, 20)\r\n  hits = GetSpritesThatIntersectWith(\"a\")\r\n  Trace(SpritesIntersect(\"a\", \"b\") + \" \" + hits[1])\r\n  SetSpriteCanCollide(\"b\", False)\r\n  Trace(SpritesIntersect(\"a\", \"b\"))\r\nEnd Method\r\n", RunWindowTests.Ended);
