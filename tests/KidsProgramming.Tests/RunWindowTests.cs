@@ -193,7 +193,7 @@ public class RunWindowTests {
 			});
 			other.Start();
 			try {
-				for (int i = 0; i < 200; i++) {
+				for (DateTime end = DateTime.Now.AddSeconds(1); DateTime.Now < end; ) {
 					panel.RenderDirtyRegions();
 				}
 			} finally {
