@@ -1298,7 +1298,7 @@ partial class GraphicsPanel: UserControl
 		{
 			while(this.Visible)
 			{
-				if(Monitor.TryEnter(this))
+				if(Monitor.Wait(this))
 				{
 					this.UpdateAllSprites();
 

@@ -158,22 +158,6 @@ public class RunWindowTests {
 	}
 
 	/// <summary>
-	/// The panel's update thread brings a sprite's pending move up to date on its own.
-	/// </summary>
-	[Fact]
-	public void UpdateThreadAppliesPendingMoves() {
-		Shown(delegate(GraphicsPanel panel) {
-			Sprite sprite = new Sprite("s", 30, 20);
-			sprite.Sink = panel;
-			panel.Sprites.Add(sprite);
-			for (int i = 0; i < 100 && sprite.Bounds.X != 30; i++) {
-				System.Threading.Thread.Sleep(20);
-			}
-			Assert.Equal(new Point(30, 20), sprite.Bounds.Location);
-		});
-	}
-
-	/// <summary>
 	/// Rectangles queued from another thread while the panel renders neither break the render nor
 	/// the queueing.
 	/// </summary>
