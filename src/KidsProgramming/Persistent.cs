@@ -3,9 +3,9 @@
  * tag followed by its data. Every write opens a short-lived BinaryWriter and every read a
  * BinaryReader over one shared stream, both using UTF-16 for strings and both left open so the
  * stream outlives them. Arrays and structures are written recursively: a tag (for an array, also
- * the element tag), then a count, then each element or field with its own tag. A file is opened for either reading
- * or writing, and disposing a file opened for writing appends an end-of-file tag before closing
- * it.
+ * the element tag), then a count, then each element or field with its own tag. A file is opened
+ * for either reading or writing, and disposing a file opened for writing appends an end-of-file
+ * tag before closing it.
  */
 using System;
 using System.IO;
