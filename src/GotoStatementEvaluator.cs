@@ -18,7 +18,7 @@ internal class GotoException : Exception
 	}
 }
 
-internal class GotoStatementEvaluator : KidsProgramming.IStatementEvaluator
+internal class GotoStatementEvaluator : IStatementEvaluator
 {
 	public void Evaluate(Interpreter2 Interpreter, CodeStatement Statement)
 	{
@@ -26,7 +26,7 @@ internal class GotoStatementEvaluator : KidsProgramming.IStatementEvaluator
 	}
 }
 
-internal class LabeledStatementEvaluator : KidsProgramming.IStatementEvaluator
+internal class LabeledStatementEvaluator : IStatementEvaluator
 {
 	public void Evaluate(Interpreter2 Interpreter, CodeStatement Statement)
 	{

@@ -287,7 +287,7 @@ internal class Interpreter2 : IDisposable
 			this.EvaluateExpression(((CodeExpressionStatement)statement).Expression);
 			return;
 		}
-		KidsProgramming.IStatementEvaluator evaluator = (KidsProgramming.IStatementEvaluator)this.evaluators[statement.GetType()];
+		IStatementEvaluator evaluator = (IStatementEvaluator)this.evaluators[statement.GetType()];
 		if (evaluator == null)
 		{
 			throw new System.Exception(string.Format(Localizer.GetString("Error.EvaluatorNotDefined", "There is no statement evaluator defined for {0}"), statement.GetType().ToString()));
