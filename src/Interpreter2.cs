@@ -54,11 +54,7 @@ internal class Interpreter2 : IDisposable
 	}
 	public Interpreter2(CodeTypeDeclaration Program, object RuntimeShell)
 	{
-		string[] array = new string[]
-		{
-			"System.Windows.Forms.dll"
-		};
-		this.dynamicShell = DynamicObjectFactory.Create(RuntimeShell.GetType(), array);
+		this.dynamicShell = DynamicObjectFactory.Create(RuntimeShell.GetType(), "System.Windows.Forms.dll");
 		this.program = Program;
 		this.callStack = new Stack();
 		this.currentScope = null;
@@ -160,9 +156,9 @@ internal class Interpreter2 : IDisposable
 		codeMethodInvokeExpression.Method.MethodName = methodName;
 		if (arguments != null && arguments.Count > 0)
 		{
-			foreach (object current in arguments)
+			foreach (object argument in arguments)
 			{
-				codeMethodInvokeExpression.Parameters.Add(new CodePrimitiveExpression(current));
+				codeMethodInvokeExpression.Parameters.Add(new CodePrimitiveExpression(argument));
 			}
 		}
 		this.EvaluateExpression(codeMethodInvokeExpression);
@@ -217,8 +213,8 @@ internal class Interpreter2 : IDisposable
 		}
 		if (variable == null)
 		{
-			string text = Localizer.GetString("Error.RuntimeVariableNotFound", "Variable {0} was not found in the current call stack");
-			throw new System.Exception(string.Format(text, name));
+			string message = Localizer.GetString("Error.RuntimeVariableNotFound", "Variable {0} was not found in the current call stack");
+			throw new System.Exception(string.Format(message, name));
 		}
 		return variable;
 	}
@@ -319,15 +315,15 @@ internal class Interpreter2 : IDisposable
 			Array array = (Array)this.EvaluateExpression(codeArrayIndexerExpression.TargetObject);
 			// The index value must be a boxed int; a double such as 2.0 fails the cast with an
 			// InvalidCastException.
-			int num = (int)this.EvaluateExpression(codeArrayIndexerExpression.Indices[0]);
+			int index = (int)this.EvaluateExpression(codeArrayIndexerExpression.Indices[0]);
 			// Only indices from 1 to array.Length pass, and they are given to GetValue as they
 			// are. The error message shows the array's actual lower and upper bounds.
-			if (num < 1 || num > array.Length)
+			if (index < 1 || index > array.Length)
 			{
-				string text = Localizer.GetString("Error.InvalidIndex", "Index {0} is outside the bounds of the array ({1} to {2})");
-				throw new System.IndexOutOfRangeException(string.Format(text, num, array.GetLowerBound(0), array.GetUpperBound(0)));
+				string message = Localizer.GetString("Error.InvalidIndex", "Index {0} is outside the bounds of the array ({1} to {2})");
+				throw new System.IndexOutOfRangeException(string.Format(message, index, array.GetLowerBound(0), array.GetUpperBound(0)));
 			}
-			return array.GetValue(num);
+			return array.GetValue(index);
 		}
 		else
 		{
@@ -391,10 +387,9 @@ internal class Interpreter2 : IDisposable
 		// inherited or not, becomes callable by name; two such overloads with the same name make
 		// Hashtable.Add throw.
 		MethodInfo[] methods = this.runtimeShell.GetType().GetMethods();
-		MethodInfo[] array = methods;
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < methods.Length; i++)
 		{
-			MethodInfo methodInfo = array[i];
+			MethodInfo methodInfo = methods[i];
 			object[] customAttributes = methodInfo.GetCustomAttributes(typeof(ShellMethodAttribute), true);
 			if (customAttributes != null && customAttributes.Length != 0)
 			{
