@@ -46,63 +46,63 @@ internal class ReflectedMethodEvaluator : IExpressionEvaluator
 		CodeMethodInvokeExpression codeMethodInvokeExpression = (CodeMethodInvokeExpression) Expression;
 		string methodName = codeMethodInvokeExpression.Method.MethodName;
 		IDynamicMethod method = Interpreter.DynamicShell.GetMethod(methodName);
-		System.Reflection.ParameterInfo[] array = (System.Reflection.ParameterInfo[])this.parameterCache[methodName];
-		if (array == null)
+		System.Reflection.ParameterInfo[] parameters = (System.Reflection.ParameterInfo[])this.parameterCache[methodName];
+		if (parameters == null)
 		{
 			// Type.GetMethod looks up by name alone and finds public methods only.
-			System.Reflection.MethodInfo method2 = Interpreter.RuntimeShell.GetType().GetMethod(methodName);
-			array = method2.GetParameters();
-			this.parameterCache.Add(methodName, array);
+			System.Reflection.MethodInfo methodInfo = Interpreter.RuntimeShell.GetType().GetMethod(methodName);
+			parameters = methodInfo.GetParameters();
+			this.parameterCache.Add(methodName, parameters);
 		}
-		object[] array2 = new object[array.Length];
+		object[] arguments = new object[parameters.Length];
 		// Arguments are read by the declared parameter count. Extra arguments in the call are
 		// never evaluated.
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < parameters.Length; i++)
 		{
-			object obj = Interpreter.EvaluateExpression(codeMethodInvokeExpression.Parameters[i]);
-			Type parameterType = array[i].ParameterType;
-			Type type = obj.GetType();
+			object argument = Interpreter.EvaluateExpression(codeMethodInvokeExpression.Parameters[i]);
+			Type parameterType = parameters[i].ParameterType;
+			Type argumentType = argument.GetType();
 			// A value is converted only when its type is not already assignable to the parameter.
 			// So "12" passed to an int parameter becomes 12, and 5 passed to a string parameter
 			// becomes "5".
-			if (!parameterType.IsAssignableFrom(type))
+			if (!parameterType.IsAssignableFrom(argumentType))
 			{
 				if (parameterType == typeof(decimal))
 				{
-					obj = this.ToDecimal(obj);
+					argument = this.ToDecimal(argument);
 				}
 				else if (parameterType == typeof(int))
 				{
-					obj = this.ToInt(obj);
+					argument = this.ToInt(argument);
 				}
 				else if (parameterType == typeof(string))
 				{
-					obj = obj.ToString();
+					argument = argument.ToString();
 				}
 				else if (parameterType == typeof(float))
 				{
-					obj = Convert.ToSingle(obj);
+					argument = Convert.ToSingle(argument);
 				}
 				else if (parameterType == typeof(double))
 				{
-					obj = Convert.ToDouble(obj);
+					argument = Convert.ToDouble(argument);
 				}
 				else
 				{
-					string text = Localizer.GetString("Error.TypeMismatch", "Argument type mismatch: Cannot convert the value passed for parameter '{0}' to the correct type");
-					throw new System.Exception(string.Format(text, array[i].Name));
+					string message = Localizer.GetString("Error.TypeMismatch", "Argument type mismatch: Cannot convert the value passed for parameter '{0}' to the correct type");
+					throw new System.Exception(string.Format(message, parameters[i].Name));
 				}
 			}
-			array2[i] = obj;
+			arguments[i] = argument;
 		}
 		// The call is the current node while the shell method runs, so Trace and an error raised
 		// inside it name the line of the call, not the last part of its arguments.
 		Interpreter.SetCurrentNode(Expression);
-		object result = method.Invoke(Interpreter.RuntimeShell, array2);
+		object result = method.Invoke(Interpreter.RuntimeShell, arguments);
 		// Clears the argument array after the call, so it no longer refers to the argument values.
-		for (int j = 0; j < array.Length; j++)
+		for (int j = 0; j < parameters.Length; j++)
 		{
-			array2[j] = null;
+			arguments[j] = null;
 		}
 		return result;
 	}
