@@ -13,7 +13,7 @@ internal class BinaryOperatorEvaluator : IExpressionEvaluator
 {
 	private bool IsFloatingPoint(object value)
 	{
-		return value is decimal || value is float || value is double || value is double;
+		return value is decimal || value is float || value is double;
 	}
 	/// <summary>
 	/// Dispatches on the operator. Comparisons and arithmetic fall through to the final error when
@@ -30,167 +30,167 @@ internal class BinaryOperatorEvaluator : IExpressionEvaluator
 		{
 			return this.EvaluateOr(Interpreter, codeBinaryOperatorExpression);
 		}
-		object obj = Interpreter.EvaluateExpression(codeBinaryOperatorExpression.Left);
-		object obj2 = Interpreter.EvaluateExpression(codeBinaryOperatorExpression.Right);
+		object left = Interpreter.EvaluateExpression(codeBinaryOperatorExpression.Left);
+		object right = Interpreter.EvaluateExpression(codeBinaryOperatorExpression.Right);
 		switch (codeBinaryOperatorExpression.Operator)
 		{
 		case CodeBinaryOperatorType.GreaterThan:
 			// When either side is a string, both are compared as text, ignoring case. So "abc" >
 			// "ABD" is false, and the number 3 compared with "3" compares "3" with "3".
-			if (obj is string || obj2 is string)
+			if (left is string || right is string)
 			{
-				return new System.Collections.CaseInsensitiveComparer().Compare(obj.ToString(), obj2.ToString()) > 0;
+				return new System.Collections.CaseInsensitiveComparer().Compare(left.ToString(), right.ToString()) > 0;
 			}
-			if (this.IsFloatingPoint(obj) || this.IsFloatingPoint(obj2))
+			if (this.IsFloatingPoint(left) || this.IsFloatingPoint(right))
 			{
-				return Convert.ToDouble(obj) > Convert.ToDouble(obj2);
+				return Convert.ToDouble(left) > Convert.ToDouble(right);
 			}
 			// When one side is an int, the other side goes through Convert.ToInt32. So 2 > true
 			// compares 2 with 1.
-			if (obj is int || obj2 is int)
+			if (left is int || right is int)
 			{
-				return Convert.ToInt32(obj) > Convert.ToInt32(obj2);
+				return Convert.ToInt32(left) > Convert.ToInt32(right);
 			}
 			break;
 		case CodeBinaryOperatorType.LessThan:
-			if (obj is string || obj2 is string)
+			if (left is string || right is string)
 			{
-				return new System.Collections.CaseInsensitiveComparer().Compare(obj.ToString(), obj2.ToString()) < 0;
+				return new System.Collections.CaseInsensitiveComparer().Compare(left.ToString(), right.ToString()) < 0;
 			}
-			if (this.IsFloatingPoint(obj) || this.IsFloatingPoint(obj2))
+			if (this.IsFloatingPoint(left) || this.IsFloatingPoint(right))
 			{
-				return Convert.ToDouble(obj) < Convert.ToDouble(obj2);
+				return Convert.ToDouble(left) < Convert.ToDouble(right);
 			}
-			if (obj is int || obj2 is int)
+			if (left is int || right is int)
 			{
-				return Convert.ToInt32(obj) < Convert.ToInt32(obj2);
+				return Convert.ToInt32(left) < Convert.ToInt32(right);
 			}
 			break;
 		case CodeBinaryOperatorType.GreaterThanOrEqual:
-			if (obj is string || obj2 is string)
+			if (left is string || right is string)
 			{
-				return new System.Collections.CaseInsensitiveComparer().Compare(obj.ToString(), obj2.ToString()) >= 0;
+				return new System.Collections.CaseInsensitiveComparer().Compare(left.ToString(), right.ToString()) >= 0;
 			}
-			if (this.IsFloatingPoint(obj) || this.IsFloatingPoint(obj2))
+			if (this.IsFloatingPoint(left) || this.IsFloatingPoint(right))
 			{
-				return Convert.ToDouble(obj) >= Convert.ToDouble(obj2);
+				return Convert.ToDouble(left) >= Convert.ToDouble(right);
 			}
-			if (obj is int || obj2 is int)
+			if (left is int || right is int)
 			{
-				return Convert.ToInt32(obj) >= Convert.ToInt32(obj2);
+				return Convert.ToInt32(left) >= Convert.ToInt32(right);
 			}
 			break;
 		case CodeBinaryOperatorType.LessThanOrEqual:
-			if (obj is string || obj2 is string)
+			if (left is string || right is string)
 			{
-				return new System.Collections.CaseInsensitiveComparer().Compare(obj.ToString(), obj2.ToString()) <= 0;
+				return new System.Collections.CaseInsensitiveComparer().Compare(left.ToString(), right.ToString()) <= 0;
 			}
-			if (this.IsFloatingPoint(obj) || this.IsFloatingPoint(obj2))
+			if (this.IsFloatingPoint(left) || this.IsFloatingPoint(right))
 			{
-				return Convert.ToDouble(obj) <= Convert.ToDouble(obj2);
+				return Convert.ToDouble(left) <= Convert.ToDouble(right);
 			}
-			if (obj is int || obj2 is int)
+			if (left is int || right is int)
 			{
-				return Convert.ToInt32(obj) <= Convert.ToInt32(obj2);
+				return Convert.ToInt32(left) <= Convert.ToInt32(right);
 			}
 			break;
 		case CodeBinaryOperatorType.Multiply:
-			if (this.IsFloatingPoint(obj) || this.IsFloatingPoint(obj2))
+			if (this.IsFloatingPoint(left) || this.IsFloatingPoint(right))
 			{
-				return Convert.ToDouble(obj) * Convert.ToDouble(obj2);
+				return Convert.ToDouble(left) * Convert.ToDouble(right);
 			}
 			// A non-floating side is converted with Convert.ToInt32 even when it is a numeric
 			// string: "5" * 2 gives 10, because Multiply has no string rule.
-			if (obj is int || obj2 is int)
+			if (left is int || right is int)
 			{
-				return Convert.ToInt32(obj) * Convert.ToInt32(obj2);
+				return Convert.ToInt32(left) * Convert.ToInt32(right);
 			}
 			break;
 		case CodeBinaryOperatorType.Modulus:
-			if (this.IsFloatingPoint(obj) || this.IsFloatingPoint(obj2))
+			if (this.IsFloatingPoint(left) || this.IsFloatingPoint(right))
 			{
-				return Convert.ToDouble(obj) % Convert.ToDouble(obj2);
+				return Convert.ToDouble(left) % Convert.ToDouble(right);
 			}
-			if (obj is int || obj2 is int)
+			if (left is int || right is int)
 			{
-				return Convert.ToInt32(obj) % Convert.ToInt32(obj2);
+				return Convert.ToInt32(left) % Convert.ToInt32(right);
 			}
 			break;
 		case CodeBinaryOperatorType.Divide:
-			if (this.IsFloatingPoint(obj) || this.IsFloatingPoint(obj2))
+			if (this.IsFloatingPoint(left) || this.IsFloatingPoint(right))
 			{
-				return Convert.ToDouble(obj) / Convert.ToDouble(obj2);
+				return Convert.ToDouble(left) / Convert.ToDouble(right);
 			}
-			if (obj is int || obj2 is int)
+			if (left is int || right is int)
 			{
 				// Both sides are ints here, so this is integer division: 7 / 2 gives 3, while 7 /
 				// 2.0 gives 3.5 through the double branch.
-				return Convert.ToInt32(obj) / Convert.ToInt32(obj2);
+				return Convert.ToInt32(left) / Convert.ToInt32(right);
 			}
 			break;
 		case CodeBinaryOperatorType.Subtract:
-			if (this.IsFloatingPoint(obj) || this.IsFloatingPoint(obj2))
+			if (this.IsFloatingPoint(left) || this.IsFloatingPoint(right))
 			{
-				return Convert.ToDouble(obj) - Convert.ToDouble(obj2);
+				return Convert.ToDouble(left) - Convert.ToDouble(right);
 			}
-			if (obj is int || obj2 is int)
+			if (left is int || right is int)
 			{
-				return Convert.ToInt32(obj) - Convert.ToInt32(obj2);
+				return Convert.ToInt32(left) - Convert.ToInt32(right);
 			}
 			break;
 		case CodeBinaryOperatorType.Add:
 			// For Add, a string on either side means concatenation: "3" + 4 gives "34", not 7.
-			if (obj is string || obj2 is string)
+			if (left is string || right is string)
 			{
-				return obj.ToString() + obj2.ToString();
+				return left.ToString() + right.ToString();
 			}
-			if (this.IsFloatingPoint(obj) || this.IsFloatingPoint(obj2))
+			if (this.IsFloatingPoint(left) || this.IsFloatingPoint(right))
 			{
-				return Convert.ToDouble(obj) + Convert.ToDouble(obj2);
+				return Convert.ToDouble(left) + Convert.ToDouble(right);
 			}
-			if (obj is int || obj2 is int)
+			if (left is int || right is int)
 			{
-				return Convert.ToInt32(obj) + Convert.ToInt32(obj2);
+				return Convert.ToInt32(left) + Convert.ToInt32(right);
 			}
 			break;
 		case CodeBinaryOperatorType.IdentityInequality:
-			if (obj is string || obj2 is string)
+			if (left is string || right is string)
 			{
 				// String inequality ignores case, so "Red" <> "red" is false.
-				return new System.Collections.CaseInsensitiveComparer().Compare(obj2.ToString(), obj.ToString()) != 0;
+				return new System.Collections.CaseInsensitiveComparer().Compare(right.ToString(), left.ToString()) != 0;
 			}
 			// Numbers with a floating-point side compare as doubles, so int 1 equals 1.0; other
 			// values use object.Equals.
-			if (this.IsFloatingPoint(obj) || this.IsFloatingPoint(obj2))
+			if (this.IsFloatingPoint(left) || this.IsFloatingPoint(right))
 			{
-				return Convert.ToDouble(obj) != Convert.ToDouble(obj2);
+				return Convert.ToDouble(left) != Convert.ToDouble(right);
 			}
-			return !obj.Equals(obj2);
+			return !left.Equals(right);
 		case CodeBinaryOperatorType.IdentityEquality:
 		case CodeBinaryOperatorType.ValueEquality:
-			if (obj is string || obj2 is string)
+			if (left is string || right is string)
 			{
-				return new System.Collections.CaseInsensitiveComparer().Compare(obj2.ToString(), obj.ToString()) == 0;
+				return new System.Collections.CaseInsensitiveComparer().Compare(right.ToString(), left.ToString()) == 0;
 			}
-			if (this.IsFloatingPoint(obj) || this.IsFloatingPoint(obj2))
+			if (this.IsFloatingPoint(left) || this.IsFloatingPoint(right))
 			{
-				return Convert.ToDouble(obj) == Convert.ToDouble(obj2);
+				return Convert.ToDouble(left) == Convert.ToDouble(right);
 			}
-			return obj.Equals(obj2);
+			return left.Equals(right);
 		case CodeBinaryOperatorType.Assign:
 			// Both sides have already been evaluated. The result is just the right-hand value, and
 			// nothing is stored here.
-			return obj2;
+			return right;
 		default:
 		{
-			string text = Localizer.GetString("Error.InvalidBinaryOperator", "Unrecognized binary operator: {0}");
-			throw new System.Exception(string.Format(text, codeBinaryOperatorExpression.Operator.ToString()));
+			string message = Localizer.GetString("Error.InvalidBinaryOperator", "Unrecognized binary operator: {0}");
+			throw new System.Exception(string.Format(message, codeBinaryOperatorExpression.Operator.ToString()));
 		}
 		}
 		// Reached only through a break, meaning neither side matched any type rule for an
 		// arithmetic or comparison operator.
-		string text2 = Localizer.GetString("Error.BinaryOperatorUnhandledType", "Binary operator {0} is not defined for type {1}");
-		throw new System.Exception(string.Format(text2, codeBinaryOperatorExpression.Operator.ToString(), obj.GetType().ToString()));
+		string typeMessage = Localizer.GetString("Error.BinaryOperatorUnhandledType", "Binary operator {0} is not defined for type {1}");
+		throw new System.Exception(string.Format(typeMessage, codeBinaryOperatorExpression.Operator.ToString(), left.GetType().ToString()));
 	}
 	/// <summary>
 	/// Short-circuit AND: the right side is never evaluated when the left side is false. Both sides
@@ -198,25 +198,25 @@ internal class BinaryOperatorEvaluator : IExpressionEvaluator
 	/// </summary>
 	private bool EvaluateAnd(Interpreter2 interpreter, CodeBinaryOperatorExpression expression)
 	{
-		object obj = interpreter.EvaluateExpression(expression.Left);
-		if (!obj.GetType().IsAssignableFrom(typeof(bool)))
+		object left = interpreter.EvaluateExpression(expression.Left);
+		if (!left.GetType().IsAssignableFrom(typeof(bool)))
 		{
 			// Evaluating the operands moved the interpreter's current node to a sub-expression.
 			// Resetting it makes the error point at the whole condition.
 			interpreter.SetCurrentNode(expression);
 			throw new System.Exception(Localizer.GetString("Error.LHSConditionIsNotBoolean", "The condition on the left hand side of the expression does not evaluate as a boolean"));
 		}
-		if (!(bool) obj)
+		if (!(bool) left)
 		{
 			return false;
 		}
-		object obj2 = interpreter.EvaluateExpression(expression.Right);
-		if (!obj2.GetType().IsAssignableFrom(typeof(bool)))
+		object right = interpreter.EvaluateExpression(expression.Right);
+		if (!right.GetType().IsAssignableFrom(typeof(bool)))
 		{
 			interpreter.SetCurrentNode(expression);
 			throw new System.Exception(Localizer.GetString("Error.RHSConditionIsNotBoolean", "The condition on the right hand side of the expression does not evaluate as a boolean"));
 		}
-		return (bool)obj2;
+		return (bool)right;
 	}
 	/// <summary>
 	/// Short-circuit OR: a true left side returns at once, without evaluating the right side. Both
@@ -224,22 +224,22 @@ internal class BinaryOperatorEvaluator : IExpressionEvaluator
 	/// </summary>
 	private bool EvaluateOr(Interpreter2 interpreter, CodeBinaryOperatorExpression expression)
 	{
-		object obj = interpreter.EvaluateExpression(expression.Left);
-		if (!obj.GetType().IsAssignableFrom(typeof(bool)))
+		object left = interpreter.EvaluateExpression(expression.Left);
+		if (!left.GetType().IsAssignableFrom(typeof(bool)))
 		{
 			interpreter.SetCurrentNode(expression);
 			throw new System.Exception(Localizer.GetString("Error.LHSConditionIsNotBoolean", "The condition on the left hand side of the expression does not evaluate as a boolean"));
 		}
-		if ((bool) obj)
+		if ((bool) left)
 		{
 			return true;
 		}
-		object obj2 = interpreter.EvaluateExpression(expression.Right);
-		if (!obj2.GetType().IsAssignableFrom(typeof(bool)))
+		object right = interpreter.EvaluateExpression(expression.Right);
+		if (!right.GetType().IsAssignableFrom(typeof(bool)))
 		{
 			interpreter.SetCurrentNode(expression);
 			throw new System.Exception(Localizer.GetString("Error.RHSConditionIsNotBoolean", "The condition on the right hand side of the expression does not evaluate as a boolean"));
 		}
-		return (bool)obj2;
+		return (bool)right;
 	}
 }
