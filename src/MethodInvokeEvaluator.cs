@@ -29,9 +29,7 @@ internal class MethodInvokeEvaluator : IExpressionEvaluator
 			// methods that share a host method's name, so the host method always wins.
 			if (Interpreter.HasReflectedMethod(methodName))
 			{
-				object result = this.reflectedEvaluator.Evaluate(Interpreter, Expression);
-				
-				return result;
+				return this.reflectedEvaluator.Evaluate(Interpreter, Expression);
 			}
 			CodeMemberMethod codeMemberMethod = Interpreter.GetMethod(methodName);
 			if (codeMemberMethod == null)
@@ -40,27 +38,27 @@ internal class MethodInvokeEvaluator : IExpressionEvaluator
 			}
 			// BindArguments evaluates the arguments in the caller's scope, then pushes the frame, so
 			// AddVariable places the parameters in it.
-			CodeScope context = this.BindArguments(codeMemberMethod, codeMethodInvokeExpression);
-			context.Statements = codeMemberMethod.Statements;
-			while (!context.WasReturnCalled && context.GetCurrentStatement() != null)
+			CodeScope frame = this.BindArguments(codeMemberMethod, codeMethodInvokeExpression);
+			frame.Statements = codeMemberMethod.Statements;
+			while (!frame.WasReturnCalled && frame.GetCurrentStatement() != null)
 			{
-				CodeStatement codeStatement = context.GetCurrentStatement();
+				CodeStatement codeStatement = frame.GetCurrentStatement();
 				try
 				{
 					this.interpreter.ExecuteStatement(codeStatement);
 				}
 				catch (GotoException jump)
 				{
-					if (!Interpreter.JumpToLabel(context, jump))
+					if (!Interpreter.JumpToLabel(frame, jump))
 					{
 						throw;
 					}
 					continue;
 				}
-				context.MoveNext();
+				frame.MoveNext();
 			}
 			// The value is read before the frame is popped and returned directly.
-			object returnValue = context.ReturnValue;
+			object returnValue = frame.ReturnValue;
 			Interpreter.PopFrame();
 			return returnValue;
 		}
@@ -94,33 +92,33 @@ internal class MethodInvokeEvaluator : IExpressionEvaluator
 		}
 		if (method.Parameters.Count != invocation.Parameters.Count)
 		{
-			string text = Localizer.GetString("Error.MethodArgumentMismatch", "An invalid number of arguments was passed to method {0}");
-			throw new System.Exception(string.Format(text, method.Name));
+			string message = Localizer.GetString("Error.MethodArgumentMismatch", "An invalid number of arguments was passed to method {0}");
+			throw new System.Exception(string.Format(message, method.Name));
 		}
 		object[] values = new object[invocation.Parameters.Count];
 		for (int i = 0; i < invocation.Parameters.Count; i++)
 		{
-			object obj = this.interpreter.EvaluateExpression(invocation.Parameters[i]);
+			object argument = this.interpreter.EvaluateExpression(invocation.Parameters[i]);
 			// Arrays and script objects are cloned before binding, so that a callee reassigning
 			// their elements or fields does not change the caller's copy. Other values are passed
 			// as they are.
-			if (obj is Array)
+			if (argument is Array)
 			{
-				obj = ((Array)obj).Clone();
+				argument = ((Array)argument).Clone();
 			}
-			else if (obj is ObjectInstance)
+			else if (argument is ObjectInstance)
 			{
-				obj = ((ObjectInstance)obj).Clone();
+				argument = ((ObjectInstance)argument).Clone();
 			}
-			values[i] = obj;
+			values[i] = argument;
 		}
-		CodeScope context = this.interpreter.PushFrame(invocation);
+		CodeScope frame = this.interpreter.PushFrame(invocation);
 		for (int i = 0; i < values.Length; i++)
 		{
 			Variable variable = new Variable(method.Parameters[i]);
 			variable.Value = values[i];
 			this.interpreter.AddVariable(variable);
 		}
-		return context;
+		return frame;
 	}
 }

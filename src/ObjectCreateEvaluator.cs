@@ -18,7 +18,6 @@ internal class ObjectCreateEvaluator : IExpressionEvaluator
 			throw new System.Exception(string.Format(Localizer.GetString("Error.TypeNotFound", "Type not found: {0}"), codeObjectCreateExpression.CreateType.BaseType.ToString()));
 		}
 		// Object setup, such as field initialisation, is left to the ObjectInstance constructor.
-		ObjectInstance instance = new ObjectInstance(Interpreter, codeTypeDeclaration);
-		return instance;
+		return new ObjectInstance(Interpreter, codeTypeDeclaration);
 	}
 }
