@@ -16,8 +16,6 @@ class DynamicMethodFactory
 {
     public static IDynamicMethod Create(MethodInfo Method, params string[] References)
     {
-        Type invokeClass = Method.DeclaringType;
-
         CodeCompileUnit ccu = new System.CodeDom.CodeCompileUnit();
         CodeNamespace ns = new CodeNamespace(GenerateNamespaceName());
         ccu.Namespaces.Add(ns);
@@ -34,9 +32,7 @@ class DynamicMethodFactory
 
         // The wrapper is named by its fully qualified name, the fresh namespace plus the fresh
         // type name, and the caller's reference list is passed on unchanged.
-        object invoker = ScriptCompiler.CompileAndCreate(ccu, Method.DeclaringType, ns.Name + "." + type.Name, null, References);
-
-        return (IDynamicMethod)invoker;
+        return (IDynamicMethod)ScriptCompiler.CompileAndCreate(ccu, Method.DeclaringType, ns.Name + "." + type.Name, null, References);
     }
 
     internal static CodeTypeDeclaration CreateWrapperType(MethodInfo Method)
@@ -84,13 +80,13 @@ class DynamicMethodFactory
 
         method.Parameters.Add(target);
 
-        CodeParameterDeclarationExpression pState = new CodeParameterDeclarationExpression();
-        pState.Name = "Parameters";
+        CodeParameterDeclarationExpression parameters = new CodeParameterDeclarationExpression();
+        parameters.Name = "Parameters";
         // The type is given as raw text so that the generated signature reads params object[], and
         // callers can pass the arguments as a plain list.
-        pState.Type = new CodeTypeReference("params object[]");
+        parameters.Type = new CodeTypeReference("params object[]");
 
-        method.Parameters.Add(pState);
+        method.Parameters.Add(parameters);
 
         CodeMethodInvokeExpression mi = new CodeMethodInvokeExpression();
         CodeCastExpression castExpr = new CodeCastExpression();
@@ -109,7 +105,7 @@ class DynamicMethodFactory
         foreach (ParameterInfo pi in Method.GetParameters())
         {
             CodeArrayIndexerExpression indexer = new CodeArrayIndexerExpression();
-            indexer.TargetObject = new CodeArgumentReferenceExpression(pState.Name);
+            indexer.TargetObject = new CodeArgumentReferenceExpression(parameters.Name);
             indexer.Indices.Add(new CodePrimitiveExpression(index));
             CodeCastExpression cast = new CodeCastExpression(pi.ParameterType, indexer);
             mi.Parameters.Add(cast);

@@ -114,41 +114,41 @@ class DynamicObjectFactory
         method.Type = new CodeTypeReference(typeof(string));
         methodItem.Parameters.Add(method);
 
-        CodeParameterDeclarationExpression pState = new CodeParameterDeclarationExpression();
-        pState.Name = "Parameters";
-        pState.Type = new CodeTypeReference("params object[]");
-        methodItem.Parameters.Add(pState);
+        CodeParameterDeclarationExpression parameters = new CodeParameterDeclarationExpression();
+        parameters.Name = "Parameters";
+        parameters.Type = new CodeTypeReference("params object[]");
+        methodItem.Parameters.Add(parameters);
 
-        CodeIndexerExpression indexOf = new CodeIndexerExpression();
+        CodeIndexerExpression lookup = new CodeIndexerExpression();
         // The field is referred to by its bare name, which in the generated C# resolves to the
         // instance field _DynamicMethods.
-        indexOf.TargetObject = new CodeVariableReferenceExpression(methodsField.Name);
-        indexOf.Indices.Add(new CodeVariableReferenceExpression(method.Name));
+        lookup.TargetObject = new CodeVariableReferenceExpression(methodsField.Name);
+        lookup.Indices.Add(new CodeVariableReferenceExpression(method.Name));
         // A Hashtable returns null for a key it does not hold, and null casts to IDynamicMethod
         // without error. So an unknown name gives a null command rather than an exception at this
         // point.
-        CodeCastExpression castExpr = new CodeCastExpression(typeof(IDynamicMethod).FullName, indexOf);
-        CodeVariableDeclarationStatement dmsDeclaration = new CodeVariableDeclarationStatement(typeof(IDynamicMethod).FullName, "command");
-        dmsDeclaration.InitExpression = castExpr;
+        CodeCastExpression castExpr = new CodeCastExpression(typeof(IDynamicMethod).FullName, lookup);
+        CodeVariableDeclarationStatement commandDeclaration = new CodeVariableDeclarationStatement(typeof(IDynamicMethod).FullName, "command");
+        commandDeclaration.InitExpression = castExpr;
 
-        methodItem.Statements.Add(dmsDeclaration);
+        methodItem.Statements.Add(commandDeclaration);
 
-        CodeVariableReferenceExpression cvre = new CodeVariableReferenceExpression(dmsDeclaration.Name);
+        CodeVariableReferenceExpression command = new CodeVariableReferenceExpression(commandDeclaration.Name);
         CodeConditionStatement cs = new CodeConditionStatement();
         // For example, Invoke(target, "Jump") on a type with no Jump method reaches this check
         // with a null command and throws "Method does not exist".
-        cs.Condition = new CodeBinaryOperatorExpression(cvre, CodeBinaryOperatorType.ValueEquality, new CodePrimitiveExpression(null));
+        cs.Condition = new CodeBinaryOperatorExpression(command, CodeBinaryOperatorType.ValueEquality, new CodePrimitiveExpression(null));
         cs.TrueStatements.Add(new CodeThrowExceptionStatement(new CodeObjectCreateExpression(typeof(Exception), new CodePrimitiveExpression("Method does not exist"))));
 
         methodItem.Statements.Add(cs);
 
         CodeMethodInvokeExpression mi2 = new CodeMethodInvokeExpression();
-        mi2.Method.TargetObject = cvre;
+        mi2.Method.TargetObject = command;
         mi2.Method.MethodName = "Invoke";
         mi2.Parameters.Add(new CodeVariableReferenceExpression(target.Name));
         // The Parameters array is passed on whole, so its elements keep the positions the
         // wrapper's casts index by.
-        mi2.Parameters.Add(new CodeVariableReferenceExpression(pState.Name));
+        mi2.Parameters.Add(new CodeVariableReferenceExpression(parameters.Name));
 
         CodeMethodReturnStatement ret = new CodeMethodReturnStatement();
         ret.Expression = mi2;
@@ -170,11 +170,11 @@ class DynamicObjectFactory
         methodName.Type = new CodeTypeReference(typeof(string));
         method.Parameters.Add(methodName);
 
-        CodeIndexerExpression indexOf = new CodeIndexerExpression();
-        indexOf.TargetObject = new CodeVariableReferenceExpression(methodsField.Name);
-        indexOf.Indices.Add(new CodeVariableReferenceExpression(methodName.Name));
+        CodeIndexerExpression lookup = new CodeIndexerExpression();
+        lookup.TargetObject = new CodeVariableReferenceExpression(methodsField.Name);
+        lookup.Indices.Add(new CodeVariableReferenceExpression(methodName.Name));
         // Unlike Invoke, GetMethod has no null check and returns null for a name it does not know.
-        CodeCastExpression castExpr = new CodeCastExpression(typeof(IDynamicMethod).FullName, indexOf);
+        CodeCastExpression castExpr = new CodeCastExpression(typeof(IDynamicMethod).FullName, lookup);
 
         CodeMethodReturnStatement ret = new CodeMethodReturnStatement();
         ret.Expression = castExpr;

@@ -32,11 +32,9 @@ internal class ScriptCompiler
 		compilerParameters.ReferencedAssemblies.Add(typeof(IComponent).Assembly.Location);
 		if (references != null && references.Length > 0)
 		{
-			string[] array = references;
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < references.Length; i++)
 			{
-				string value = array[i];
-				compilerParameters.ReferencedAssemblies.Add(value);
+				compilerParameters.ReferencedAssemblies.Add(references[i]);
 			}
 		}
 		CompilerResults compilerResults = codeCompiler.CompileAssemblyFromDomBatch(compilerParameters, new CodeCompileUnit[]
