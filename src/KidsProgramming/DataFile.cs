@@ -27,7 +27,7 @@ namespace KidsProgramming
 				throw new System.Exception( String.Format( Localizer.GetString( "Error.FileDataType", "Expected a value of type {0} in file {1}, but found {2}" ), Expected, Path.GetFileName( m_Path ), Found ) );
 		}
 
-		private Type ReadTypeFromDataType( PersistentDataType Type )
+		private Type TypeFromDataType( PersistentDataType Type )
 		{
 			switch ( Type )
 			{
@@ -52,7 +52,7 @@ namespace KidsProgramming
 				case PersistentDataType.Array: return this.ReadArray();
 				case PersistentDataType.Structure: return this.ReadObjectInstance();
 			}
-			return this.ReadTypeFromDataType( Type );
+			return this.TypeFromDataType( Type );
 		}
 	}
 }

@@ -378,13 +378,13 @@ namespace  KidsProgramming
 			
 			// The field count is read as an int, and then each field as a tag, a name and a value.
 			// Each value goes through the Variable setter, which converts it to the type that
-			// ReadTypeFromDataType derives from the tag.
+			// TypeFromDataType derives from the tag.
 			int NbrOfFields = ReadInt();
 			for( int i = 0 ; i < NbrOfFields ; ++i )
 			{
 				PersistentDataType Type = ReadType();
                 string Name = ReadString();
-				Type VariableType = ReadTypeFromDataType( Type );
+				Type VariableType = TypeFromDataType( Type );
                 Variable Variable = new Variable(VariableType, Name);
                 Variable.Value = ReadDataFromDataType( Type );
 				Ret.Fields.Add( Variable );
@@ -410,7 +410,7 @@ namespace  KidsProgramming
 			{
 				ArrayType = ReadType();
 				Length = ReadInt();
-				VariableType = ReadTypeFromDataType( ArrayType );	// Only read the data type of the variable once
+				VariableType = TypeFromDataType( ArrayType );	// Only read the data type of the variable once
 				// The bounds are 1 based
 				int[] LowerBound = new int[1] { 1 };
 				int[] UpperBound = new int[1] { Length };

@@ -154,8 +154,8 @@ namespace KidsProgramming
 					{
 						// Element types are found by cutting the brackets off the type names, so
 						// System.Int32[] becomes System.Int32.
-						Type ValueType = ResolveGenericType(value.GetType());
-						Type DestType = ResolveGenericType(declaredType);
+						Type ValueType = ResolveElementType(value.GetType());
+						Type DestType = ResolveElementType(declaredType);
 						
                         string ErrorMsg = Localizer.GetString("Error.CannotAssignTypeToArray","Cannot assign a value of type {0} to the the variable {1}");
                         ErrorMsg = String.Format(ErrorMsg,AppEnvironment.GetTypeDisplayName(ValueType)+"[]",Name);
@@ -179,8 +179,7 @@ namespace KidsProgramming
 						// declared one. The declared type then becomes the value's actual array
 						// type, which makes the two types equal, so the conversions below are
 						// skipped.
-						Type ArrayType = value.GetType();
-						declaredType = ArrayType;
+						declaredType = value.GetType();
 					}
 					
 					// We need to check if first if declaredType is defined because on the method invoke it can occur
@@ -247,7 +246,7 @@ namespace KidsProgramming
 		/// Cuts the type's name at the first [ and resolves the rest, so System.String[] gives
 		/// System.String. A name that Type.GetType cannot resolve gives null.
 		/// </summary>
-		private Type ResolveGenericType( Type ArrayType )
+		private Type ResolveElementType( Type ArrayType )
 		{
 			string CorrectedArrayType = ArrayType.ToString();
 			int BracketIndex = CorrectedArrayType.IndexOf("[");
@@ -280,9 +279,9 @@ namespace KidsProgramming
 				variableName = "";
 				if ( storedValue is IDisposable )
 				{
-					IDisposable test = (IDisposable)storedValue;
+					IDisposable disposable = (IDisposable)storedValue;
 					storedValue = null;
-					test.Dispose();
+					disposable.Dispose();
 				}
 				else
 				    storedValue = null;

@@ -107,9 +107,7 @@ namespace KidsProgramming
 			// present, before the list or the version change.
 			m_Table.Add( value.Name, value );
 			UpdateVersion();
-			int Ret = m_Vector.Add( value );
-			
-			return Ret;
+			return m_Vector.Add( value );
 		}
 		
 		/// <summary>
@@ -127,8 +125,7 @@ namespace KidsProgramming
         /// </summary>
         public virtual void RemoveAt(int index) 
 		{
-			object o = m_Vector[index];
-			Remove((Variable) o);
+			Remove((Variable) m_Vector[index]);
 		}
    
 		public virtual void Insert(int index, Variable value) 
