@@ -64,21 +64,21 @@ class ArrayCreateEvaluator : IExpressionEvaluator
                 int endIndex = array.GetUpperBound(0);
                 // A single-dimension array with a lower bound of 1 prints as a name like
                 // System.Int32[*], so cutting the name at "[" leaves the element type's name.
-                Type arrayType = ElementType(array.GetType());
+                Type elementType = ElementType(array.GetType());
 
                 for (int i = 0; i < createExpr.Initializers.Count; i++)
                 {
                     CodeExpression expr = createExpr.Initializers[i];
                     object elementValue = Interpreter.EvaluateExpression(expr);
                     // Converted as a variable of the element type would convert it.
-                    Variable element = new Variable(arrayType, "");
+                    Variable element = new Variable(elementType, "");
                     element.Value = elementValue;
                     elementValue = element.Value;
 
-                    if (!arrayType.IsAssignableFrom(elementValue.GetType()))
+                    if (!elementType.IsAssignableFrom(elementValue.GetType()))
                     {
                         string errMsg = Localizer.GetString("Error.InvalidArrayInitializerType", "A value of type {0} cannot be used to initialize an array of type {1}");
-                        errMsg = string.Format(errMsg, AppEnvironment.GetTypeDisplayName(elementValue.GetType()), AppEnvironment.GetTypeDisplayName(arrayType));
+                        errMsg = string.Format(errMsg, AppEnvironment.GetTypeDisplayName(elementValue.GetType()), AppEnvironment.GetTypeDisplayName(elementType));
                         throw new Exception(errMsg);
                     }
                     // Initializer i is stored at index i + 1. If the size expression is smaller

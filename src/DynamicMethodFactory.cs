@@ -17,7 +17,7 @@ class DynamicMethodFactory
     public static IDynamicMethod Create(MethodInfo Method, params string[] References)
     {
         CodeCompileUnit ccu = new System.CodeDom.CodeCompileUnit();
-        CodeNamespace ns = new CodeNamespace(GenerateNamespaceName());
+        CodeNamespace ns = new CodeNamespace(GenerateUniqueName());
         ccu.Namespaces.Add(ns);
 
         string[] imports = { "System", "System.Collections", typeof(IDynamicMethod).Namespace };
@@ -39,7 +39,7 @@ class DynamicMethodFactory
     {
         // The type name is also GUID-based, so many wrappers placed in one namespace never share a
         // name.
-        CodeTypeDeclaration type = new CodeTypeDeclaration(GenerateNamespaceName());
+        CodeTypeDeclaration type = new CodeTypeDeclaration(GenerateUniqueName());
         type.BaseTypes.Add(typeof(IDynamicMethod));
         type.Attributes = MemberAttributes.Public;
         type.IsClass = true;
@@ -152,7 +152,7 @@ class DynamicMethodFactory
         generator.GenerateCodeFromCompileUnit(ccu, writer, options);
     }
 
-    private static string GenerateNamespaceName()
+    private static string GenerateUniqueName()
     {
         // The underscore keeps the name a valid identifier even when the GUID text starts with a
         // digit, and the dashes are removed because identifiers cannot contain them.

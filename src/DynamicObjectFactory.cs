@@ -18,18 +18,18 @@ class DynamicObjectFactory
     /// This cache is shared across all callers for the life of the process; this class only adds to
     /// it and never removes an entry.
     /// </summary>
-    private static Hashtable objectMethods = new Hashtable();
+    private static Hashtable dynamicObjects = new Hashtable();
 
     public static IDynamicObject Create(Type declaringType, params string[] References)
     {
-        if (objectMethods.ContainsKey(declaringType))
+        if (dynamicObjects.ContainsKey(declaringType))
         {
-            return (IDynamicObject)objectMethods[declaringType];
+            return (IDynamicObject)dynamicObjects[declaringType];
         }
 
         // The namespace and the class each get their own fresh name.
-        string namespaceName = GenerateNamespaceName();
-        string objectName = GenerateNamespaceName();
+        string namespaceName = GenerateUniqueName();
+        string objectName = GenerateUniqueName();
 
         CodeCompileUnit ccu = new System.CodeDom.CodeCompileUnit();
         CodeNamespace ns = new CodeNamespace(namespaceName);
@@ -91,7 +91,7 @@ class DynamicObjectFactory
         // again.
         object objInstance = ScriptCompiler.CompileAndCreate(ccu, declaringType, ns.Name + "." + typeDeclaration.Name, null, References);
 
-        objectMethods.Add(declaringType, objInstance);
+        dynamicObjects.Add(declaringType, objInstance);
 
         return (IDynamicObject)objInstance;
     }
@@ -183,7 +183,7 @@ class DynamicObjectFactory
         return method;
     }
 
-    private static string GenerateNamespaceName()
+    private static string GenerateUniqueName()
     {
         return "_" + Guid.NewGuid().ToString().Replace("-", "");
     }
