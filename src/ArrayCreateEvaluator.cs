@@ -92,7 +92,7 @@ class ArrayCreateEvaluator : IExpressionEvaluator
         }
         finally
         {
-            Interpreter.SetCurrentNode((CodeObject)Expression);
+            Interpreter.SetCurrentNode(Expression);
         }
     }
 
