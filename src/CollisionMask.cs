@@ -1,7 +1,7 @@
 /*
  * Builds a per-pixel alpha map for one sprite by redrawing it into a private 32-bit premultiplied
  * ARGB bitmap, translated so its Bounds start at (0,0). It then copies each pixel's alpha byte
- * into a row-major array. Sprite.Mask calls Generate whenever Valid is true and then reads pixels
+ * into a row-major array. Sprite.Mask calls Generate whenever Stale is true and then reads pixels
  * through GetAlpha for collision and hit tests.
  */
 using System;
@@ -19,7 +19,7 @@ internal class CollisionMask: IDisposable {
 	/// <summary>
 	/// True marks the map stale, and it starts true so the first read generates it.
 	/// </summary>
-	private bool valid = true;
+	private bool stale = true;
 
 	public CollisionMask(Sprite sprite) {
 		this.sprite = sprite;
@@ -28,13 +28,13 @@ internal class CollisionMask: IDisposable {
 	public int Width { get { return width; } }
 	public int Height { get { return height; } }
 	
-	public bool Valid { get { return valid; } set { valid = value; } }
+	public bool Stale { get { return stale; } set { stale = value; } }
 	
 	public unsafe void Generate() {
 		//Determines the collision map of this sprite. 
 		//The collision map is an abstracted bitmap of the sprite used for testing collisions.
 		
-		valid = false;
+		stale = false;
 		
 		//Graphics coordinates must relative only to this sprite
 		width = sprite.Bounds.Width;

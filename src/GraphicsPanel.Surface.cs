@@ -26,7 +26,7 @@ partial class GraphicsPanel
 	private void InitializeSurface()
 	{
 		ResetSpriteEngine();
-		SetOrigin2(0, 0, false, false);
+		SetOrigin(0, 0, false, false);
 		MarkFullyDirty();
 	}
 
@@ -54,6 +54,6 @@ partial class GraphicsPanel
 
 	public void SetOrigin(int x, int y)
 	{
-		SetOrigin2(x, y, false, false);
+		SetOrigin(x, y, false, false);
 	}
 }

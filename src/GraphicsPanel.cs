@@ -88,7 +88,7 @@ partial class GraphicsPanel: UserControl
 	/// </summary>
 	private bool lines = false;
 	/// <summary>
-	/// The origin and the flip flags are set by SetOrigin2; InvalidateRegion and WriteText use them
+	/// The origin and the flip flags are set by SetOrigin; InvalidateRegion and WriteText use them
 	/// to convert logical positions to device pixels.
 	/// </summary>
 	private int originX;
@@ -275,7 +275,7 @@ partial class GraphicsPanel: UserControl
 		Sprites.Sort();
 	}
 
-	public void AddTextSprite(string sprite_name, string png_file)
+	public void LoadSprite(string sprite_name, string png_file)
 	{
 		if(FindSprite(sprite_name) != null)
 			throw new Exception(string.Format( Localizer.GetString("Error.SpriteAlreadyLoaded", "You have already loaded a sprite named '{0}'"), sprite_name ) );
@@ -326,7 +326,7 @@ partial class GraphicsPanel: UserControl
 		sprite.Visible = true;
 	}
 
-	public void ApplySpriteChanges(string sprite_name)
+	public void FlipSpriteHorizontally(string sprite_name)
 	{	
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
@@ -335,7 +335,7 @@ partial class GraphicsPanel: UserControl
 		sprite.FlipHorizontal();
 	}
 
-	public void RefreshSprite(string sprite_name)
+	public void FlipSpriteVertically(string sprite_name)
 	{
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
@@ -353,7 +353,7 @@ partial class GraphicsPanel: UserControl
 		sprite.SetScale( scaleX, scaleY );
 	}
 
-	public void SetSpriteEnabled(string sprite_name, bool desiredCollision)
+	public void SetSpriteCanCollide(string sprite_name, bool desiredCollision)
 	{
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
@@ -393,7 +393,7 @@ partial class GraphicsPanel: UserControl
 		sprite.SetRotation( radAngle );
 	}
 
-	public void SetSpriteSpeed(string sprite_name, float value)
+	public void RotateSpriteBy(string sprite_name, float value)
 	{
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
@@ -402,7 +402,7 @@ partial class GraphicsPanel: UserControl
 		sprite.Rotate( value );
 	}
 
-	public int GetSpriteFrame(string sprite_name)
+	public int GetSpriteFrameCount(string sprite_name)
 	{
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
@@ -411,7 +411,7 @@ partial class GraphicsPanel: UserControl
 		return sprite.FrameCount;
 	}
 
-	public void SetSpriteIndex(string sprite_name, int frame)
+	public void SetSpriteActiveFrame(string sprite_name, int frame)
 	{
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
@@ -491,13 +491,13 @@ partial class GraphicsPanel: UserControl
 		sprite.Clear( Color.FromArgb( r, g, b ) );
 	}
 
-	public void SetSpriteSize(string sprite_name, float scale)
+	public void SetSpriteOpacity(string sprite_name, float opacity)
 	{	
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 
-		sprite.Scale = scale;
+		sprite.Opacity = opacity;
 	}
 
 	public void MoveSpriteBy(string sprite_name, int dx, int dy)
@@ -847,7 +847,7 @@ partial class GraphicsPanel: UserControl
 		return new Point( originFlipX ? originX - x : x - originX, originFlipY ? originY - y : y - originY );
 	}
 	
-	public void SetOrigin2( int x, int y, bool flipx, bool flipy )
+	public void SetOrigin( int x, int y, bool flipx, bool flipy )
 	{
 		originX = x;
 		originY = y;
@@ -1098,7 +1098,7 @@ partial class GraphicsPanel: UserControl
 
 			// Draw all the sprites on this area
 			foreach ( Sprite sprite in Sprites )
-				if ( sprite.Visible && !(sprite.Scale < 0.1f) && DirtyRegions.IntersectsWith( sprite.Bounds ) ) // This ignores all sprites below 0.1
+				if ( sprite.Visible && !(sprite.Opacity < 0.1f) && DirtyRegions.IntersectsWith( sprite.Bounds ) ) // This ignores all sprites below 0.1
 					sprite.Draw( grfxBuff );
 
 			// Reset clip region

@@ -249,7 +249,7 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 		string _strSpriteName,
 		string _strText)
 	{
-		Picture.AddTextSprite(
+		Picture.LoadSprite(
 			_strSpriteName,
 			_strText);
 	}
@@ -324,7 +324,7 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 	public void SetDrawOptions(int _nStartX, int _nStartY,
 		bool _bHead, bool _bTail)
 	{
-		Picture.SetOrigin2(_nStartX,_nStartY,
+		Picture.SetOrigin(_nStartX,_nStartY,
 			_bHead,_bTail);
 	}
 

@@ -31,7 +31,7 @@ internal class Sprite: IDisposable, IComparable {
 	private bool visible;
 	private bool canCollide;
 	/// <summary>
-	/// Carries the color matrix set by Scale and is passed to every DrawImage call.
+	/// Carries the color matrix set by Opacity and is passed to every DrawImage call.
 	/// </summary>
 	private ImageAttributes attributes;
 	/// <summary>
@@ -39,7 +39,7 @@ internal class Sprite: IDisposable, IComparable {
 	/// points DrawImage maps the picture onto.
 	/// </summary>
 	private PointF[] destinationPoints;
-	private float scale;
+	private float opacity;
 	private float scaleX;
 	private float scaleY;
 	private float rotation;
@@ -70,7 +70,7 @@ internal class Sprite: IDisposable, IComparable {
 		Picture = picture;
 		frameDimension = new FrameDimension(Picture.FrameDimensionsList[0]);
 		frameCount = Picture.GetFrameCount(frameDimension);
-		scale = scaleX = scaleY = 1.0f;
+		opacity = scaleX = scaleY = 1.0f;
 		attributes = new ImageAttributes();
 		destinationPoints = new PointF[3];
 		sourceRectangle = new RectangleF(0, 0, Picture.Width, Picture.Height);
@@ -82,21 +82,21 @@ internal class Sprite: IDisposable, IComparable {
 	}
 
 	internal CollisionMask Mask {
-		// Valid set to true means the mask is stale. Generate rebuilds the alpha map from the
+		// Stale set to true means the mask is out of date. Generate rebuilds the alpha map from the
 		// current drawing and resets the flag, so repeated reads reuse the same map until the next
 		// change.
 		get {
 			//Retrieves the bitmap data of this sprite (should only be used internally)
-			if(mask.Valid)mask.Generate();
+			if(mask.Stale)mask.Generate();
 			return mask;
 		}
 	}
 
-	public float Scale {
-		get { return scale; }
+	public float Opacity {
+		get { return opacity; }
 		set {
-			if(scale == value)return;
-			scale = value;
+			if(opacity == value)return;
+			opacity = value;
 			// A fresh ImageAttributes drops any earlier matrix, so returning to 1.0 draws with no
 			// color adjustment.
 			attributes.Dispose();
@@ -119,7 +119,7 @@ internal class Sprite: IDisposable, IComparable {
 	public bool CanCollide {
 		get { return canCollide; }
 		set {
-			mask.Valid = value;  //Updates the bitmap data of this sprite (should only be used internally)
+			mask.Stale = value;  //Updates the bitmap data of this sprite (should only be used internally)
 			canCollide = value;
 		}
 	}
@@ -138,7 +138,7 @@ internal class Sprite: IDisposable, IComparable {
 			// selects frame index 2, and reading gives 3 back.
 			currentFrame = value - 1;
 			Picture.SelectActiveFrame(frameDimension, currentFrame);
-			mask.Valid = true;
+			mask.Stale = true;
 			this.Invalidate(new Rectangle[1] {Bounds});
 		}
 	}
@@ -146,7 +146,7 @@ internal class Sprite: IDisposable, IComparable {
 	public void Clear(Color color) {
 		//Paints the sprite image with a specified color
 		using(Graphics graphics = Graphics.FromImage(Picture))graphics.Clear(color);
-		mask.Valid = true;
+		mask.Stale = true;
 		this.Invalidate(new Rectangle[1] {Bounds});
 	}
 
@@ -201,18 +201,18 @@ internal class Sprite: IDisposable, IComparable {
 		Point p2 = new Point(intersection.X - other.Bounds.X, intersection.Y - other.Bounds.Y);
 
 		//Cycle only the pixels that overlap
-		CollisionMask bd1 = this.Mask;
-		CollisionMask bd2 = other.Mask;
+		CollisionMask mask1 = this.Mask;
+		CollisionMask mask2 = other.Mask;
 		// Walks every overlapping pixel row by row, and the first pair where both alphas are
 		// nonzero ends the search, so the cost is at most the intersection's width times its
 		// height.
 		for(int i = 0; i < intersection.Height; i++) {
 			for(int j = 0; j < intersection.Width; j++) {
-				byte color1 = bd1.GetAlpha(j + p.X, i + p.Y);
-				byte color2 = bd2.GetAlpha(j + p2.X, i + p2.Y);
+				byte alpha1 = mask1.GetAlpha(j + p.X, i + p.Y);
+				byte alpha2 = mask2.GetAlpha(j + p2.X, i + p2.Y);
 				
 				//If both pixels are opaque, the sprites touch each other, so exit.
-				if (color1 > 0 && color2 > 0) return true;
+				if (alpha1 > 0 && alpha2 > 0) return true;
 			}
 		}
 
@@ -285,7 +285,7 @@ internal class Sprite: IDisposable, IComparable {
 		Bounds = this.GetBoundingRectangle(src);						//New location
 
 		//Update the bitmap bits
-		mask.Valid = true;
+		mask.Stale = true;
 
 		//Update the hotspot used in the DrawImage function
 		Array.Copy(src, 0, destinationPoints, 0, 3);
@@ -366,7 +366,7 @@ internal class Sprite: IDisposable, IComparable {
 			Picture.SelectActiveFrame(frameDimension, currentFrame);
 		}
 		// The new frame may have different opaque pixels, so the collision mask is marked stale.
-		mask.Valid = true;
+		mask.Stale = true;
 	}
 
 	public bool UpdateAnimation() {
@@ -392,7 +392,7 @@ internal class Sprite: IDisposable, IComparable {
 		if(transformChanged)this.UpdateTransform();
 		if(animated)this.NextFrame();
 		// Draws the current frame onto the parallelogram given by destinationPoints, with the
-		// alpha from Scale applied through attributes. The points are mapped by the world
+		// alpha from Opacity applied through attributes. The points are mapped by the world
 		// transform here (the collision mask draws translated), since libgdiplus ignores it for
 		// drawing onto points.
 		PointF[] points = (PointF[])destinationPoints.Clone();

@@ -984,7 +984,7 @@ namespace KidsProgramming
 		[ShellMethod("This method is deprecated.  Use <b>SetDeviceCoordinates()</b> instead.")]
 		public void SetOrigin( int XOffset, int YOffset, bool FlipXAxis, bool FlipYAxis )
 		{
-			this.canvas1.Surface.SetOrigin2( XOffset, YOffset, FlipXAxis, FlipYAxis );
+			this.canvas1.Surface.SetOrigin( XOffset, YOffset, FlipXAxis, FlipYAxis );
 		}
 		[ShellMethod("Causes KPL to use computer device coordinates instead of standard Algebraic coordinates")]
 		public void SetDeviceCoordinates()
@@ -992,7 +992,7 @@ namespace KidsProgramming
             // Clears the flag so that Maximize and SetScreenSize stop re-centring the origin. The
             // origin then sits at the top-left corner with Y growing downwards.
             this.IsAlgebraicCoordinates = false;
-			this.canvas1.Surface.SetOrigin2( 0, 0, false, false );
+			this.canvas1.Surface.SetOrigin( 0, 0, false, false );
 		}
 		[ShellMethod("XXX")]
 		public void SetAlgebraCoordinates()
@@ -1001,7 +1001,7 @@ namespace KidsProgramming
             // by 480 viewport the origin lands at pixel (320,240). The flag makes later resizes
             // re-centre it.
             this.IsAlgebraicCoordinates = true;
-			this.canvas1.Surface.SetOrigin2( this.canvas1.ViewportWidth() / 2, this.canvas1.ViewportHeight() / 2, false, true );
+			this.canvas1.Surface.SetOrigin( this.canvas1.ViewportWidth() / 2, this.canvas1.ViewportHeight() / 2, false, true );
 		}
 		[ShellMethod("Plays the WAV sound file specified by <b>Filename</b>")]
 		public void PlaySound(string Filename)
@@ -1473,7 +1473,7 @@ namespace KidsProgramming
 		{
             // The file path is resolved through AppEnvironment before the sprite is created, the
             // same way PlaySound resolves sound files.
-            this.canvas1.Surface.AddTextSprite(SpriteName, AppEnvironment.ResolveFilePath( Filename ));
+            this.canvas1.Surface.LoadSprite(SpriteName, AppEnvironment.ResolveFilePath( Filename ));
 		}
 		[ShellMethod("Unloads the sprite whose name is specified by <b>SpriteName</b>")]
 		public void UnloadSprite(string SpriteName)
@@ -1500,12 +1500,12 @@ namespace KidsProgramming
 		[ShellMethod("Returns the number of frames that can be shown for the sprite")]
 		public int GetSpriteFrameCount(string SpriteName)
 		{
-            return this.canvas1.Surface.GetSpriteFrame( SpriteName );
+            return this.canvas1.Surface.GetSpriteFrameCount( SpriteName );
 		}
 		[ShellMethod("Sets the active frame for the sprite.<br/><b>FrameNumber</b> must be less than or equal to the number of available frames.")]
 		public void SetSpriteActiveFrame(string SpriteName, int FrameNumber)
 		{
-			this.canvas1.Surface.SetSpriteIndex( SpriteName, FrameNumber );
+			this.canvas1.Surface.SetSpriteActiveFrame( SpriteName, FrameNumber );
             this.YieldProcessing();
         }
 		/**
@@ -1522,13 +1522,13 @@ namespace KidsProgramming
 		[ShellMethod("XXX")]
 		public void FlipSpriteHorizontally(string SpriteName)
 		{
-            this.canvas1.Surface.ApplySpriteChanges(SpriteName);
+            this.canvas1.Surface.FlipSpriteHorizontally(SpriteName);
             this.YieldProcessing();
         }
 		[ShellMethod("XXX")]
 		public void FlipSpriteVertically(string SpriteName)
 		{
-            this.canvas1.Surface.RefreshSprite(SpriteName);
+            this.canvas1.Surface.FlipSpriteVertically(SpriteName);
             this.YieldProcessing();
         }
 		[ShellMethod("XXX")]
@@ -1551,7 +1551,7 @@ namespace KidsProgramming
         {
             // Passing false leaves the sprite visible but lets the surface leave it out of
             // collision checks.
-            this.canvas1.Surface.SetSpriteEnabled( SpriteName, CanCollide );
+            this.canvas1.Surface.SetSpriteCanCollide( SpriteName, CanCollide );
         }
         [ShellMethod("Stops the named sprite from being automatically animated.  Used to stop animation after a call to <b>SetSpriteAnimationTimeline()</b>")]
         public void StopSpriteAnimation( string SpriteName )
@@ -1602,7 +1602,7 @@ namespace KidsProgramming
 		[ShellMethod("Rotates the named sprite by changing it's current rotation by the amount specified in <b>AmountOfChange</b>, which is in degrees")]
 		public void RotateSpriteBy(string SpriteName, float AmountOfChange)
 		{
-            this.canvas1.Surface.SetSpriteSpeed(SpriteName, AmountOfChange);
+            this.canvas1.Surface.RotateSpriteBy(SpriteName, AmountOfChange);
             this.YieldProcessing();
         }
 
@@ -1678,7 +1678,7 @@ namespace KidsProgramming
 
 			// The percent is turned into a fraction between 0 and 1 before it goes to the surface,
 			// so 50 becomes 0.5.
-			this.canvas1.Surface.SetSpriteSize(SpriteName, (float)OpacityPercent / (float)100.0f);
+			this.canvas1.Surface.SetSpriteOpacity(SpriteName, (float)OpacityPercent / (float)100.0f);
 
             this.YieldProcessing();
         }
