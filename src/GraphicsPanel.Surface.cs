@@ -36,7 +36,7 @@ partial class GraphicsPanel
 		SetPenWidth(1);
 		SetFont(FontFamily.GenericSansSerif.Name, 10, false, false, false);
 		PenPos = new Point(0, 0);
-		lines = false;
+		penDown = false;
 		clipRect = Rectangle.Empty;
 	}
 

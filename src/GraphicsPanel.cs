@@ -86,7 +86,7 @@ partial class GraphicsPanel: UserControl
 	/// <summary>
 	/// Pen-down flag: when it is false, DrawLineTo only moves the pen and draws nothing.
 	/// </summary>
-	private bool lines = false;
+	private bool penDown = false;
 	/// <summary>
 	/// The origin and the flip flags are set by SetOrigin; InvalidateRegion and WriteText use them
 	/// to convert logical positions to device pixels.
@@ -145,19 +145,19 @@ partial class GraphicsPanel: UserControl
 
 		// The image is selected into a memory DC compatible with the off-screen one so BitBlt can
 		// read from it. The old selection is restored before the DC is deleted.
-		IntPtr hbmMem = NativeMethods.CreateCompatibleDC( grfxOffHdc );
-		IntPtr hOld = NativeMethods.SelectObject(hbmMem, ipHbitmap);
+		IntPtr hdcMem = NativeMethods.CreateCompatibleDC( grfxOffHdc );
+		IntPtr hOld = NativeMethods.SelectObject(hdcMem, ipHbitmap);
 
 		for ( int y = Y; y < Y + H; y += srcRect.Height)
 		{
 			for ( int x = X; x < X + W; x += srcRect.Width)
 			{
-				NativeMethods.BitBlt(grfxOffHdc, x, y, Math.Min(srcRect.Width, X + W - x), Math.Min(srcRect.Height, Y + H - y), hbmMem, srcRect.X, srcRect.Y, SRCCOPY);
+				NativeMethods.BitBlt(grfxOffHdc, x, y, Math.Min(srcRect.Width, X + W - x), Math.Min(srcRect.Height, Y + H - y), hdcMem, srcRect.X, srcRect.Y, SRCCOPY);
 			}
 		}
-		NativeMethods.SelectObject(hbmMem, hOld);
+		NativeMethods.SelectObject(hdcMem, hOld);
 		NativeMethods.DeleteObject(ipHbitmap);
-		NativeMethods.DeleteDC(hbmMem);
+		NativeMethods.DeleteDC(hdcMem);
 		InvalidateRegion( rectDest );
 	}
 	public void TileSprite( string name, int X, int Y, int W, int H, int sheetX, int sheetY )
@@ -680,11 +680,11 @@ partial class GraphicsPanel: UserControl
 	{
 		// The pen is lifted to move to the start without drawing, then lowered for the segment. It
 		// stays down at x2, y2 afterwards.
-		lines = false;
+		penDown = false;
 
 		DrawLineTo( x1, y1 );
 
-		lines = true;
+		penDown = true;
 
 		DrawLineTo( x2, y2 );
 	}
@@ -710,13 +710,13 @@ partial class GraphicsPanel: UserControl
 		InvalidateRegion( updateRect );
 	}
 
-	public void DrawEllipse(int diameter, int diameter2, bool bFilled)
+	public void DrawEllipse(int width, int height, bool bFilled)
 	{
-		// The ellipse is centred on the pen position. Example: diameter 20 at 50,50 gives a box at
+		// The ellipse is centred on the pen position. Example: 20 by 20 at 50,50 gives a box at
 		// 39,39 of size 21x21; with pen width 1 the update area is 39,39,22,22.
-		Rectangle rectangle = new Rectangle(PenPos.X - diameter/2 - 1, 
-												  PenPos.Y - diameter2/2 - 1 , 
-												  diameter + 1, diameter2 + 1);
+		Rectangle rectangle = new Rectangle(PenPos.X - width/2 - 1, 
+												  PenPos.Y - height/2 - 1 , 
+												  width + 1, height + 1);
 
 		if(bFilled)
 			grfxOff.FillEllipse( brush, rectangle );
@@ -725,21 +725,21 @@ partial class GraphicsPanel: UserControl
 
 		int penWidth = (int)this.pen.Width;
 
-		Rectangle updateRect = new Rectangle( PenPos.X - penWidth - diameter/2, 
-													 PenPos.Y - penWidth - diameter2/2 , 
-													 diameter + penWidth*2, 
-													 diameter2 + penWidth*2 );
+		Rectangle updateRect = new Rectangle( PenPos.X - penWidth - width/2, 
+													 PenPos.Y - penWidth - height/2 , 
+													 width + penWidth*2, 
+													 height + penWidth*2 );
 
 		InvalidateRegion( updateRect );
 	}
 	
 	public void PenUp()
 	{
-		lines = false;
+		penDown = false;
 	}
 	public void PenDown()
 	{
-		lines = true;
+		penDown = true;
 	}
 
 	// Clear graphics window to a given color
@@ -811,7 +811,7 @@ partial class GraphicsPanel: UserControl
 		// A line is drawn only while the pen is down, but the pen always moves. The update box is
 		// the line's bounding box widened by the pen width: 0,0 to 10,5 with width 2 queues
 		// -2,-2,14,9.
-		if(lines)
+		if(penDown)
 		{
 			grfxOff.DrawLine( this.pen, PenPos, newPos );
 			int minX = Math.Min(PenPos.X, x);
