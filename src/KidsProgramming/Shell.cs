@@ -75,11 +75,11 @@ namespace KidsProgramming
         /// and stop buttons so only one of them can be pressed.
         /// </summary>
         TD.SandBar.ToolBar toolBar1;
-        TD.SandBar.ButtonItem buttonItem1;
-        TD.SandBar.ButtonItem buttonItem2;
-        TD.SandBar.ButtonItem buttonItem3;
-        TD.SandBar.ButtonItem buttonItem4;
-        TD.SandBar.ButtonItem buttonItem5;
+        TD.SandBar.ButtonItem tbRun;
+        TD.SandBar.ButtonItem tbStop;
+        TD.SandBar.ButtonItem tbClose;
+        TD.SandBar.ButtonItem tbViewTrace;
+        TD.SandBar.ButtonItem tbPrint;
         /// <summary>
         /// Filled in Shell_Load from the editor's active tab text; only the file-name part of it is
         /// shown in the window title.
@@ -174,11 +174,11 @@ namespace KidsProgramming
             this.imageList1 = new System.Windows.Forms.ImageList(this.components);
             this.canvas1 = new RulerCanvas();
             this.toolBar1 = new TD.SandBar.ToolBar();
-            this.buttonItem1 = new TD.SandBar.ButtonItem();
-            this.buttonItem2 = new TD.SandBar.ButtonItem();
-            this.buttonItem3 = new TD.SandBar.ButtonItem();
-            this.buttonItem4 = new TD.SandBar.ButtonItem();
-            this.buttonItem5 = new TD.SandBar.ButtonItem();
+            this.tbRun = new TD.SandBar.ButtonItem();
+            this.tbStop = new TD.SandBar.ButtonItem();
+            this.tbClose = new TD.SandBar.ButtonItem();
+            this.tbViewTrace = new TD.SandBar.ButtonItem();
+            this.tbPrint = new TD.SandBar.ButtonItem();
             this.Console = new KidsProgramming.Graphics_Shell.Console();
             this.SuspendLayout();
             // 
@@ -210,11 +210,11 @@ namespace KidsProgramming
             this.toolBar1.Guid = new System.Guid("e03782e3-bc8f-4e3e-bad7-4ba317e8d934");
             this.toolBar1.ImageList = this.imageList1;
             this.toolBar1.Items.AddRange(new TD.SandBar.ToolbarItemBase[] {
-            this.buttonItem1,
-            this.buttonItem2,
-            this.buttonItem3,
-            this.buttonItem4,
-            this.buttonItem5});
+            this.tbRun,
+            this.tbStop,
+            this.tbClose,
+            this.tbViewTrace,
+            this.tbPrint});
             this.toolBar1.Location = new System.Drawing.Point(0, 0);
             this.toolBar1.Name = "tbMain";
             this.toolBar1.Renderer = new TD.SandBar.WhidbeyRenderer();
@@ -224,35 +224,35 @@ namespace KidsProgramming
             this.toolBar1.Text = "Editor";
             this.toolBar1.KeyDown += new System.Windows.Forms.KeyEventHandler(this.Shell_KeyDown);
             // 
-            // buttonItem1
+            // tbRun
             // 
-            this.buttonItem1.ImageIndex = 0;
-            this.buttonItem1.ToolTipText = "Run the program";
-            this.buttonItem1.Activate += new System.EventHandler(this.tbRun_ButtonClick);
+            this.tbRun.ImageIndex = 0;
+            this.tbRun.ToolTipText = "Run the program";
+            this.tbRun.Activate += new System.EventHandler(this.tbRun_ButtonClick);
             // 
-            // buttonItem2
+            // tbStop
             // 
-            this.buttonItem2.ImageIndex = 1;
-            this.buttonItem2.ToolTipText = "Stop the program";
-            this.buttonItem2.Activate += new System.EventHandler(this.tbStop_ButtonClick);
+            this.tbStop.ImageIndex = 1;
+            this.tbStop.ToolTipText = "Stop the program";
+            this.tbStop.Activate += new System.EventHandler(this.tbStop_ButtonClick);
             // 
-            // buttonItem3
+            // tbClose
             // 
-            this.buttonItem3.ImageIndex = 2;
-            this.buttonItem3.ToolTipText = "Close this window";
-            this.buttonItem3.Activate += new System.EventHandler(this.tbCloseClick);
+            this.tbClose.ImageIndex = 2;
+            this.tbClose.ToolTipText = "Close this window";
+            this.tbClose.Activate += new System.EventHandler(this.tbCloseClick);
             // 
-            // buttonItem4
+            // tbViewTrace
             // 
-            this.buttonItem4.ImageIndex = 3;
-            this.buttonItem4.ToolTipText = "View Trace Messages";
-            this.buttonItem4.Activate += new System.EventHandler(this.tbViewTrace_ButtonClick);
+            this.tbViewTrace.ImageIndex = 3;
+            this.tbViewTrace.ToolTipText = "View Trace Messages";
+            this.tbViewTrace.Activate += new System.EventHandler(this.tbViewTrace_ButtonClick);
             // 
-            // buttonItem5
+            // tbPrint
             // 
-            this.buttonItem5.ImageIndex = 4;
-            this.buttonItem5.ToolTipText = "Print";
-            this.buttonItem5.Activate += new System.EventHandler(this.tbPrint_ButtonClick);
+            this.tbPrint.ImageIndex = 4;
+            this.tbPrint.ToolTipText = "Print";
+            this.tbPrint.Activate += new System.EventHandler(this.tbPrint_ButtonClick);
             // 
             // Console
             // 
@@ -904,7 +904,7 @@ namespace KidsProgramming
 
             // Starts a new YieldTimeSpan window, so the next automatic redraw comes 40 ms after
             // this one.
-            this.TicksUntilFrameRefresh();
+            this.ScheduleNextRefresh();
 		}
         [ShellMethod("Displays the <b>Program Trace Messages</b> window")]
         public void ShowTrace()
@@ -947,7 +947,7 @@ namespace KidsProgramming
         [ShellMethod("Returns the number of milliseconds since KPL started running")]
         public double TickCount()
         {
-            return (double)PerformanceTimer.Elapsed * 1000.0;
+            return PerformanceTimer.Elapsed * 1000.0;
         }
 		[ShellMethod("")]
 		public string FormatString(string FormatString, object Value)
@@ -1188,7 +1188,7 @@ namespace KidsProgramming
 		[ShellMethod("Returns the angle whose tangent is specified in <b>d</b>")]
 		public double ArcTan(double d)
 		{
-			return (double)Math.Atan((double)d);
+			return Math.Atan(d);
 		}
 		[ShellMethod("Returns the angle whose sine is specified in <b>d</b>")]
 		public double Asin(double d)
@@ -1243,7 +1243,7 @@ namespace KidsProgramming
 					return Math.Max( (int)Value1, (int)Value2 );
 
 				if ( ( Value1 is double ) && ( Value2 is double ) )
-					return (double) Math.Max( (double)Value1, (double)Value2 );
+					return Math.Max( (double)Value1, (double)Value2 );
 
 				
 				// Any conversion failure is caught below and replaced by the localized "not a
@@ -1275,7 +1275,7 @@ namespace KidsProgramming
 					return Math.Min( (int)Value1, (int)Value2 );
 
 				if ( ( Value1 is double ) && ( Value2 is double ) )
-					return (double) Math.Min( (double)Value1, (double)Value2 );
+					return Math.Min( (double)Value1, (double)Value2 );
 
 				
 				Value1 = AppEnvironment.ConvertValue( typeof( double ), Value1 );
@@ -1314,17 +1314,17 @@ namespace KidsProgramming
 		[ShellMethod("Returns the square root of <b>d</b>")]
 		public double Sqrt(double d)
 		{
-			return (double)Math.Sqrt((double)d);
+			return Math.Sqrt(d);
 		}
 		[ShellMethod("Returns the cosine of the angle specified in <b>d</b>")]
 		public double Cos(double d)
 		{
-			return (double)Math.Cos((double)d);
+			return Math.Cos(d);
 		}
 		[ShellMethod("Returns the sine of the angle specified in <b>d</b>")]
 		public double Sin(double a)
 		{
-			return (double)Math.Sin((double)a);
+			return Math.Sin(a);
 		}
 		[ShellMethod("Returns the tangent of the specified angle")]
 		public double Tan(double a)
@@ -1339,7 +1339,7 @@ namespace KidsProgramming
 		[ShellMethod("Returns <b>e</b> raised to the power specified in <b>d</b>")]
 		public double Exp(double d)
 		{
-			return (double)Math.Exp((double)d);
+			return Math.Exp(d);
 		}
 		[ShellMethod("Draws a rectangle in the current color, starting at the current position, <b>Width</b> pixels wide and <b>Height</b> pixels high.<br/>If <b>Filled</b> is <i>True</i>, the rectangle will be filled")]
 		public void Rectangle(int Width, int Height, bool Filled)
@@ -1416,7 +1416,7 @@ namespace KidsProgramming
             // When the owner is the editor, its own trace list is cleared too, so both views stay
             // in step.
             if( (this.Owner != null) && (this.Owner is LicensedProduct) )
-                ((LicensedProduct)(object)this.Owner).ClearTrace();
+                ((LicensedProduct)this.Owner).ClearTrace();
         }
         [ShellMethod("Sends the string stored in <b>Text</b> to the 'Program Trace' window.<br/>Use <b>ShowTrace()</b> or press the 'Trace Messages' button to view the trace window.")]
         public void Trace( string Text )
@@ -1432,12 +1432,12 @@ namespace KidsProgramming
 
                 // Asks the interpreter where the program is executing, so the editor line can
                 // point at the statement that produced the trace.
-                SourceNode UserProgram = this.interp.CurrentParseNode;
+                SourceNode CurrentNode = this.interp.CurrentParseNode;
 
-                LicensedProduct Develop = (LicensedProduct)(object)this.Owner;
+                LicensedProduct Develop = (LicensedProduct)this.Owner;
 
 
-                int LineNumber = UserProgram.Position.Line + 1;
+                int LineNumber = CurrentNode.Position.Line + 1;
 
                  
                 string s = "";
@@ -1464,9 +1464,7 @@ namespace KidsProgramming
         public Array GetSpritesThatIntersectWith(string SpriteName)
 		{
 			// Names of every sprite that the surface reports as colliding with SpriteName.
-			Array a = this.canvas1.Surface.GetCollidingSpriteNames( SpriteName );
-
-            return a;
+			return this.canvas1.Surface.GetCollidingSpriteNames( SpriteName );
 		}
 		[ShellMethod("Creates a new sprite whose name is specified by <b>SpriteName</b>.<br/>The sprite's picture will be loaded from <b>Filename</b>")]
 		public void LoadSprite(string SpriteName, string Filename)
@@ -1678,7 +1676,7 @@ namespace KidsProgramming
 
 			// The percent is turned into a fraction between 0 and 1 before it goes to the surface,
 			// so 50 becomes 0.5.
-			this.canvas1.Surface.SetSpriteOpacity(SpriteName, (float)OpacityPercent / (float)100.0f);
+			this.canvas1.Surface.SetSpriteOpacity(SpriteName, OpacityPercent / 100.0f);
 
             this.YieldProcessing();
         }
@@ -1825,8 +1823,7 @@ namespace KidsProgramming
 		{
 			// Random.Next excludes its upper bound, so 1 is added to make MaxValue reachable:
 			// Random(1, 10) calls Next(1, 11) and can return 10.
-			int r = this.RandomGenerator.Next( MinValue, MaxValue + 1 );
-			return r;
+			return this.RandomGenerator.Next( MinValue, MaxValue + 1 );
         }
 		[ShellMethod("")]
 		public void ColorRGB(int Red, int Green, int Blue)
@@ -1863,9 +1860,7 @@ namespace KidsProgramming
 			if( (ColorIndex < 0) || (ColorIndex >= MaxColorValue) )
 				throw new Exception( string.Format( Localizer.GetString( "Error.InvalidColorIndex", "The color value must be between {0} and {1}" ), 0, MaxColorValue-1 ) );
 
-			Color c = (System.Drawing.Color)ConstantExporter.ConstantValues[ColorIndex];
-
-			return c;
+			return (System.Drawing.Color)ConstantExporter.ConstantValues[ColorIndex];
 		}
 
 		[ShellMethod("")]
@@ -1949,7 +1944,7 @@ namespace KidsProgramming
         }
 
 
-        private void TicksUntilFrameRefresh()
+        private void ScheduleNextRefresh()
         {
             // Called at the end of every RefreshScreen, so the 40 ms window is measured from the
             // last real redraw.
@@ -2073,8 +2068,8 @@ namespace KidsProgramming
 
                 // The stop button is enabled and the run button disabled while the program runs;
                 // StopProgram swaps them back.
-                this.buttonItem2.Enabled = true;
-                this.buttonItem1.Enabled = false;
+                this.tbStop.Enabled = true;
+                this.tbRun.Enabled = false;
 
                 this.Text = String.Format( Localizer.GetString( "Shell", "Kids Programming - Running Program {0}" ), System.IO.Path.GetFileName( this.OriginalProgramName ) );
 
@@ -2167,8 +2162,8 @@ namespace KidsProgramming
                 // again.
                 this.Text = String.Format( Localizer.GetString( "Shell.ProgramStopped", "Stopped - {0}"), System.IO.Path.GetFileName( this.OriginalProgramName ) );
 
-                this.buttonItem2.Enabled = false;
-                this.buttonItem1.Enabled = true;
+                this.tbStop.Enabled = false;
+                this.tbRun.Enabled = true;
 
                 if( interp != null )
                 {
@@ -2221,7 +2216,7 @@ namespace KidsProgramming
 
 			// Find the name of the program running in my parent, so that I can
 			// use it for later.
-			DocumentTab ti = ((LicensedProduct)(object)this.Owner).ActiveTab();
+			DocumentTab ti = ((LicensedProduct)this.Owner).ActiveTab();
 			// With no active tab the default title stays, and the console message handler is not
 			// attached.
 			if( ti == null )
@@ -2316,7 +2311,7 @@ namespace KidsProgramming
                 KeysPressed.Clear();
                 KeysPressed = null;
             }
-            ((System.ComponentModel.Component)this.canvas1.Surface).Dispose();
+            this.canvas1.Surface.Dispose();
 		}
 
         private void Shell_KeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)
@@ -2454,8 +2449,8 @@ namespace KidsProgramming
 		}
         private void	tbRun_ButtonClick(object sender, System.EventArgs e)
 		{
-            ((LicensedProduct)(object)this.Owner).ClearTrace();
-            ((LicensedProduct)(object)this.Owner).BuildMessage( String.Format( Localizer.GetString( "Message.RunningProgram", "Running program {0}"), System.IO.Path.GetFileName(OriginalProgramName) ) );
+            ((LicensedProduct)this.Owner).ClearTrace();
+            ((LicensedProduct)this.Owner).BuildMessage( String.Format( Localizer.GetString( "Message.RunningProgram", "Running program {0}"), System.IO.Path.GetFileName(OriginalProgramName) ) );
 			// The editor's trace is cleared and a running message is posted there; Run is then
 			// posted so this click handler returns before the program starts.
 			this.BeginInvoke( new System.Windows.Forms.MethodInvoker( this.Run ) );
