@@ -24,7 +24,7 @@ namespace KidsProgramming
 		 get
 		 {
 		  if ( (Methods == null ) )
-		   ___Initialize_Methods();
+		   InitializeMethods();
 		  return Methods;
 		 }
 		}
@@ -33,7 +33,7 @@ namespace KidsProgramming
 		/// Scans every public method of Shell, including inherited and static ones, and keeps those
 		/// marked with ShellMethodAttribute directly or through inheritance.
 		/// </summary>
-		private static void ___Initialize_Methods()
+		private static void InitializeMethods()
 		{
 			Methods = new System.Collections.ArrayList();
 			
@@ -58,11 +58,11 @@ namespace KidsProgramming
 		/// </summary>
 		public static MethodInfo FindShellMethod( string Name )
 		{
-			System.Collections.CaseInsensitiveComparer OrdinalComparer = new System.Collections.CaseInsensitiveComparer();
+			System.Collections.CaseInsensitiveComparer NameComparer = new System.Collections.CaseInsensitiveComparer();
 			
 			foreach( MethodInfo m in GetShellMethods )
 			{
-				if ( ( OrdinalComparer.Compare( m.Name, Name ) == 0 ) )
+				if ( ( NameComparer.Compare( m.Name, Name ) == 0 ) )
 				{
 					return m;
 				}
@@ -76,11 +76,11 @@ namespace KidsProgramming
 		/// </summary>
 		public static bool HasShellMethod( string Name )
 		{
-			System.Collections.CaseInsensitiveComparer OrdinalComparer = new System.Collections.CaseInsensitiveComparer();
+			System.Collections.CaseInsensitiveComparer NameComparer = new System.Collections.CaseInsensitiveComparer();
 			
 			foreach( MethodInfo m in GetShellMethods )
 			{
-				if ( ( OrdinalComparer.Compare( m.Name, Name ) == 0 ) )
+				if ( ( NameComparer.Compare( m.Name, Name ) == 0 ) )
 				{
 					return true;
 				}
