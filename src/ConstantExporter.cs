@@ -35,13 +35,12 @@ internal class ConstantExporter
 	/// </summary>
 	private static ArrayList ExportProperties(CodeTypeDeclaration declaration, Type type, object instance)
 	{
-		ArrayList arrayList = new ArrayList();
-		int num = 0;
+		ArrayList values = new ArrayList();
+		int number = 0;
 		PropertyInfo[] properties = type.GetProperties();
-		PropertyInfo[] array = properties;
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < properties.Length; i++)
 		{
-			PropertyInfo propertyInfo = array[i];
+			PropertyInfo propertyInfo = properties[i];
 			if (!propertyInfo.IsSpecialName)
 			{
 				object[] customAttributes = propertyInfo.GetCustomAttributes(typeof(BrowsableAttribute), false);
@@ -50,10 +49,10 @@ internal class ConstantExporter
 					object value = propertyInfo.GetValue(instance, null);
 					if (value != null && value.GetType().IsAssignableFrom(type))
 					{
-						arrayList.Add(value);
+						values.Add(value);
 						// The constant's value is the running counter, not the colour itself, so
 						// the program works with small ints that map back through ConstantValues.
-						CodeMemberField codeMemberField = ConstantExporter.CreateConstant(propertyInfo.Name, typeof(int), num++);
+						CodeMemberField codeMemberField = ConstantExporter.CreateConstant(propertyInfo.Name, typeof(int), number++);
 						codeMemberField.Attributes = (MemberAttributes.Public | MemberAttributes.Const);
 						codeMemberField.Comments.Add(new CodeCommentStatement("This constant value was exposed by " + type.ToString() + " through reflection."));
 						declaration.Members.Add(codeMemberField);
@@ -61,7 +60,7 @@ internal class ConstantExporter
 				}
 			}
 		}
-		return arrayList;
+		return values;
 	}
 	/// <summary>
 	/// Takes the constant's type from the value's runtime type, so true gives a bool constant.
