@@ -56,12 +56,8 @@ class RichTextPrinter : RichTextBox
         
         System.IntPtr res = System.IntPtr.Zero;
         
-        System.IntPtr lRes = System.IntPtr.Zero;
-
         // A nonzero wParam tells the control to render the text rather than only measure it.
-        lRes = new System.IntPtr( 1);
-
-        System.IntPtr wpar = lRes;
+        System.IntPtr wpar = new System.IntPtr( 1);
         
         System.IntPtr lpar = System.IntPtr.Zero;
 
