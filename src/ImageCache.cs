@@ -11,14 +11,14 @@ using System.Collections;
 
 class ImageCache
 {
-	static Hashtable pngFiles = new Hashtable();
+	static Hashtable decodedImages = new Hashtable();
 
-	static Hashtable imageFiles = new Hashtable();
+	static Hashtable imageStreams = new Hashtable();
 
 	public static void ClearCache()
 	{
 		// Clear all images
-		imageFiles.Clear();
+		imageStreams.Clear();
 	}
 
 	public static Bitmap LoadBitmap( string strFilename )
@@ -34,11 +34,11 @@ class ImageCache
 		string key = strFilename.ToLower();
 
 		// Add new image to cache
-		if ( !pngFiles.ContainsKey( key ) )
-			pngFiles.Add( key, Image.FromFile(strFilename) );
+		if ( !decodedImages.ContainsKey( key ) )
+			decodedImages.Add( key, Image.FromFile(strFilename) );
 
 		// Return bitmap
-		return (Bitmap)pngFiles[key];
+		return (Bitmap)decodedImages[key];
 	}
 
 	// Loads an image into memory (caches it) and returns a clone
@@ -56,16 +56,16 @@ class ImageCache
 
 		// Get souce image
 		MemoryStream ms;
-		if(!imageFiles.ContainsKey(key))
+		if(!imageStreams.ContainsKey(key))
 		{
 			// Read bits into a memory stream
 			ms = LoadFileIntoMemory(strFilename);
 
 			// Add stream to image cache
-			imageFiles.Add(key, ms);
+			imageStreams.Add(key, ms);
 		}
 		else
-			ms = (MemoryStream)imageFiles[key];
+			ms = (MemoryStream)imageStreams[key];
 
 		// Copy bits into a NEW memory stream
 		ms = new MemoryStream( ms.GetBuffer() );
