@@ -5,7 +5,7 @@
  * switches bold, italic and underline on or off for b, i and u tags found by the regex built in
  * Console_Load. ReadLine shows the input panel and polls with DoEvents until cmdEnter_Click stores
  * the typed text; ReadInt and ReadDecimal call ReadLine repeatedly until the text parses, while
- * txtInput_KeyPress filters keys through GetInputForHandlingMode. ReadChar instead takes keys that
+ * txtInput_KeyPress filters keys through GetAllowedCharacters. ReadChar instead takes keys that
  * Console_KeyPress queued while the panel was hidden. Console_Load must run before Write,
  * SetFontStyle or SetFontSize, because they use the regex and font it sets.
  */
@@ -265,8 +265,7 @@ namespace KidsProgramming.Graphics_Shell
 
             // Reads m_fntFont, so this call needs Console_Load or SetFont to have set a font
             // first.
-            Font fntNew = new Font(m_fntFont.FontFamily, m_fntFont.SizeInPoints, eStyle);
-            m_fntFont = fntNew;
+            m_fntFont = new Font(m_fntFont.FontFamily, m_fntFont.SizeInPoints, eStyle);
         }
 
         public void SetTextIndent(int IndentAmount)
@@ -497,9 +496,8 @@ namespace KidsProgramming.Graphics_Shell
                         {
                             // Parses with invariant number rules, so "." is the only decimal
                             // separator accepted, matching the separator allowed by
-                            // GetInputForHandlingMode.
-                            double dResult = double.Parse(strResponse, System.Globalization.NumberFormatInfo.InvariantInfo);
-                            return dResult;
+                            // GetAllowedCharacters.
+                            return double.Parse(strResponse, System.Globalization.NumberFormatInfo.InvariantInfo);
                         }
 
                     }
@@ -546,8 +544,7 @@ namespace KidsProgramming.Graphics_Shell
                         {
                             // Values outside the int range, such as "99999999999", throw here and
                             // lead to the invalid INT message before input is asked for again.
-                            int iResult = int.Parse(strResponse, System.Globalization.NumberFormatInfo.InvariantInfo);
-                            return iResult;
+                            return int.Parse(strResponse, System.Globalization.NumberFormatInfo.InvariantInfo);
                         }
 
                     }
@@ -654,13 +651,13 @@ namespace KidsProgramming.Graphics_Shell
 		public string ReadChar(bool EchoToConsole)
 		{
 			// This is where we hold the character entered by the user.
-			bool bLoop = false;
+			bool bKeyRead = false;
 			// Stays empty when Enter is pressed, so the caller gets "" rather than a carriage
 			// return.
 			string sReturn = "";
 
 			// Loop through this code until a key is found.
-			while (bLoop == false && Shell.Instance.IsRunning)
+			while (bKeyRead == false && Shell.Instance.IsRunning)
 			{
 
 				// Allow windows to process any events that it needs to.
@@ -672,25 +669,25 @@ namespace KidsProgramming.Graphics_Shell
                 if (this.inputQueue.Count > 0)
                 {
                     // get a character off the stack
-                    char cTemp = (char)inputQueue.Dequeue();
+                    char cKey = (char)inputQueue.Dequeue();
 
                     // see if it made it onto the stack (we want alphanumerics).
-                    if (cTemp == ' ' || cTemp == '\r' || Char.IsLetterOrDigit(cTemp) || Char.IsPunctuation(cTemp) || Char.IsSymbol(cTemp))
+                    if (cKey == ' ' || cKey == '\r' || Char.IsLetterOrDigit(cKey) || Char.IsPunctuation(cKey) || Char.IsSymbol(cKey))
                     {
                        // Enter ends the wait like any accepted key, but returns no character and
                        // is not echoed. Keys that are none of the listed kinds, such as tab, are
                        // dropped and the wait goes on.
-                       if(cTemp != '\r')
+                       if(cKey != '\r')
                        {
                             //convert to a string
-                            sReturn = cTemp.ToString();
+                            sReturn = cKey.ToString();
                             // Echo the character if nessessary.
                             if (EchoToConsole)
                             {
                                 Write(sReturn);
                             }
                        }
-                        bLoop = true;
+                        bKeyRead = true;
                     }
                 }
 			}
@@ -838,7 +835,7 @@ namespace KidsProgramming.Graphics_Shell
         /// example, with the caret at 0 and the text "12", the list is '-', '+' and the digits 0 to
         /// 9; with the text "-12", the signs are left out.
         /// </summary>
-        private ArrayList GetInputForHandlingMode()
+        private ArrayList GetAllowedCharacters()
         {
             ArrayList arrReturn = new ArrayList();
             if (this.txtInput.SelectionStart == 0)
@@ -896,7 +893,7 @@ namespace KidsProgramming.Graphics_Shell
             else if (m_bIsReadingDecimal || m_bIsReadingInt)
             {
                 // Declare a new ArrayList to hold valid characters.
-                ArrayList arrAllowed = this.GetInputForHandlingMode();
+                ArrayList arrAllowed = this.GetAllowedCharacters();
 
                 // If an invalid character is detected.
                 if (!arrAllowed.Contains(e.KeyChar))
