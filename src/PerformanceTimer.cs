@@ -23,29 +23,29 @@ internal class PerformanceTimer {
   [DllImport("Kernel32.dll")]
   private static extern bool QueryPerformanceFrequency(out long x);
 
-  private static long count;
+  private static long startCount;
   private static long freq;
 
   static PerformanceTimer() {
     if (!QueryPerformanceFrequency(out freq))
       throw new Win32Exception();
-    count = 0;
-    QueryPerformanceCounter(out count); //throw away first reading 
+    startCount = 0;
+    QueryPerformanceCounter(out startCount); //throw away first reading 
   }
 
   public static void Reset() {
-    count = 0; //do dummy reading since first one is off 
-    QueryPerformanceCounter(out count); //get time 
+    startCount = 0; //do dummy reading since first one is off 
+    QueryPerformanceCounter(out startCount); //get time 
   }
 
   public static double Elapsed {
     get {
       long endTime = 0;
       QueryPerformanceCounter(out endTime);
-      double quadPart = endTime - count;
+      double ticks = endTime - startCount;
       // With a frequency of 10,000,000 and 25,000,000 ticks since Reset, the result is 2.5
       // seconds.
-      return quadPart / freq;
+      return ticks / freq;
     }
 
   }
