@@ -220,23 +220,23 @@ static int draw_device(GpGraphics *dst, int x, int y, int w, int h, GpGraphics *
 int StretchBlt(void *dst, int x, int y, int w, int h, void *src, int sx, int sy, int sw, int sh, unsigned rop)
 {
 	GpImage *from, *to;
-	GpGraphics *a, *b;
+	GpGraphics *source, *scaled;
 	int ok = 0;
 	if (!dst || !src || rop != SRCCOPY || w <= 0 || h <= 0 || sw <= 0 || sh <= 0)
 		return 0;
 	if (w == sw && h == sh)
 		return BitBlt(dst, x, y, w, h, src, sx, sy, rop);
-	a = new_surface(sw, sh, &from);
-	b = a ? new_surface(w, h, &to) : NULL;
-	if (b) {
-		ok = gdiplus_blit(a, 0, 0, sw, sh, src, sx, sy) &&
-			GdipDrawImageRectRectI(b, from, 0, 0, w, h, 0, 0, sw, sh, UNIT_PIXEL, NULL, NULL, NULL) == 0 &&
-			draw_device(dst, x, y, w, h, b, to);
-		GdipDeleteGraphics(b);
+	source = new_surface(sw, sh, &from);
+	scaled = source ? new_surface(w, h, &to) : NULL;
+	if (scaled) {
+		ok = gdiplus_blit(source, 0, 0, sw, sh, src, sx, sy) &&
+			GdipDrawImageRectRectI(scaled, from, 0, 0, w, h, 0, 0, sw, sh, UNIT_PIXEL, NULL, NULL, NULL) == 0 &&
+			draw_device(dst, x, y, w, h, scaled, to);
+		GdipDeleteGraphics(scaled);
 		GdipDisposeImage(to);
 	}
-	if (a) {
-		GdipDeleteGraphics(a);
+	if (source) {
+		GdipDeleteGraphics(source);
 		GdipDisposeImage(from);
 	}
 	return ok;
