@@ -115,13 +115,13 @@ partial class GraphicsPanel: UserControl
 
 	//------ Sprite Commands ------------------------------------
 
-	public void DrawImageTiled( string png, int X, int Y, int W, int H, int sheetX, int sheetY )
+	public void DrawImageTiled( string fileName, int X, int Y, int W, int H, int sheetX, int sheetY )
 	{
 		// Repeats one tile of the cached image across the destination. The tile starts at sheetX,
 		// sheetY and is clipped to the image and to the destination size. Example: a 100x80 image
 		// with sheetX=60, sheetY=0, W=H=50 gives a 40x50 tile, so columns are blitted at X and
 		// X+40, the second cut to the last 10 pixels of the destination.
-		Bitmap image = ImageCache.LoadBitmap( png );
+		Bitmap image = ImageCache.LoadBitmap( fileName );
 		if(image == null)
 			return;
 
@@ -362,13 +362,13 @@ partial class GraphicsPanel: UserControl
 		sprite.CanCollide = desiredCollision;		
 	}
 
-	public void SetSpriteFrames(string sprite_name, bool animated, int[] frames )
+	public void SetSpriteFrames(string sprite_name, bool loop, int[] frames )
 	{
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 
-		sprite.SetAnimation( animated, frames );
+		sprite.SetAnimation( loop, frames );
 	}
 
 	public void DrawSprite(string sprite_name)
@@ -384,22 +384,22 @@ partial class GraphicsPanel: UserControl
 		InvalidateRegion( sprite.Bounds );
 	}
 
-	public void SetSpriteRotation(string sprite_name, float radAngle)
+	public void SetSpriteRotation(string sprite_name, float angle)
 	{
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 
-		sprite.SetRotation( radAngle );
+		sprite.SetRotation( angle );
 	}
 
-	public void RotateSpriteBy(string sprite_name, float value)
+	public void RotateSpriteBy(string sprite_name, float angle)
 	{
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 
-		sprite.Rotate( value );
+		sprite.Rotate( angle );
 	}
 
 	public int GetSpriteFrameCount(string sprite_name)
