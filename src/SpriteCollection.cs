@@ -60,8 +60,7 @@ internal class SpriteCollection: ICollection {
 	public virtual int Add(Sprite value) {
 		//Adds an sprite to the collection
 		this.IncrementVersion();
-		int index = items.Add(value);
-		return index;
+		return items.Add(value);
 	}
 	
 	/// <summary>
