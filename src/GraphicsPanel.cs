@@ -600,8 +600,7 @@ partial class GraphicsPanel: UserControl
 		// x, y. The whole window is then queued rather than just the text area.
 		Size textSize = grfxOff.MeasureString(text, font, new SizeF(width,height)).ToSize();
 
-		Rectangle rect = new Rectangle(x, y, x + textSize.Width, y + textSize.Height);
-		RectangleF rectF = new RectangleF(rect.X, rect.Y, textSize.Width, textSize.Height);
+		RectangleF rectF = new RectangleF(x, y, textSize.Width, textSize.Height);
 		grfxOff.DrawString(text, font, brush, rectF );
 		MarkFullyDirty();
 	}
