@@ -1736,8 +1736,8 @@ namespace KidsProgramming
 			}
 			catch (System.Exception)
 			{
-                string x = Localizer.GetString( "Error.KeyNotDefined", "{0} is not a recognized name for a key" );
-				throw new System.Exception( String.Format( x, Key ) );
+                string message = Localizer.GetString( "Error.KeyNotDefined", "{0} is not a recognized name for a key" );
+				throw new System.Exception( String.Format( message, Key ) );
 			}
 
             // GetAsyncKeyState sets the high bit while the key is held down, which makes the short
