@@ -26,7 +26,7 @@ partial class GraphicsPanel
 	private void InitializeSurface()
 	{
 		ResetSpriteEngine();
-		SetOrigin2(0, 0, false, false);
+		SetOrigin(0, 0, false, false);
 		MarkFullyDirty();
 	}
 
@@ -36,7 +36,7 @@ partial class GraphicsPanel
 		SetPenWidth(1);
 		SetFont(FontFamily.GenericSansSerif.Name, 10, false, false, false);
 		PenPos = new Point(0, 0);
-		lines = false;
+		penDown = false;
 		clipRect = Rectangle.Empty;
 	}
 
@@ -54,6 +54,6 @@ partial class GraphicsPanel
 
 	public void SetOrigin(int x, int y)
 	{
-		SetOrigin2(x, y, false, false);
+		SetOrigin(x, y, false, false);
 	}
 }

@@ -86,9 +86,9 @@ partial class GraphicsPanel: UserControl
 	/// <summary>
 	/// Pen-down flag: when it is false, DrawLineTo only moves the pen and draws nothing.
 	/// </summary>
-	private bool lines = false;
+	private bool penDown = false;
 	/// <summary>
-	/// The origin and the flip flags are set by SetOrigin2; InvalidateRegion and WriteText use them
+	/// The origin and the flip flags are set by SetOrigin; InvalidateRegion and WriteText use them
 	/// to convert logical positions to device pixels.
 	/// </summary>
 	private int originX;
@@ -115,13 +115,13 @@ partial class GraphicsPanel: UserControl
 
 	//------ Sprite Commands ------------------------------------
 
-	public void DrawImageTiled( string png, int X, int Y, int W, int H, int sheetX, int sheetY )
+	public void DrawImageTiled( string fileName, int X, int Y, int W, int H, int sheetX, int sheetY )
 	{
 		// Repeats one tile of the cached image across the destination. The tile starts at sheetX,
 		// sheetY and is clipped to the image and to the destination size. Example: a 100x80 image
 		// with sheetX=60, sheetY=0, W=H=50 gives a 40x50 tile, so columns are blitted at X and
 		// X+40, the second cut to the last 10 pixels of the destination.
-		Bitmap image = ImageCache.LoadBitmap( png );
+		Bitmap image = ImageCache.LoadBitmap( fileName );
 		if(image == null)
 			return;
 
@@ -145,19 +145,19 @@ partial class GraphicsPanel: UserControl
 
 		// The image is selected into a memory DC compatible with the off-screen one so BitBlt can
 		// read from it. The old selection is restored before the DC is deleted.
-		IntPtr hbmMem = NativeMethods.CreateCompatibleDC( grfxOffHdc );
-		IntPtr hOld = NativeMethods.SelectObject(hbmMem, ipHbitmap);
+		IntPtr hdcMem = NativeMethods.CreateCompatibleDC( grfxOffHdc );
+		IntPtr hOld = NativeMethods.SelectObject(hdcMem, ipHbitmap);
 
 		for ( int y = Y; y < Y + H; y += srcRect.Height)
 		{
 			for ( int x = X; x < X + W; x += srcRect.Width)
 			{
-				NativeMethods.BitBlt(grfxOffHdc, x, y, Math.Min(srcRect.Width, X + W - x), Math.Min(srcRect.Height, Y + H - y), hbmMem, srcRect.X, srcRect.Y, SRCCOPY);
+				NativeMethods.BitBlt(grfxOffHdc, x, y, Math.Min(srcRect.Width, X + W - x), Math.Min(srcRect.Height, Y + H - y), hdcMem, srcRect.X, srcRect.Y, SRCCOPY);
 			}
 		}
-		NativeMethods.SelectObject(hbmMem, hOld);
+		NativeMethods.SelectObject(hdcMem, hOld);
 		NativeMethods.DeleteObject(ipHbitmap);
-		NativeMethods.DeleteDC(hbmMem);
+		NativeMethods.DeleteDC(hdcMem);
 		InvalidateRegion( rectDest );
 	}
 	public void TileSprite( string name, int X, int Y, int W, int H, int sheetX, int sheetY )
@@ -275,7 +275,7 @@ partial class GraphicsPanel: UserControl
 		Sprites.Sort();
 	}
 
-	public void AddTextSprite(string sprite_name, string png_file)
+	public void LoadSprite(string sprite_name, string png_file)
 	{
 		if(FindSprite(sprite_name) != null)
 			throw new Exception(string.Format( Localizer.GetString("Error.SpriteAlreadyLoaded", "You have already loaded a sprite named '{0}'"), sprite_name ) );
@@ -326,7 +326,7 @@ partial class GraphicsPanel: UserControl
 		sprite.Visible = true;
 	}
 
-	public void ApplySpriteChanges(string sprite_name)
+	public void FlipSpriteHorizontally(string sprite_name)
 	{	
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
@@ -335,7 +335,7 @@ partial class GraphicsPanel: UserControl
 		sprite.FlipHorizontal();
 	}
 
-	public void RefreshSprite(string sprite_name)
+	public void FlipSpriteVertically(string sprite_name)
 	{
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
@@ -353,7 +353,7 @@ partial class GraphicsPanel: UserControl
 		sprite.SetScale( scaleX, scaleY );
 	}
 
-	public void SetSpriteEnabled(string sprite_name, bool desiredCollision)
+	public void SetSpriteCanCollide(string sprite_name, bool desiredCollision)
 	{
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
@@ -362,13 +362,13 @@ partial class GraphicsPanel: UserControl
 		sprite.CanCollide = desiredCollision;		
 	}
 
-	public void SetSpriteFrames(string sprite_name, bool animated, int[] frames )
+	public void SetSpriteFrames(string sprite_name, bool loop, int[] frames )
 	{
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 
-		sprite.SetAnimation( animated, frames );
+		sprite.SetAnimation( loop, frames );
 	}
 
 	public void DrawSprite(string sprite_name)
@@ -384,25 +384,25 @@ partial class GraphicsPanel: UserControl
 		InvalidateRegion( sprite.Bounds );
 	}
 
-	public void SetSpriteRotation(string sprite_name, float radAngle)
+	public void SetSpriteRotation(string sprite_name, float angle)
 	{
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 
-		sprite.SetRotation( radAngle );
+		sprite.SetRotation( angle );
 	}
 
-	public void SetSpriteSpeed(string sprite_name, float value)
+	public void RotateSpriteBy(string sprite_name, float angle)
 	{
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 
-		sprite.Rotate( value );
+		sprite.Rotate( angle );
 	}
 
-	public int GetSpriteFrame(string sprite_name)
+	public int GetSpriteFrameCount(string sprite_name)
 	{
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
@@ -411,7 +411,7 @@ partial class GraphicsPanel: UserControl
 		return sprite.FrameCount;
 	}
 
-	public void SetSpriteIndex(string sprite_name, int frame)
+	public void SetSpriteActiveFrame(string sprite_name, int frame)
 	{
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
@@ -491,13 +491,13 @@ partial class GraphicsPanel: UserControl
 		sprite.Clear( Color.FromArgb( r, g, b ) );
 	}
 
-	public void SetSpriteSize(string sprite_name, float scale)
+	public void SetSpriteOpacity(string sprite_name, float opacity)
 	{	
 		Sprite sprite = FindSprite(sprite_name);
 		if(sprite == null)
 			throw new Exception(string.Format( Localizer.GetString("Error.NamedSpriteNotFound", "There is no loaded sprite named '{0}'"), sprite_name ));
 
-		sprite.Scale = scale;
+		sprite.Opacity = opacity;
 	}
 
 	public void MoveSpriteBy(string sprite_name, int dx, int dy)
@@ -600,8 +600,7 @@ partial class GraphicsPanel: UserControl
 		// x, y. The whole window is then queued rather than just the text area.
 		Size textSize = grfxOff.MeasureString(text, font, new SizeF(width,height)).ToSize();
 
-		Rectangle rect = new Rectangle(x, y, x + textSize.Width, y + textSize.Height);
-		RectangleF rectF = new RectangleF(rect.X, rect.Y, textSize.Width, textSize.Height);
+		RectangleF rectF = new RectangleF(x, y, textSize.Width, textSize.Height);
 		grfxOff.DrawString(text, font, brush, rectF );
 		MarkFullyDirty();
 	}
@@ -680,11 +679,11 @@ partial class GraphicsPanel: UserControl
 	{
 		// The pen is lifted to move to the start without drawing, then lowered for the segment. It
 		// stays down at x2, y2 afterwards.
-		lines = false;
+		penDown = false;
 
 		DrawLineTo( x1, y1 );
 
-		lines = true;
+		penDown = true;
 
 		DrawLineTo( x2, y2 );
 	}
@@ -710,13 +709,13 @@ partial class GraphicsPanel: UserControl
 		InvalidateRegion( updateRect );
 	}
 
-	public void DrawEllipse(int diameter, int diameter2, bool bFilled)
+	public void DrawEllipse(int width, int height, bool bFilled)
 	{
-		// The ellipse is centred on the pen position. Example: diameter 20 at 50,50 gives a box at
+		// The ellipse is centred on the pen position. Example: 20 by 20 at 50,50 gives a box at
 		// 39,39 of size 21x21; with pen width 1 the update area is 39,39,22,22.
-		Rectangle rectangle = new Rectangle(PenPos.X - diameter/2 - 1, 
-												  PenPos.Y - diameter2/2 - 1 , 
-												  diameter + 1, diameter2 + 1);
+		Rectangle rectangle = new Rectangle(PenPos.X - width/2 - 1, 
+												  PenPos.Y - height/2 - 1 , 
+												  width + 1, height + 1);
 
 		if(bFilled)
 			grfxOff.FillEllipse( brush, rectangle );
@@ -725,21 +724,21 @@ partial class GraphicsPanel: UserControl
 
 		int penWidth = (int)this.pen.Width;
 
-		Rectangle updateRect = new Rectangle( PenPos.X - penWidth - diameter/2, 
-													 PenPos.Y - penWidth - diameter2/2 , 
-													 diameter + penWidth*2, 
-													 diameter2 + penWidth*2 );
+		Rectangle updateRect = new Rectangle( PenPos.X - penWidth - width/2, 
+													 PenPos.Y - penWidth - height/2 , 
+													 width + penWidth*2, 
+													 height + penWidth*2 );
 
 		InvalidateRegion( updateRect );
 	}
 	
 	public void PenUp()
 	{
-		lines = false;
+		penDown = false;
 	}
 	public void PenDown()
 	{
-		lines = true;
+		penDown = true;
 	}
 
 	// Clear graphics window to a given color
@@ -811,7 +810,7 @@ partial class GraphicsPanel: UserControl
 		// A line is drawn only while the pen is down, but the pen always moves. The update box is
 		// the line's bounding box widened by the pen width: 0,0 to 10,5 with width 2 queues
 		// -2,-2,14,9.
-		if(lines)
+		if(penDown)
 		{
 			grfxOff.DrawLine( this.pen, PenPos, newPos );
 			int minX = Math.Min(PenPos.X, x);
@@ -847,7 +846,7 @@ partial class GraphicsPanel: UserControl
 		return new Point( originFlipX ? originX - x : x - originX, originFlipY ? originY - y : y - originY );
 	}
 	
-	public void SetOrigin2( int x, int y, bool flipx, bool flipy )
+	public void SetOrigin( int x, int y, bool flipx, bool flipy )
 	{
 		originX = x;
 		originY = y;
@@ -1098,7 +1097,7 @@ partial class GraphicsPanel: UserControl
 
 			// Draw all the sprites on this area
 			foreach ( Sprite sprite in Sprites )
-				if ( sprite.Visible && !(sprite.Scale < 0.1f) && DirtyRegions.IntersectsWith( sprite.Bounds ) ) // This ignores all sprites below 0.1
+				if ( sprite.Visible && !(sprite.Opacity < 0.1f) && DirtyRegions.IntersectsWith( sprite.Bounds ) ) // This ignores all sprites below 0.1
 					sprite.Draw( grfxBuff );
 
 			// Reset clip region
