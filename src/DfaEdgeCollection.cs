@@ -81,8 +81,7 @@ internal class DfaEdgeCollection : ICollection
     public virtual int Add(DfaEdge value)
     {
         IncrementVersion();
-        int position = items.Add(value);
-        return position;
+        return items.Add(value);
     }
 
     public virtual void Remove(DfaEdge value)
@@ -96,8 +95,7 @@ internal class DfaEdgeCollection : ICollection
     {
         // Removal goes by value, not by position. If one edge object sits at both index 0 and
         // index 3, RemoveAt(3) removes the element at index 0.
-        object item = items[index];
-        Remove((DfaEdge)item);
+        Remove((DfaEdge)items[index]);
     }
 
     public virtual void Insert(int index, DfaEdge value)

@@ -81,8 +81,7 @@ internal class DfaStateCollection : ICollection
     public virtual int Add(DfaState value)
     {
         IncrementVersion();
-        int position = items.Add(value);
-        return position;
+        return items.Add(value);
     }
 
     public virtual void Remove(DfaState value)
@@ -96,8 +95,7 @@ internal class DfaStateCollection : ICollection
     {
         // Removal goes by value, not by position. If one state object sits at both index 0 and
         // index 3, RemoveAt(3) removes the element at index 0.
-        object item = items[index];
-        Remove((DfaState)item);
+        Remove((DfaState)items[index]);
     }
 
     public virtual void Insert(int index, DfaState value)

@@ -107,8 +107,7 @@ internal partial class GrammarReader
 
     public GrammarRecord ReadRecord()
     {
-        GrammarRecord record = new GrammarRecord(this);
-        return record;
+        return new GrammarRecord(this);
     }
 
     internal byte PeekByte()
@@ -125,8 +124,7 @@ internal partial class GrammarReader
     {
         // The cast does not check the byte, so a value outside RecordKind passes through
         // unchanged.
-        RecordKind kind = (RecordKind)reader.ReadByte();
-        return kind;
+        return (RecordKind)reader.ReadByte();
     }
 
     private void Load(Stream input)

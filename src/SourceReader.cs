@@ -46,8 +46,7 @@ internal class SourceReader
     {
         if (this.EndOfInput)
             throw new System.IO.EndOfStreamException("Attempted to read past the end of the input stream");
-        char c = buffer[position.Index];
-        return c;
+        return buffer[position.Index];
     }
 
     public char ReadChar()

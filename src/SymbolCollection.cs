@@ -81,8 +81,7 @@ internal class SymbolCollection : ICollection
     public virtual int Add(Symbol value)
     {
         IncrementVersion();
-        int position = items.Add(value);
-        return position;
+        return items.Add(value);
     }
 
     public virtual void Remove(Symbol value)
