@@ -1,7 +1,7 @@
 /*
  * A scanner state read from a grammar record: its index, whether it accepts, the index of what it
  * accepts, and its outgoing edges. It keeps the reader so that AcceptSymbol resolves through the
- * reader's Groups table at the time it is read rather than during construction.
+ * reader's AcceptSymbols table at the time it is read rather than during construction.
  */
 using System;
 
@@ -71,7 +71,7 @@ internal class DfaState : IComparable
             {
                 throw new Exception("This DFA State does not have an AcceptSymbol");
             }
-            return reader.Groups[acceptIndex];
+            return reader.AcceptSymbols[acceptIndex];
         }
     }
 

@@ -61,7 +61,7 @@ internal partial class GrammarReader
             case RecordKind.Symbol:
                 Symbol symbol = new Symbol(this);
                 symbols.Add(symbol);
-                groups.Add(new AcceptSymbol(symbol.Index, symbol.Name, (SymbolKind)ReadIntegerEntry()));
+                acceptSymbols.Add(new AcceptSymbol(symbol.Index, symbol.Name, (SymbolKind)ReadIntegerEntry()));
                 break;
             case RecordKind.CharSet:
                 if (charSets == null)

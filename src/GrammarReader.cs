@@ -19,7 +19,7 @@ internal partial class GrammarReader
     private RuleTable rules;
     private LalrStateTable lalrStates;
     private DfaStateCollection dfaStates;
-    private GroupTable groups;
+    private AcceptSymbolTable acceptSymbols;
 
     public GrammarReader(Stream Input)
     {
@@ -36,11 +36,11 @@ internal partial class GrammarReader
         }
     }
 
-    public GroupTable Groups
+    public AcceptSymbolTable AcceptSymbols
     {
         get
         {
-            return groups;
+            return acceptSymbols;
         }
     }
 
@@ -100,7 +100,7 @@ internal partial class GrammarReader
         }
     }
 
-    public Tokenizer CreateLookup(string text)
+    public Tokenizer CreateTokenizer(string text)
     {
         return new Tokenizer(this, text);
     }
@@ -140,7 +140,7 @@ internal partial class GrammarReader
         rules = new RuleTable();
         lalrStates = new LalrStateTable();
         dfaStates = new DfaStateCollection();
-        groups = new GroupTable();
+        acceptSymbols = new AcceptSymbolTable();
         // AtEnd reads Position and Length, so the stream must support seeking.
         while (!AtEnd)
         {

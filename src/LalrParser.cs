@@ -29,7 +29,7 @@ internal class LalrParser
 
     public SourceNode Parse(string Text)
     {
-        Tokenizer tokenizer = grammar.CreateLookup(Text);
+        Tokenizer tokenizer = grammar.CreateTokenizer(Text);
         Stack states = new Stack();
         Stack nodes = new Stack();
         states.Push(grammar.InitialStates.Second);
@@ -71,8 +71,8 @@ internal class LalrParser
 
     private SourceNode Reduce(GrammarRule rule, SourceNode[] children, TextPosition next)
     {
-        AcceptSymbol head = grammar.Groups[rule.Head];
-        if (children.Length == 1 && grammar.Groups[rule.Symbols[0]].Kind == SymbolKind.Nonterminal && !trimExempt.Contains(head.Name))
+        AcceptSymbol head = grammar.AcceptSymbols[rule.Head];
+        if (children.Length == 1 && grammar.AcceptSymbols[rule.Symbols[0]].Kind == SymbolKind.Nonterminal && !trimExempt.Contains(head.Name))
             return children[0];
         ParseNodeList list = new ParseNodeList();
         for (int i = 0; i < children.Length; i++)
@@ -96,7 +96,7 @@ internal class LalrParser
                 continue;
             if (expected.Length > 0)
                 expected.Append(", ");
-            expected.Append(Describe(grammar.Groups[action.Symbol], null));
+            expected.Append(Describe(grammar.AcceptSymbols[action.Symbol], null));
         }
         string message = Localizer.GetString("Error.SyntaxError", "Syntax error: {0} was not expected here. Expected: {1}");
         return new NodeException(string.Format(message, Describe(token.Symbol, token.Text), expected), new SourceNode(token));

@@ -4,7 +4,7 @@
  */
 using System.Collections;
 
-internal class GroupTable
+internal class AcceptSymbolTable
 {
     private ArrayList items = new ArrayList();
 
