@@ -82,11 +82,11 @@ internal class BasicSemanticParser : SemanticDefaultParser
 	}
 
 	/// <summary>
-	/// Functions are kept in _members, while methods declared with the Method keyword or the Main
+	/// Functions are kept in _functions, while methods declared with the Method keyword or the Main
 	/// entry point go to _methods.
 	/// </summary>
 	public ArrayList Functions {
-		get { return _members; }
+		get { return _functions; }
 	}
 
 	/// <summary>
@@ -108,7 +108,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 	/// Read by PostParse to decide whether regions are collapsed after a programmatic text
 	/// replacement.
 	/// </summary>
-	private bool _parsesStuff = true;
+	private bool _collapsesOnReplace = true;
 	/// <summary>
 	/// The last document given to the preview pass; the timer's strict check and the collapsed-text
 	/// lookups both read it.
@@ -117,7 +117,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 	private string _programName = "";
 
 	private ArrayList _globals = new ArrayList();
-	private ArrayList _members = new ArrayList();
+	private ArrayList _functions = new ArrayList();
 	private ArrayList _methods = new ArrayList();
 	private ArrayList _types = new ArrayList();
 	private ArrayList _errors = new ArrayList();
@@ -347,7 +347,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 	/// body can resolve to it. On return, the stream is either at the unread close parenthesis or
 	/// at the identifier after a comma, which the caller's loop reads next.
 	/// </summary>
-	private void ParseMethodOrFunction(TokenStream tokenStream, Token startToken, CodeMemberMethod method) {
+	private void ParseParameter(TokenStream tokenStream, Token startToken, CodeMemberMethod method) {
 		Token t;
 		string paramName;
 		CodeTypeReference paramType;
@@ -404,11 +404,11 @@ internal class BasicSemanticParser : SemanticDefaultParser
 
 	/// <summary>
 	/// Reads the parenthesized list that follows the name. Each pass reads one token: an identifier
-	/// goes to the single-parameter overload, the close parenthesis ends the list, and anything
+	/// goes to ParseParameter, the close parenthesis ends the list, and anything
 	/// else throws. 'Method Draw()' therefore adds no parameters and leaves the stream after ')'.
 	/// Every step calls VerifyNotEOL, so the whole list must fit on one line.
 	/// </summary>
-	private void ParseMethodOrFunction(TokenStream tokenStream, CodeMemberMethod method) {
+	private void ParseParameterList(TokenStream tokenStream, CodeMemberMethod method) {
 		SkipWhitespace(tokenStream);
 		VerifyNotEOL(tokenStream);
 
@@ -427,7 +427,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 			switch (t.Key) {
 				case "IdentifierToken":
 					// All good, keep truckin
-					ParseMethodOrFunction(tokenStream, t, method);
+					ParseParameter(tokenStream, t, method);
 					break;
 				case "CloseParenthesisToken":
 					// Bail!
@@ -449,7 +449,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 	/// global from the preview pass. Otherwise it adds an error without throwing, so parsing of the
 	/// method goes on.
 	/// </summary>
-	private void ParseGlobalVariableReference(TokenStream tokenStream, Token token, CodeMemberMethod method) {
+	private void ParseVariableReference(TokenStream tokenStream, Token token, CodeMemberMethod method) {
 		VerifyNotEOF(tokenStream);
 
 		string variableName = tokenStream.Document.GetTokenText(token);
@@ -611,7 +611,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 		// The Main entry point ends with End Method like any other method.
 		string endKey = token.Key == "StartMethodMain" ? "EndMethodReservedWordToken" : "End" + token.Key;
 
-		ParseMethodOrFunction(tokenStream, method);
+		ParseParameterList(tokenStream, method);
 
 		if (isFunction) {
 			// Functions must give 'As Type' after the parameter list, e.g. 'Function Area(w As
@@ -662,7 +662,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 						break;
 					}
 
-					ParseGlobalVariableReference(tokenStream, token, method);
+					ParseVariableReference(tokenStream, token, method);
 					break;
 				}
 				case "CommentStartToken":
@@ -999,10 +999,10 @@ internal class BasicSemanticParser : SemanticDefaultParser
 
 		// Setting currentScope to PROGRAM afterwards is what allows structures and globals to
 		// follow.
-		string programNameToken = ReadAndVerifyAlphaIdentifier(tokenStream);
+		string programName = ReadAndVerifyAlphaIdentifier(tokenStream);
 
 		// Set the program name
-		codeDomProgram.Name = programNameToken;
+		codeDomProgram.Name = programName;
 
 		// We're in the program scope now
 		currentScope = "PROGRAM";
@@ -1181,19 +1181,19 @@ internal class BasicSemanticParser : SemanticDefaultParser
 	/// return type for functions. Finally it collects every var or define local up to the next
 	/// content divider or the end of the document.
 	/// </summary>
-	private void Choose_MethodDeclBlk(TokenStream stream, bool isFunction) {
+	private void FetchMethodDeclaration(TokenStream stream, bool isFunction) {
 		DocumentToken identifier = FetchIdentifier(stream);
 		if (identifier == null) {
 			return;
 		}
 
 		MethodToken method = new MethodToken(identifier);
-		method.SetScope(GetCommentText(method.Offset));
+		method.SetComment(GetCommentText(method.Offset));
 
 		if (!isFunction) {
 			_methods.Add(method);
 		} else {
-			_members.Add(method);
+			_functions.Add(method);
 		}
 
 		SkipWhitespace(stream);
@@ -1257,7 +1257,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 
 		string variableType = ParseAsTypeText(stream);
 		VariableToken variable = new VariableToken(identifier, variableType);
-		variable.SetValue(GetCommentText(identifier.Offset));
+		variable.SetComment(GetCommentText(identifier.Offset));
 
 		return variable;
 	}
@@ -1311,7 +1311,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 		_doc = document;
 		_programName = "";
 		_methods.Clear();
-		_members.Clear();
+		_functions.Clear();
 		_globals.Clear();
 		_types.Clear();
 
@@ -1336,18 +1336,18 @@ internal class BasicSemanticParser : SemanticDefaultParser
 						break;
 					case "StartMethodMain":
 						// Steps back until the StartMethodMain token is next again, so that
-						// Choose_MethodDeclBlk reads from that token onward.
+						// FetchMethodDeclaration reads from that token onward.
 						while (stream.Peek().Key != "StartMethodMain") {
 							stream.ReadReverse();
 						}
 
-						Choose_MethodDeclBlk(stream, false);
+						FetchMethodDeclaration(stream, false);
 						break;
 					case "MethodReservedWordToken":
-						Choose_MethodDeclBlk(stream, false);
+						FetchMethodDeclaration(stream, false);
 						break;
 					case "FunctionReservedWordToken":
-						Choose_MethodDeclBlk(stream, true);
+						FetchMethodDeclaration(stream, true);
 						break;
 					case "StructureReservedWordToken":
 						FetchIdentifiers(_types, stream);
@@ -1360,7 +1360,7 @@ internal class BasicSemanticParser : SemanticDefaultParser
 						}
 
 						// Globals count only before the first method or function.
-						if (_members.Count == 0 && _methods.Count == 0)
+						if (_functions.Count == 0 && _methods.Count == 0)
 						{
 							FetchGlobalVariableDefinition(stream);
 						}
@@ -1372,15 +1372,15 @@ internal class BasicSemanticParser : SemanticDefaultParser
 		_globals.Sort();
 		_methods.Sort();
 		_types.Sort();
-		_members.Sort();
+		_functions.Sort();
 	}
 
 	/// <summary>
 	/// Indicates whether the outlining blocks are collapsed when the document text is replaced.
 	/// </summary>
-	public bool ParsesStuff {
-		get { return _parsesStuff; }
-		set { _parsesStuff = value; }
+	public bool CollapsesOnReplace {
+		get { return _collapsesOnReplace; }
+		set { _collapsesOnReplace = value; }
 	}
 
 	/// <summary>
@@ -1508,14 +1508,14 @@ internal class BasicSemanticParser : SemanticDefaultParser
 
 	/// <summary>
 	/// Runs after each document change: refreshes the preview lists and restarts the timer. When
-	/// the text was replaced programmatically and ParsesStuff is true, method, function, program,
+	/// the text was replaced programmatically and CollapsesOnReplace is true, method, function, program,
 	/// module and structure regions are collapsed, while statement blocks and the Main entry point
 	/// stay open.
 	/// </summary>
 	public override void PostParse(Document document, DocumentModification modification) {
 		ParseDocumentPreview(document);
 
-		if (modification.HasFlag(DocumentModificationFlags.ProgrammaticTextReplacement) && ParsesStuff) {
+		if (modification.HasFlag(DocumentModificationFlags.ProgrammaticTextReplacement) && CollapsesOnReplace) {
 			document.Outlining.RootNode.CollapseDescendants("SubBlock");
 			document.Outlining.RootNode.CollapseDescendants("FunctionBlock");
 			document.Outlining.RootNode.CollapseDescendants("ProgramBlock");

@@ -28,7 +28,7 @@ internal class DocumentTab : DockControl, IEditableDocument
 		this.editor.Dock = DockStyle.Fill;
 		this.Controls.Add(this.editor);
 		this.parser = new BasicSemanticParser();
-		this.parser.ParsesStuff = true;
+		this.parser.CollapsesOnReplace = true;
 		this.editor.Document.SemanticParser = this.parser;
 		this.editor.Document.ModifiedChanged += new EventHandler(this.Document_ModifiedChanged);
 		if (filename == null)

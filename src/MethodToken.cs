@@ -8,7 +8,7 @@ using System.Collections;
 internal class MethodToken : DocumentToken {
 	private ArrayList parameters = new ArrayList();
 	private ArrayList variables = new ArrayList();
-	private string scope = "";
+	private string comment = "";
 	private string returnType = "";
 
 	public MethodToken(DocumentToken identifier) : base(identifier.Text, identifier.Offset) {
@@ -31,12 +31,12 @@ internal class MethodToken : DocumentToken {
 	/// <summary>
 	/// The comment lines above the declaration, joined with &lt;br/&gt;.
 	/// </summary>
-	public string GetScope() {
-		return scope;
+	public string GetComment() {
+		return comment;
 	}
 
-	public void SetScope(string comment) {
-		scope = comment;
+	public void SetComment(string comment) {
+		this.comment = comment;
 	}
 
 	/// <summary>

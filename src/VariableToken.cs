@@ -6,7 +6,7 @@ using System;
 
 internal class VariableToken : DocumentToken {
 	private string variableType;
-	private string value = "";
+	private string comment = "";
 
 	public VariableToken(DocumentToken identifier, string variableType) : base(identifier.Text, identifier.Offset) {
 		this.variableType = variableType;
@@ -22,11 +22,11 @@ internal class VariableToken : DocumentToken {
 	/// <summary>
 	/// The comment lines above the declaration, joined with &lt;br/&gt;.
 	/// </summary>
-	public string GetValue() {
-		return value;
+	public string GetComment() {
+		return comment;
 	}
 
-	public void SetValue(string comment) {
-		value = comment;
+	public void SetComment(string comment) {
+		this.comment = comment;
 	}
 }

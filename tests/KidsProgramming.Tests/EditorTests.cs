@@ -74,9 +74,9 @@ public class EditorTests {
 
 		Assert.Equal("Shapes", parser.ProgramName);
 		MethodToken main = (MethodToken)parser.Methods[0];
-		Assert.Equal("Main|Starts here<br/>|i", main.Text + "|" + main.GetScope() + "|" + ((VariableToken)main.GetVariables()[0]).Text);
+		Assert.Equal("Main|Starts here<br/>|i", main.Text + "|" + main.GetComment() + "|" + ((VariableToken)main.GetVariables()[0]).Text);
 		VariableToken count = (VariableToken)Assert.Single(parser.Globals);
-		Assert.Equal("count|Int|How many<br/>", count.Text + "|" + count.GetVariableType() + "|" + count.GetValue());
+		Assert.Equal("count|Int|How many<br/>", count.Text + "|" + count.GetVariableType() + "|" + count.GetComment());
 		Assert.Equal("Area", ((MethodToken)Assert.Single(parser.Functions)).Text);
 
 		OutliningNode method = (OutliningNode)document.Outlining.RootNode.Nodes[1];
