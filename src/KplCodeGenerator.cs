@@ -88,7 +88,7 @@ class KplCodeGenerator
     /// Shared reference to void, returned for methods and parameters that have no Type node;
     /// ValidateEntryPoint and the return checks test its base type name, System.Void.
     /// </summary>
-    private CodeTypeReference nullType = new CodeTypeReference(typeof(void));
+    private CodeTypeReference voidType = new CodeTypeReference(typeof(void));
 
     /// <summary>
     /// Collects warnings that do not stop the walk. In this class only obsolete-method warnings are
@@ -226,14 +226,14 @@ class KplCodeGenerator
 
         // The parse node stored by WalkFunctionMethodCall is where any error for this call is
         // reported.
-        SourceNode userData = (SourceNode)mie.UserData["ParseNode"];
+        SourceNode callNode = (SourceNode)mie.UserData["ParseNode"];
 
         // Find the method that has this name
         CodeMemberMethod userMethod = FindMethodDefinition(methodName);
         
         // If the method is null, then it doesn't exist and this is an error
         if (userMethod == null)
-        { throw new NodeException(String.Format(Localizer.GetString("Error.MethodNotDefined", "Method '{0}' has not been defined"), methodName), userData); }
+        { throw new NodeException(String.Format(Localizer.GetString("Error.MethodNotDefined", "Method '{0}' has not been defined"), methodName), callNode); }
 
         
         // Set the method name
@@ -258,15 +258,15 @@ class KplCodeGenerator
 
             // Throw an exception if the method doesn't return anything
             if (AppEnvironment.CompareValues(methodType, "System.Void") == 0)
-            { throw new NodeException(String.Format(Localizer.GetString("Error.MethodDoesNotReturnValue", "Method '{0}' does not return a value and cannot be used in an expression"), userMethod.Name), userData); }
+            { throw new NodeException(String.Format(Localizer.GetString("Error.MethodDoesNotReturnValue", "Method '{0}' does not return a value and cannot be used in an expression"), userMethod.Name), callNode); }
         }
 
         // Method overloads with different number of parameters are not allowed
         if (mie.Parameters.Count != userMethod.Parameters.Count)
-        { throw new NodeException(String.Format(Localizer.GetString("Error.ParseArgumentCountMismatch", "Call to method '{0}' does not have the correct number of arguments."), userMethod.Name), userData); }
+        { throw new NodeException(String.Format(Localizer.GetString("Error.ParseArgumentCountMismatch", "Call to method '{0}' does not have the correct number of arguments."), userMethod.Name), callNode); }
 
         // Check to see if method is obsolete and add a compile time warning
-        CheckForObsoleteMethod(userMethod, userData);
+        CheckForObsoleteMethod(userMethod, callNode);
     }
 
     #region Methods
@@ -290,18 +290,14 @@ class KplCodeGenerator
     private void DeclareStructures(SourceNode treeNode, CodeTypeDeclaration ctd)
     {
         // Find the Structure
-        SourceNode node = treeNode;
-
-        // This local hides the userTypes field; the field itself receives each structure inside
-        // WalkStructure.
-        SourceNode userTypes = node.FindChild("UserTypes");
+        SourceNode userTypesNode = treeNode.FindChild("UserTypes");
 
         // If Structure is empty, return null
-        if (userTypes == null)
+        if (userTypesNode == null)
         { return; }
 
         // Each structure becomes a nested class of the generated class, declared in source order.
-        foreach (SourceNode structure in userTypes.FindChildren("Structure"))
+        foreach (SourceNode structure in userTypesNode.FindChildren("Structure"))
         {
             CodeTypeDeclaration userType = WalkStructure(structure);
             ctd.Members.Add(userType);
@@ -311,11 +307,9 @@ class KplCodeGenerator
     // Walk through individual Structure
     private CodeTypeDeclaration WalkStructure(SourceNode treeNode)
     {
-        SourceNode node = treeNode;
-
         // The structure's name is used exactly as written, so generated references and
         // FindStructure results carry this spelling.
-        SourceNode identifier = node.FindChild("ID");
+        SourceNode identifier = treeNode.FindChild("ID");
 
         // Create a class
         CodeTypeDeclaration userClass = new CodeTypeDeclaration(identifier.Value);
@@ -418,10 +412,9 @@ class KplCodeGenerator
     /// <param name="treeNode">Root treenode</param>
     private void DeclareGlobalVariables(SourceNode treeNode, CodeTypeDeclaration ctd)        
     {
-        SourceNode node = treeNode;
         // Globals come from the Global Variables node of the root; when it is absent there are no
         // globals.
-        SourceNode blockStatements = node.FindChild("Global Variables");
+        SourceNode blockStatements = treeNode.FindChild("Global Variables");
 
         if (blockStatements == null) return;
 
@@ -455,7 +448,7 @@ class KplCodeGenerator
 
     // First look through method parameters then method variable decls
     // then struct variable decls
-    private CodeObject FindVariable(string name, bool assumeNonNull)
+    private CodeObject FindVariable(string name, bool methodScopeOnly)
     {
         // Parameters are checked before locals and locals before class fields, so a local named
         // like a global hides the global.
@@ -484,9 +477,9 @@ class KplCodeGenerator
                 }
             }
         }
-        // With assumeNonNull true the search stops at method scope; WalkLocalDecl uses this for
+        // With methodScopeOnly true the search stops at method scope; WalkLocalDecl uses this for
         // its duplicate check, so a local may share a global's name.
-        if (assumeNonNull == true) return null;
+        if (methodScopeOnly == true) return null;
 
         foreach (CodeObject codeObject in codeClass.Members)
         {
@@ -632,8 +625,7 @@ class KplCodeGenerator
             {
                 continue;
             }
-            CodeParameterDeclarationExpression parameter;
-            parameter = WalkParameter(current);
+            CodeParameterDeclarationExpression parameter = WalkParameter(current);
             // A parameter may not share its name with a structure, a shell method, a declared
             // method or an earlier parameter, and each case has its own message.
             if (IsUserType(parameter.Name) == true)
@@ -696,7 +688,7 @@ class KplCodeGenerator
         {
             // The same void reference object is returned every time, and no ParseNode is attached
             // to it, unlike the other branch.
-            return nullType;
+            return voidType;
         }
         else
         {
@@ -896,7 +888,7 @@ class KplCodeGenerator
 
             if (attribute.Name == "ArrayRankSpecifier")
             {
-                // Array cycloping
+                // Array indexing
                 if (codeTypeRef.ArrayElementType == null)
                 { throw new NodeException(String.Format(Localizer.GetString("Error.VariableIsNotAnArray", "Variable '{0}' is not an array"), id), attribute); }
 
@@ -930,7 +922,7 @@ class KplCodeGenerator
             }
             else if (attribute.Name == "MemberID")
             {
-                // Structure cycloping
+                // Structure member access
                 CodeTypeDeclaration codeType = FindStructure(codeTypeRef.BaseType);
                 // Member access needs the current type to name a declared structure, so member
                 // access on a built-in type such as int fails here.
@@ -1005,9 +997,9 @@ class KplCodeGenerator
     {
         // The first child's name, lower-cased, selects the kind of literal.
         SourceNode symbol = node.FindChildren()[0];
-        string symbolValue = symbol.Name.ToLower();
+        string symbolKind = symbol.Name.ToLower();
 
-        switch (symbolValue)
+        switch (symbolKind)
         {
             case "intliteral":
                 try
@@ -1046,9 +1038,9 @@ class KplCodeGenerator
             case "false":
                 // Boolean.Parse receives the lower-cased token name, so TRUE or False in source
                 // both work.
-                return new CodePrimitiveExpression(Boolean.Parse(symbolValue));
+                return new CodePrimitiveExpression(Boolean.Parse(symbolKind));
             case "true":
-                return new CodePrimitiveExpression(Boolean.Parse(symbolValue));
+                return new CodePrimitiveExpression(Boolean.Parse(symbolKind));
             // For a parenthesized value the second child is the inner expression, which is walked
             // recursively.
             case "(":
@@ -1198,7 +1190,7 @@ class KplCodeGenerator
             // walked as an ordinary expression.
             if (expressionNode.Name == "Array Init Expression")
             {
-                cvds.InitExpression = (CodeExpression)WalkArrayInitExpression(expressionNode, cvds.Type);
+                cvds.InitExpression = WalkArrayInitExpression(expressionNode, cvds.Type);
             }
             else
             {
@@ -1227,15 +1219,14 @@ class KplCodeGenerator
     private CodeExpression WalkInitExpression(SourceNode treeNode, object primitive)
     {
         CodeExpression init = null;
-        SourceNode expressionNode = treeNode;
 
         // Finds the position of the = token among the declaration item's children; -1 means the
         // declaration has no initializer.
-        int eqlIndex = expressionNode.IndexOf("=");
+        int eqlIndex = treeNode.IndexOf("=");
 
         if (eqlIndex == -1)
         {
-            SourceNode type = expressionNode.FindChild("Type");
+            SourceNode type = treeNode.FindChild("Type");
             SourceNode identifier = type.FindChild(new string[] {"Identifier", "ID"});
 
             // Without an initializer, a structure-typed variable gets a new instance so its fields
@@ -1264,9 +1255,8 @@ class KplCodeGenerator
         return init;
     }
 
-    private object GetDefaultValue(SourceNode type)
+    private object GetDefaultValue(SourceNode typeNode)
     {
-        SourceNode typeNode = type;
         // Matches the Identifier child's text case-insensitively. A structure type yields null
         // because callers create a new instance for it instead of using a constant, and an unknown
         // name throws a plain Exception.
@@ -1659,7 +1649,7 @@ class KplCodeGenerator
         }
     }
 
-    // New simpler validation
+    // The condition of an IF statement
     private CodeExpression WalkIfCondition(SourceNode node)
     {
         SourceNode expression = node.FindChildren()[1];
@@ -1762,8 +1752,7 @@ class KplCodeGenerator
         // argument count that MapCall compares.
         foreach (SourceNode argItem in exparray)
         {
-            CodeExpression CodeDom_Exp = (CodeExpression)WalkExpression(argItem);
-            expCol.Add(CodeDom_Exp);
+            expCol.Add(WalkExpression(argItem));
         }
 
         CodeExpression[] returnArray = new CodeExpression[expCol.Count];
@@ -1922,9 +1911,9 @@ class KplCodeGenerator
             type == "or exp")
         {
             // Binary chains of any of these kinds are folded left to right by
-            // WalkBooleanExpression on a copy of the child list; precedence between kinds comes
+            // WalkBinaryExpression on a copy of the child list; precedence between kinds comes
             // from how the parse tree nests them.
-            result = WalkBooleanExpression((ParseNodeList)node.FindChildren().Clone());
+            result = WalkBinaryExpression((ParseNodeList)node.FindChildren().Clone());
         }
 
         if (result == null)
@@ -1960,13 +1949,13 @@ class KplCodeGenerator
     // a binary operator expression (which is an expanding function).  To
     // avoid this from getting too complicated we walk the list with an arraylist
     // removing items as they get processed. 
-    private CodeExpression WalkBooleanExpression(ParseNodeList node)
+    private CodeExpression WalkBinaryExpression(ParseNodeList nodes)
     {
         // Children alternate operand, operator, operand; each pass takes the next operator and the
         // operand after it and wraps the result so far as the left side. Example: a - b + c
         // becomes ((a - b) + c), so operators on one level associate to the left.
         ArrayList parsed = new ArrayList();
-        foreach (SourceNode current in node)
+        foreach (SourceNode current in nodes)
         {
             parsed.Add(current);
         }
@@ -2060,9 +2049,8 @@ class KplCodeGenerator
     // assignment value on the right
     //
     //
-    private CodeStatement OnAssignStatement(SourceNode treeNode)
+    private CodeStatement OnAssignStatement(SourceNode node)
     {
-        SourceNode node = treeNode;
         CodeAssignStatement assign = new CodeAssignStatement();
 
         // Get the left hand side of the expression
@@ -2178,10 +2166,10 @@ class KplCodeGenerator
         }
 
         // check for an argument list in the last node
-        SourceNode commonRef = node.FindChildren()[node.FindChildren().Count - 1];
-        if (commonRef.Name == "Argument List" ||
-            commonRef.Name == "Argument Items" ||
-            commonRef.Name == "Argument Item")
+        SourceNode lastChild = node.FindChildren()[node.FindChildren().Count - 1];
+        if (lastChild.Name == "Argument List" ||
+            lastChild.Name == "Argument Items" ||
+            lastChild.Name == "Argument Item")
         {
             return true;
         }
