@@ -17,7 +17,7 @@ class NodeException : System.Exception
         node = Node;
     }
 
-    public SourceNode GetNode
+    public SourceNode Node
     {
         get { return node; }
     }
