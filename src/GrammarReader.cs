@@ -19,7 +19,7 @@ internal partial class GrammarReader
     private RuleTable rules;
     private LalrStateTable lalrStates;
     private DfaStateCollection dfaStates;
-    private GroupTable groups;
+    private AcceptSymbolTable acceptSymbols;
 
     public GrammarReader(Stream Input)
     {
@@ -36,11 +36,11 @@ internal partial class GrammarReader
         }
     }
 
-    public GroupTable Groups
+    public AcceptSymbolTable AcceptSymbols
     {
         get
         {
-            return groups;
+            return acceptSymbols;
         }
     }
 
@@ -100,15 +100,14 @@ internal partial class GrammarReader
         }
     }
 
-    public Tokenizer CreateLookup(string text)
+    public Tokenizer CreateTokenizer(string text)
     {
         return new Tokenizer(this, text);
     }
 
     public GrammarRecord ReadRecord()
     {
-        GrammarRecord record = new GrammarRecord(this);
-        return record;
+        return new GrammarRecord(this);
     }
 
     internal byte PeekByte()
@@ -125,8 +124,7 @@ internal partial class GrammarReader
     {
         // The cast does not check the byte, so a value outside RecordKind passes through
         // unchanged.
-        RecordKind kind = (RecordKind)reader.ReadByte();
-        return kind;
+        return (RecordKind)reader.ReadByte();
     }
 
     private void Load(Stream input)
@@ -142,7 +140,7 @@ internal partial class GrammarReader
         rules = new RuleTable();
         lalrStates = new LalrStateTable();
         dfaStates = new DfaStateCollection();
-        groups = new GroupTable();
+        acceptSymbols = new AcceptSymbolTable();
         // AtEnd reads Position and Length, so the stream must support seeking.
         while (!AtEnd)
         {
