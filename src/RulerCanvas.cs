@@ -5,7 +5,7 @@
  * fitted into the space the rulers and status bar leave, and repainted. Mouse movement over the
  * rulers and the panel goes to listeners registered with AddPositionListener, and the panel's own
  * mouse events are raised again as this control's events. The forwarding methods keep no state and
- * pass their arguments through unchanged, except SetPageScale, which casts its int to float.
+ * pass their arguments through unchanged, except SetSpriteRotation, which casts its int to float.
  */
 using System;
 using System.Drawing;
@@ -236,16 +236,16 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 	}
 	#endregion
 	#region "Function Calls"
-	public bool SearchPages(string _strSpriteName, string _strOtherSpriteName)
+	public bool CollidesWithSprite(string _strSpriteName, string _strOtherSpriteName)
 	{
 		return Picture.CollidesWithSprite(_strSpriteName, _strOtherSpriteName);
 	}
 
-	public Array GetPageArray(string _strSpriteName)
+	public Array GetCollidingSpriteNames(string _strSpriteName)
 	{
 		return(Picture.GetCollidingSpriteNames(_strSpriteName));
 	}
-	public void SetPageValue(
+	public void AddTextSprite(
 		string _strSpriteName,
 		string _strText)
 	{
@@ -253,32 +253,31 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 			_strSpriteName,
 			_strText);
 	}
-	public void RemovePage(string _strSpriteName)
+	public void RemoveSprite(string _strSpriteName)
 	{
 		Picture.RemoveSprite(_strSpriteName);
 	}
-	public void SelectPage(string _strSpriteName)
+	public void ShowSprite(string _strSpriteName)
 	{
 		Picture.ShowSprite(_strSpriteName);
 	}
 
-	public void SetPageScale(string _strSpriteName, int _nValue)
+	public void SetSpriteRotation(string _strSpriteName, int _nValue)
 	{
 		// The int is cast to float before it is passed on as a rotation.
 		Picture.SetSpriteRotation(_strSpriteName, (float)_nValue);
 	}
-	public void HidePage(string _strSpriteName)
+	public void HideSprite(string _strSpriteName)
 	{
 		Picture.HideSprite(_strSpriteName);
 	}
-	public void PlacePage(string _strSpriteName,
+	public void MoveSpriteBy(string _strSpriteName,
 		int _nLeft,
 		int _nTop)
 	{
-		// PlacePage forwards to MoveSpriteBy, while MovePage below forwards to SetSpritePosition.
 		Picture.MoveSpriteBy(_strSpriteName, _nLeft, _nTop);
 	}
-	public void MovePage(string _strSpriteName,
+	public void SetSpritePosition(string _strSpriteName,
 		int _nLeft,
 		int _nTop)
 	{
@@ -310,13 +309,12 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 		return (this.ClientRectangle.Height-HRuler.Height-Statusbar.Height);
 	}
 
-	public int SurfaceWidth
+	public int OriginX
 	{
-		// Returns the panel's GetOriginX, and SurfaceHeight returns GetOriginY.
 		get { return Picture.GetOriginX(); }
 	}
 
-	public int SurfaceHeight
+	public int OriginY
 	{
 		get { return Picture.GetOriginY(); }
 	}
@@ -328,7 +326,7 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 			_bHead,_bTail);
 	}
 
-	public void DrawShape(int _nLeft, int _nTop,
+	public void FillBufferRectangle(int _nLeft, int _nTop,
 		int _nWidth, int _nHeight,
 		System.Drawing.Color _newColor)
 	{
@@ -337,7 +335,7 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 			_newColor);
 	}
 
-	public void DrawBox(int _nLeft, int _nTop,
+	public void MoveBufferRegion(int _nLeft, int _nTop,
 		int _nWidth, int _nHeight,
 		int _nToLeft, int _nToTop)
 	{
@@ -351,7 +349,7 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 		Statusbar.Text = _strMessage;
 	}
 
-	public void SetPageEnabled(string _strText,
+	public void WriteText(string _strText,
 		bool _bFlag)
 	{
 		Picture.WriteText(_strText, _bFlag);
@@ -371,61 +369,59 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 		Picture.SetOrigin(_nX, _nY);
 	}
 
-	public void SetLineVisible(int _nWidth, int _nHeight, bool _bFilled)
+	public void DrawRectangle(int _nWidth, int _nHeight, bool _bFilled)
 	{
 		Picture.DrawRectangle(_nWidth, _nHeight, _bFilled);
 	}
 
-	public void ToggleLine(int _nWidth, int _nHeight,
+	public void DrawEllipse(int _nWidth, int _nHeight,
 		bool _bFilled)
 	{
 		Picture.DrawEllipse(_nWidth, _nHeight,
 			_bFilled);
 	}
 
-	public void ClearSurface()
+	public void PenUp()
 	{
-		// Forwards to PenUp; CommitSurface below forwards to PenDown.
 		Picture.PenUp();
 	}
 
-	public void CommitSurface()
+	public void PenDown()
 	{
 		Picture.PenDown();
 	}
 
-	public System.Drawing.Point SurfaceOffset
+	public System.Drawing.Point PenPosition
 	{
 		get { return Picture.GetPenPosition(); }
 	}
 
-	public void SetLineWidth(int _nWidth)
+	public void SetPenWidth(int _nWidth)
 	{
 		Picture.SetPenWidth(_nWidth);
 	}
 
-	public void ResetView()
+	public void InvalidatePenPosition()
 	{
 		Picture.InvalidatePenPosition();
 	}
 
-	public void SetCursorCell(int _nX, int _nY)
+	public void NotifyPenMoved(int _nX, int _nY)
 	{
 		Picture.NotifyPenMoved(_nX, _nY);
 	}
 
-	public void SetForeColor(System.Drawing.Color _penColor)
+	public void ClearCanvas(System.Drawing.Color _backColor)
 	{
-		// The color is passed to ClearCanvas, while SetFillColor passes its color to SetPenColor.
-		Picture.ClearCanvas(_penColor);
+		Picture.ClearCanvas(_backColor);
 	}
 
-	public void SetFillColor(System.Drawing.Color _cFillColor)
+	public void SetPenColor(System.Drawing.Color _penColor)
 	{
-		Picture.SetPenColor(_cFillColor);
+		Picture.SetPenColor(_penColor);
 	}
 
-	public void PanBy(int _nX, int _nY)
+	public void DrawLineRelative(int _nX, int _nY)
 	{
 		Picture.DrawLineRelative(_nX, _nY);
 	}
