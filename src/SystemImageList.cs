@@ -125,9 +125,7 @@ internal partial class SystemImageList : IDisposable {
         m_ImageList.GetIconSize(ref cx, ref cy);
       }
 
-      Size s = new Size(cx, cy);
-
-      return s;
+      return new Size(cx, cy);
     }
   }
 
@@ -136,7 +134,7 @@ internal partial class SystemImageList : IDisposable {
   /// Returns null when the call yields no handle; otherwise the Icon is a copy of the native
   /// icon, whose handle is then destroyed.
   /// </summary>
-  public Icon GetIcon2(int i) {
+  public Icon GetIcon(int i) {
     Icon ico = null;
     IntPtr hIcon = IntPtr.Zero;
 
@@ -174,8 +172,8 @@ internal partial class SystemImageList : IDisposable {
   /// <summary>
   /// Draws an image of the list transparently.
   /// </summary>
-  public void Draw4(IntPtr hdc, int index, int x, int y) {
-    this.Draw3(hdc, index, x, y, ImageDrawStyle.Transparent);
+  public void Draw(IntPtr hdc, int index, int x, int y) {
+    this.Draw(hdc, index, x, y, ImageDrawStyle.Transparent);
   }
 
   /// <summary>
@@ -186,7 +184,7 @@ internal partial class SystemImageList : IDisposable {
   /// <param name="x"></param>
   /// <param name="y"></param>
   /// <param name="style"></param>
-  public void Draw3(IntPtr hdc, int index, int x, int y, ImageDrawStyle style) {
+  public void Draw(IntPtr hdc, int index, int x, int y, ImageDrawStyle style) {
     // The flat call takes the draw style directly as its flags.
     if (m_ImageList == null) {
       // Using unmanaged c++ method
@@ -203,7 +201,7 @@ internal partial class SystemImageList : IDisposable {
     pimldp.X = x;
     pimldp.Y = y;
     pimldp.ForegroundColor = -1;
-    // Width and Height stay 0 here, unlike in Draw2, which sets them.
+    // Width and Height stay 0 here, unlike in the Draw that takes a size.
     pimldp.DrawStyle = (int)style;
 
     // Use COM Imagelist interface
@@ -222,7 +220,7 @@ internal partial class SystemImageList : IDisposable {
   /// <param name="style"></param>
   /// <param name="width"></param>
   /// <param name="height"></param>
-  public void Draw2(IntPtr hdc, int index, int x, int y, ImageDrawStyle style, int width, int height) {
+  public void Draw(IntPtr hdc, int index, int x, int y, ImageDrawStyle style, int width, int height) {
     ImageListDrawParams pimldp = new ImageListDrawParams();
 
     pimldp.MaskHandle = hdc;
