@@ -17,14 +17,14 @@ internal class TreeViewImages {
   /// <summary>
   /// Reading treeView.Handle creates the tree's native window if it does not exist yet.
   /// </summary>
-  public static void SetImageList(TreeView treeView, SystemImageList fileManager, bool stateImages) {
+  public static void SetImageList(TreeView treeView, SystemImageList imageList, bool stateImages) {
     IntPtr imageListType = (IntPtr)0;
     if (stateImages) {
       imageListType = (IntPtr)2;
     }
-    const int internal_constant = 4361;
+    const int TVM_SETIMAGELIST = 4361;
     // TVM_SETIMAGELIST; the wparam selects the normal (0)
     // or the state (2) image list of the tree view
-    SendMessage(treeView.Handle, internal_constant, imageListType, fileManager.Handle);
+    SendMessage(treeView.Handle, TVM_SETIMAGELIST, imageListType, imageList.Handle);
   }
 }
