@@ -104,7 +104,7 @@ internal class AppEnvironment {
   /// element's name plus "[]", so Int32[] gives INT[].
   /// </summary>
   public static string GetTypeDisplayName(Type type) {
-    if (LookupTables.Table1 == null) {
+    if (LookupTables.TypeNameIds == null) {
       Hashtable table = new Hashtable(26, 0.5f);
       table.Add("string", 0);
       table.Add("int32", 1);
@@ -118,7 +118,7 @@ internal class AppEnvironment {
       table.Add("object", 9);
       table.Add("array", 10);
       table.Add("runtimestructure", 11);
-      LookupTables.Table1 = table;
+      LookupTables.TypeNameIds = table;
     }
     string kidsType = type.Name.ToLower();
     int lastdot = kidsType.LastIndexOf(".");
@@ -127,7 +127,7 @@ internal class AppEnvironment {
       // "b".
       kidsType = kidsType.Substring(lastdot).Trim(new char[] { '.' });
     }
-    object typeId = LookupTables.Table1[kidsType];
+    object typeId = LookupTables.TypeNameIds[kidsType];
     switch (typeId != null ? (int)typeId : -1) {
       case 0:
         kidsType = "STRING";

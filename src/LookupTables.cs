@@ -6,7 +6,7 @@ using System.Collections;
 
 internal class LookupTables
 {
-    internal static Hashtable Table1;
+    internal static Hashtable TypeNameIds;
     internal static Hashtable Table2;
     internal static Hashtable Table3;
     internal static Hashtable Table4;
