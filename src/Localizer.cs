@@ -117,9 +117,8 @@ internal class Localizer {
 
   public static void LocalizeContextMenuBarItem(string rootname, ContextMenuBarItem menu) {
     // Only the children are localized; the ContextMenuBarItem itself keeps its text.
-    string thisRoot = rootname;
     for (int i = 0; i < menu.Items.Count; i++) {
-      string name = thisRoot + "." + i;
+      string name = rootname + "." + i;
       ToolbarItemBase item = menu.Items[i];
       if (item is MenuBarItem) {
         LocalizeMenu((item as MenuBarItem), name);

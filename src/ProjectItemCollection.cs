@@ -63,9 +63,7 @@ class ProjectItemCollection : ICollection
         // The counter is raised before the change and on every call, even when Remove finds
         // nothing to take out.
         Updated();
-        int index = list.Add(value);
-
-        return index;
+        return list.Add(value);
     }
 
 

@@ -226,8 +226,7 @@ class PropertyBag : IProperties, IPersistable
         StringBuilder sb = new StringBuilder();
         SerializeToString(sb);
         // The bytes are UTF-8, as DeserializeFromStream reads them.
-        MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(sb.ToString()));
-        return ms;
+        return new MemoryStream(Encoding.UTF8.GetBytes(sb.ToString()));
     }
     public virtual void SerializeToStream(Stream Target)
     {

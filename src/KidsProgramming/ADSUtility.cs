@@ -87,8 +87,7 @@ namespace KidsProgramming
             }
 
             // The FileStream takes over the raw handle and closes it when the stream is disposed.
-            FileStream fsTemp = new FileStream(hFile, Access);
-            return fsTemp;
+            return new FileStream(hFile, Access);
         }
 	}
 }
