@@ -93,9 +93,9 @@ internal partial class DataProtector : IDisposable
 	/// <summary>
 	/// Only records the store in m_store; none of the string methods below read it.
 	/// </summary>
-	public DataProtector(Store tempStore)
+	public DataProtector(Store store)
 	{
-		m_store = tempStore;
+		m_store = store;
 	}
 
 	/// <summary>

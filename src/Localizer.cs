@@ -156,11 +156,11 @@ internal class Localizer {
     LocalizeMenu((ToolbarItemBase)item, rootName);
     for (int i = 0; i < item.Items.Count; i++) {
       string thisName = rootName + "." + i;
-      ToolbarItemBase item2 = item.Items[i];
-      if (item2 is MenuBarItem) {
-        LocalizeMenu((item2 as MenuBarItem), thisName);
+      ToolbarItemBase child = item.Items[i];
+      if (child is MenuBarItem) {
+        LocalizeMenu((child as MenuBarItem), thisName);
       } else {
-        LocalizeMenu(item2, thisName);
+        LocalizeMenu(child, thisName);
       }
     }
   }

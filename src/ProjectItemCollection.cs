@@ -89,10 +89,10 @@ class ProjectItemCollection : ICollection
 
     internal bool ContainsFileName(string s)
     {
-        foreach (ProjectItem code in list)
+        foreach (ProjectItem item in list)
         {
             // The comparison ignores case, so "Main.txt" and "main.txt" count as the same file.
-            if (code.FileName.ToLower() == s.ToLower())
+            if (item.FileName.ToLower() == s.ToLower())
             {
                 return true;
             }

@@ -280,7 +280,7 @@ class PropertyBag : IProperties, IPersistable
             // to load again.
             xw.WriteStartElement(sKey);
             object item = properties[sKey];
-            string typeStr;
+            string valueText;
             // Records the type's full name, for example "System.Int32". Loading resolves it with
             // Type.GetType, which finds such unqualified names only in mscorlib or the calling
             // assembly.
@@ -290,13 +290,13 @@ class PropertyBag : IProperties, IPersistable
                 xw.WriteAttributeString(XML_ATTR_IS_COMPLEX, true.ToString());
                 // The nested XML is written as element text, so it is escaped here and unescaped
                 // again through InnerText on load.
-                typeStr = ((IPersistable) item).SerializeToString();                    
+                valueText = ((IPersistable) item).SerializeToString();                    
             }
             else
             {
-                typeStr = item.ToString();
+                valueText = item.ToString();
             }
-            xw.WriteString(typeStr);
+            xw.WriteString(valueText);
             xw.WriteEndElement();
         }
         xw.WriteEndElement();
@@ -314,8 +314,8 @@ class PropertyBag : IProperties, IPersistable
         // With no resolver, external DTDs and entities are never fetched while parsing.
         xd.XmlResolver = null;
         xd.LoadXml(Source);
-        XmlNode item = xd.DocumentElement;
-        foreach (XmlNode node in item.ChildNodes)
+        XmlNode root = xd.DocumentElement;
+        foreach (XmlNode node in root.ChildNodes)
         {
             string key = node.Name;
             object obj = node.InnerText;

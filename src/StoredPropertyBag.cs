@@ -31,9 +31,9 @@ class StoredPropertyBag : PropertyBag
     protected DataProtector Protector;
     static StoredPropertyBag()
     {
-        string sSerData = typeof(StoredPropertyBag).FullName;
+        string className = typeof(StoredPropertyBag).FullName;
         MD5 md5 = MD5.Create();
-        Byte[] data = md5.ComputeHash(Encoding.Unicode.GetBytes(sSerData));
+        Byte[] data = md5.ComputeHash(Encoding.Unicode.GetBytes(className));
         APP_HASH = Convert.ToBase64String(data);
     }
 
