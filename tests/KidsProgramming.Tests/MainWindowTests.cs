@@ -112,7 +112,7 @@ public class MainWindowTests {
 		using (LicensedProduct form = new LicensedProduct()) {
 			DocumentTab tab = form.OpenDocument(NewProgramFile("Program P\r\nMethod Main()\r\n  Foo()\r\nEnd Method\r\nEnd Program\r\n"));
 			Assert.Null(form.CompileActive());
-			Assert.Contains("Line 3, column 3", (string)form.messageList.Items[form.messageList.Items.Count - 1].ToString());
+			Assert.Contains("Line 3, column 3", form.messageList.Items[form.messageList.Items.Count - 1].ToString());
 			string library = NewProgramFile("Program L\r\nMethod Hello()\r\nEnd Method\r\nEnd Program\r\n");
 			tab.Editor.Text = "// Include \"" + Path.GetFileName(library) + "\"\nProgram P\nMethod Main()\n  Hello()\nEnd Method\nEnd Program\n";
 			AppEnvironment.WorkingDirectory = AppEnvironment.UserProgramsDirectory;
