@@ -117,9 +117,8 @@ internal class Localizer {
 
   public static void LocalizeContextMenuBarItem(string rootname, ContextMenuBarItem menu) {
     // Only the children are localized; the ContextMenuBarItem itself keeps its text.
-    string thisRoot = rootname;
     for (int i = 0; i < menu.Items.Count; i++) {
-      string name = thisRoot + "." + i;
+      string name = rootname + "." + i;
       ToolbarItemBase item = menu.Items[i];
       if (item is MenuBarItem) {
         LocalizeMenu((item as MenuBarItem), name);
@@ -157,11 +156,11 @@ internal class Localizer {
     LocalizeMenu((ToolbarItemBase)item, rootName);
     for (int i = 0; i < item.Items.Count; i++) {
       string thisName = rootName + "." + i;
-      ToolbarItemBase item2 = item.Items[i];
-      if (item2 is MenuBarItem) {
-        LocalizeMenu((item2 as MenuBarItem), thisName);
+      ToolbarItemBase child = item.Items[i];
+      if (child is MenuBarItem) {
+        LocalizeMenu((child as MenuBarItem), thisName);
       } else {
-        LocalizeMenu(item2, thisName);
+        LocalizeMenu(child, thisName);
       }
     }
   }
