@@ -319,11 +319,11 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 		get { return Picture.GetOriginY(); }
 	}
 
-	public void SetDrawOptions(int _nStartX, int _nStartY,
-		bool _bHead, bool _bTail)
+	public void SetOrigin(int _nStartX, int _nStartY,
+		bool _bFlipX, bool _bFlipY)
 	{
 		Picture.SetOrigin(_nStartX,_nStartY,
-			_bHead,_bTail);
+			_bFlipX,_bFlipY);
 	}
 
 	public void FillBufferRectangle(int _nLeft, int _nTop,
