@@ -245,13 +245,13 @@ internal class RulerCanvas : System.Windows.Forms.UserControl
 	{
 		return(Picture.GetCollidingSpriteNames(_strSpriteName));
 	}
-	public void AddTextSprite(
+	public void LoadSprite(
 		string _strSpriteName,
-		string _strText)
+		string _strFileName)
 	{
 		Picture.LoadSprite(
 			_strSpriteName,
-			_strText);
+			_strFileName);
 	}
 	public void RemoveSprite(string _strSpriteName)
 	{
